@@ -88,6 +88,10 @@ namespace RenveRen.Services
 
     public sealed class AccountServicesAuthorization
     {
+        /// <summary>
+        /// Mask 0: asks for no service bits but still re-checks session, expiry, credentials and permissions.
+        /// </summary>
+        internal const int SensitiveAction = 0;
         private readonly Action<int> validate;
         private readonly bool transfers;
         internal AccountServicesAuthorization(Action<int> validate, bool transfers = false)

@@ -215,8 +215,9 @@ namespace RenveRen.Services
             // Raised on every Activate, including retries.
             AccountVerified?.Invoke(owner,plan.Services);
             // For a version 2 cloud plan with no local link, only the business list is fetched.
-            // Nothing is activated until SelectBusiness confirms a choice and calls back in.
-            if(plan.Version>=2&&plan.Cloud&&!prepared.CloudDone&&cloud.State()==null&&!prepared.BranchSelectionConfirmed)
+            // Nothing is activated until SelectBusiness confirms a choice and calls back in. An
+            // "existing" branch skips this, so the cloud step below asks to re-authorize it.
+            if(plan.Version>=2&&plan.Cloud&&!prepared.CloudDone&&cloud.State()==null&&!prepared.BranchSelectionConfirmed&&plan.BranchPurpose!="existing")
             {
                 result.NeedsBranchSelection=true;result.CanRetry=true;
                 try

@@ -195,6 +195,10 @@ namespace RenveRen.Services
         private sealed class PuertoBascula : IBasculaSerialTransport
         {
             private readonly SerialPort puerto;
+            // Mono never raises DataReceived, so there the port is polled every 50 ms instead.
+            private System.Threading.Timer sondeo;
+            private volatile bool cerrado;
+            private int sondeando;
             public event EventHandler DatosDisponibles;
             public PuertoBascula(string nombre, int baud)
             {
@@ -204,14 +208,26 @@ namespace RenveRen.Services
             private void AlRecibir(object sender, SerialDataReceivedEventArgs args) => DatosDisponibles?.Invoke(this, EventArgs.Empty);
             public bool IsOpen { get { return puerto.IsOpen; } }
             public string PortName { get { return puerto.PortName; } }
-            public void Open() { puerto.Open(); }
+            public void Open()
+            {
+                puerto.Open();
+                if (Type.GetType("Mono.Runtime") != null) sondeo = new System.Threading.Timer(_ => Sondear(), null, 50, 50);
+            }
+            private void Sondear()
+            {
+                // Skips a tick while the previous one is still reading, so fragments keep their order.
+                if (cerrado || System.Threading.Interlocked.CompareExchange(ref sondeando, 1, 0) != 0) return;
+                try { if (!cerrado && puerto.IsOpen && puerto.BytesToRead > 0) DatosDisponibles?.Invoke(this, EventArgs.Empty); }
+                catch { }
+                finally { System.Threading.Interlocked.Exchange(ref sondeando, 0); }
+            }
             public string ReadExisting() { return puerto.ReadExisting(); }
             public void Write(string texto) { puerto.Write(texto); }
             /// <summary>
             /// Unhooks the handler before disposal so no event is raised through a disposed
             /// wrapper.
             /// </summary>
-            public void Dispose() { puerto.DataReceived -= AlRecibir; puerto.Dispose(); }
+            public void Dispose() { cerrado = true; sondeo?.Dispose(); puerto.DataReceived -= AlRecibir; puerto.Dispose(); }
         }
     }
 }

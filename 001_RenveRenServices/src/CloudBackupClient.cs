@@ -80,7 +80,7 @@ namespace RenveRen.Services {
 			// This 75-second limit is not linked to any caller token.
 			using(var request=new HttpRequestMessage(HttpMethod.Post,"shared/services/activate")) { using(var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(75))) {
 				request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",token); request.Content=new ByteArrayContent(WireJson.Encode(data)); request.Content.Headers.ContentType=new MediaTypeHeaderValue("application/json");
-				using(var response=await http.SendAsync(request,timeout.Token).ConfigureAwait(false)) { if(!response.IsSuccessStatusCode) { await Read(response).ConfigureAwait(false); throw new InvalidOperationException("El servicio no confirmó la configuración."); } byte[] data2=await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false); if(data2.Length>256*1024) throw new InvalidOperationException("Respuesta de servicios demasiado grande."); return WireJson.Decode<ServicesActivationReply>(data2) ?? throw new InvalidOperationException("La configuración no quedó confirmada."); }
+				using(var response=await http.SendAsync(request,timeout.Token).ConfigureAwait(false)) { if(!response.IsSuccessStatusCode) { await Read(response).ConfigureAwait(false); throw new InvalidOperationException("El servicio no confirmó la configuración."); } byte[] data2=await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false); if(data2.Length>256*1024) throw new InvalidOperationException("Respuesta de servicios demasiado grande."); using(var input=new MemoryStream(data2)) return (ServicesActivationReply)new DataContractJsonSerializer(typeof(ServicesActivationReply)).ReadObject(input) ?? throw new InvalidOperationException("La configuración no quedó confirmada."); }
 			} }
 		}
 	}

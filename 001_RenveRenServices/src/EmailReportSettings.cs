@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using RenveRen.Core;
 using RenveRen.Core.Interfaces;
-using RenveRen.Data.Sqlite;
 using RenveRen.Licensing;
 
 namespace RenveRen.Services;

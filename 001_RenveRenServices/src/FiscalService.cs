@@ -122,7 +122,7 @@ namespace RenveRen.Services
             return _repo.ObtenerComprobantePorId(comprobante.Id);
         }
 
-        public async Task<int> ProcesarPendientesAsync(IFiscalGateway proveedor, string tipoOperacion, int maximo, CancellationToken cancellationToken)
+        public async Task<int> ProcesarPendientesAsync(IFiscalGateway proveedor, string tipoOperacion, int maximo, CancellationToken cancellationToken = default)
         {
             // Batch size must be between 1 and 100 inclusive.
             if (maximo < 1 || maximo > 100) throw new ArgumentOutOfRangeException(nameof(maximo));
@@ -188,11 +188,11 @@ namespace RenveRen.Services
             // estadoAnterior. A concurrent change makes this fail instead of overwriting.
             if (!_repo.ActualizarComprobanteConOperacion(comprobante, estadoAnterior, operacion))
                 throw new InvalidOperationException("El estado del CFDI cambió. Actualiza la pantalla antes de cancelar.");
-            Evento(comprobante.Id, null, usuarioId, "cancelacion_solicitada", (anterior == null ? "Se agregó la cancelación motivo " : "Se agregó un nuevo intento de cancelación motivo ") + solicitud.Motivo + " a la cola.", null);
+            Evento(comprobante.Id, null, usuarioId <= 0 ? (int?)null : usuarioId, "cancelacion_solicitada", (anterior == null ? "Se agregó la cancelación motivo " : "Se agregó un nuevo intento de cancelación motivo ") + solicitud.Motivo + " a la cola.", null);
             return comprobante;
         }
 
-        public async Task EnviarCorreoAsync(int comprobanteId, string correo, IFiscalGateway proveedor, int usuarioId, CancellationToken cancellationToken)
+        public async Task EnviarCorreoAsync(int comprobanteId, string correo, IFiscalGateway proveedor, int usuarioId, CancellationToken cancellationToken = default)
         {
             if (proveedor == null) throw new ArgumentNullException(nameof(proveedor));
             var comprobante = ExigirComprobante(comprobanteId);
@@ -210,7 +210,7 @@ namespace RenveRen.Services
             Evento(comprobante.Id, null, usuarioId <= 0 ? (int?)null : usuarioId, "correo_enviado", "El proveedor confirmó el envío del CFDI al correo del receptor.", null);
         }
 
-        public async Task<FiscalComprobante> ConsultarYConciliarAsync(int comprobanteId, IFiscalGateway proveedor, CancellationToken cancellationToken)
+        public async Task<FiscalComprobante> ConsultarYConciliarAsync(int comprobanteId, IFiscalGateway proveedor, CancellationToken cancellationToken = default)
         {
             if (proveedor == null) throw new ArgumentNullException(nameof(proveedor));
             var comprobante = ExigirComprobante(comprobanteId);
@@ -333,7 +333,7 @@ namespace RenveRen.Services
                 || string.Equals((esperado ?? string.Empty).Trim(), recibido.Trim(), StringComparison.OrdinalIgnoreCase);
         }
 
-        public async Task<FiscalArchivo> DescargarYGuardarAsync(int comprobanteId, FormatoDocumentoFiscal formato, IFiscalGateway proveedor, CancellationToken cancellationToken)
+        public async Task<FiscalArchivo> DescargarYGuardarAsync(int comprobanteId, FormatoDocumentoFiscal formato, IFiscalGateway proveedor, CancellationToken cancellationToken = default)
         {
             var comprobante = ExigirComprobante(comprobanteId);
             if (string.IsNullOrWhiteSpace(comprobante.ProveedorDocumentoId))

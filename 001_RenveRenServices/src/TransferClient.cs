@@ -44,7 +44,7 @@ namespace RenveRen.Services
             http = new HttpClient(effective) { BaseAddress = uri, Timeout = TimeSpan.FromSeconds(30), MaxResponseContentBufferSize = 8 * 1024 * 1024 };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("RenveRen/" + typeof(TransferClient).Assembly.GetName().Version.ToString(3));
         }
-        public async Task<TransferReply> RequestAsync(string route, string token, object data, string epoch, CancellationToken cancellation = default(CancellationToken))
+        public async Task<TransferReply> RequestAsync(string route, string token, object data, string epoch = null, CancellationToken cancellation = default(CancellationToken))
         {
             if (String.IsNullOrWhiteSpace(token)) throw new InvalidOperationException("Vincula la cuenta de nube de la computadora principal antes de usar traspasos.");
             Guid receiptPackage;

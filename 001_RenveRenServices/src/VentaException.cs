@@ -1,14 +1,7 @@
 using System;
-using RenveRen.Core.Entrenamiento;
 using RenveRen.Core.Interfaces;
 using RenveRen.Core.Models;
 using RenveRen.Fiscal;
-using RenveRen.Fiscal.Cfdi33;
-using RenveRen.Fiscal.Cfdi40;
-using RenveRen.Fiscal.Security;
-using RenveRen.Fiscal.Timbrado;
-using RenveRen.Fiscal.XmlSig;
-using RenveRen.Services.Entrenamiento;
 using RenveRen.Services.Security;
 
 namespace RenveRen.Services

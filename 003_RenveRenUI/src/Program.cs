@@ -131,7 +131,7 @@ namespace RenveRen.UI
                             // connection.json is read again, and without a terminal connection the
                             // process simply ends.
                             Services = AppServices.Crear(new ThermalTicketPrinter());
-                            using (var multicaja = new MulticajaForm(Services, finalRestore: false))
+                            using (var multicaja = new MulticajaForm(Services, false))
                                 multicaja.ShowDialog();
                             var connection = LocalState.Read<Connection>("connection.json");
                             if (connection != null && !connection.Server)
@@ -192,7 +192,7 @@ namespace RenveRen.UI
                     if (question == DialogResult.Cancel) return;
                     if (question == DialogResult.Yes)
                     {
-                        using (var multicaja = new MulticajaForm(Services, finalRestore: false))
+                        using (var multicaja = new MulticajaForm(Services, false))
                             multicaja.ShowDialog();
                         var connection = LocalState.Read<Connection>("connection.json");
                         if (connection != null && !connection.Server)

@@ -12,6 +12,8 @@ namespace RenveRen.Reports
     {
         const double Margen = 40.0;
 
+        static PdfReporter() => PdfFuentes.Asegurar();
+
         /// <summary>
         /// Draws a landscape summary followed by a product table that repeats its header on every
         /// new page.
@@ -21,9 +23,9 @@ namespace RenveRen.Reports
             using (PdfDocument doc = new PdfDocument())
             {
                 doc.Info.Title = "Costos y beneficios";
-                XFont normal = new XFont("Arial", 8, XFontStyle.Regular);
-                XFont bold = new XFont("Arial", 8, XFontStyle.Bold);
-                XFont title = new XFont("Arial", 14, XFontStyle.Bold);
+                XFont normal = new XFont("Arial", 8, XFontStyleEx.Regular);
+                XFont bold = new XFont("Arial", 8, XFontStyleEx.Bold);
+                XFont title = new XFont("Arial", 14, XFontStyleEx.Bold);
                 PdfPage page = null; XGraphics g = null; double y = 0;
                 // Starts a new landscape page with title and subtitle. The previous page's
                 // graphics are disposed first, and orientation is set before the new graphics are
@@ -96,10 +98,10 @@ namespace RenveRen.Reports
             string m = string.IsNullOrEmpty(monedaSimbolo) ? "$" : monedaSimbolo;
             PdfDocument doc = new PdfDocument();
             doc.Info.Title = "Reporte de ventas"; doc.Info.Author = negocioNombre ?? "RenveRen";
-            XFont fTitulo = new XFont("Arial", 16, XFontStyle.Bold);
-            XFont fSub = new XFont("Arial", 11, XFontStyle.Bold);
-            XFont fNormal = new XFont("Arial", 9, XFontStyle.Regular);
-            XFont fNegrita = new XFont("Arial", 9, XFontStyle.Bold);
+            XFont fTitulo = new XFont("Arial", 16, XFontStyleEx.Bold);
+            XFont fSub = new XFont("Arial", 11, XFontStyleEx.Bold);
+            XFont fNormal = new XFont("Arial", 9, XFontStyleEx.Regular);
+            XFont fNegrita = new XFont("Arial", 9, XFontStyleEx.Bold);
             PdfPage page = doc.AddPage();
             XGraphics gfx = XGraphics.FromPdfPage(page);
             double ancho = page.Width.Point - Margen * 2;

@@ -46,7 +46,7 @@ namespace RenveRen.App
 
         /// <summary>
         /// Passes null for every email-access argument, so IniciarServiciosCorreo uses its built-in
-        /// client, key values and this computer's fingerprint instead.
+        /// client, the key from the settings or the built-in key, and this computer's fingerprint.
         /// </summary>
         public static AppServices Crear(ITicketPrinter impresora)
         {
@@ -129,14 +129,17 @@ namespace RenveRen.App
 
         private void IniciarServiciosCorreo(EmailAccessClient client, string machine, string modulus, string exponent)
         {
-            // Each null argument falls back to a built-in value. A null machine uses this
-            // computer's fingerprint.
-            CorreoAcceso = new EmailAccessService(Factory, Auth, Session, Config,
-                client ?? new EmailAccessClient("https://pos-servicios.example/tiendita-local-acceso/api/v1/"),
-                machine ?? MachineFingerprint.ObtenerCodigo(),
-                modulus ?? "ACCESS_PUBLIC_KEY_MODULUS",
-                exponent ?? "AQAB",
-                "ACCESS_KEY_ID");
+            // A null client uses the built-in one, a null machine this computer's fingerprint. The
+            // key comes from the arguments, else from the RENVEREN_ACCESS_* settings; with neither,
+            // and without a key id, EmailAccessService keeps its own built-in key and key id.
+            client = client ?? new EmailAccessClient("https://pos-servicios.example/tiendita-local-acceso/api/v1/");
+            machine = machine ?? MachineFingerprint.ObtenerCodigo();
+            string keyId = Environment.GetEnvironmentVariable("RENVEREN_ACCESS_KEY_ID");
+            modulus = modulus ?? (string.IsNullOrEmpty(keyId) ? null : Environment.GetEnvironmentVariable("RENVEREN_ACCESS_MODULUS"));
+            exponent = exponent ?? Environment.GetEnvironmentVariable("RENVEREN_ACCESS_EXPONENT") ?? "AQAB";
+            CorreoAcceso = string.IsNullOrEmpty(modulus) ? new EmailAccessService(Factory, Auth, Session, Config, client, machine)
+                : string.IsNullOrEmpty(keyId) ? new EmailAccessService(Factory, Auth, Session, Config, client, machine, modulus, exponent)
+                : new EmailAccessService(Factory, Auth, Session, Config, client, machine, modulus, exponent, keyId);
             ReportIdentity reportIdentity = new ReportIdentity(AppPaths.DatabasePath);
             Informes = new EmailReportService(Factory, reportIdentity,
                 new EmailReportClient("https://pos-servicios.example/tiendita-local-informes/api/v1/"), Session,

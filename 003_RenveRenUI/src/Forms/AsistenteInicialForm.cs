@@ -93,7 +93,7 @@ namespace RenveRen.UI.Forms
         /// Closing before anything was created just closes, and GuardClosing records Cancel.
         /// Otherwise the result is OK only if the local account exists.
         /// </summary>
-        private void Finish(AccountServicesFinish result){if(account?.IsBusy??false)return;if(result==AccountServicesFinish.Closed&&!created){Close();return;}finishing=true;DialogResult=created?DialogResult.OK:DialogResult.Cancel;Close();}
+        private void Finish(AccountServicesFinish result){if(account?.IsBusy??false)return;if(result==AccountServicesFinish.ClosedWithoutSaving&&!created){Close();return;}finishing=true;DialogResult=created?DialogResult.OK:DialogResult.Cancel;Close();}
         /// <summary>
         /// Closing is refused while the account form is busy. Otherwise the result is OK exactly
         /// when the local account was created.

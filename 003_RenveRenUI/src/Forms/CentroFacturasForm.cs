@@ -307,7 +307,7 @@ namespace RenveRen.UI.Forms
                 int canceladosAntes = _s.Fiscal.Listar(null, null, "cancelado", 500).Count;
                 int procesados;
                 using (var proveedor = FiscalProviderFactory.Crear(_s))
-                    procesados = await _s.Fiscal.ProcesarPendientesAsync(proveedor, tipoOperacion, 20);
+                    procesados = await _s.Fiscal.ProcesarPendientesAsync(proveedor, tipoOperacion, 20, System.Threading.CancellationToken.None);
                 int timbrados = _s.Fiscal.Listar(null, null, "timbrado", 500).Count;
                 int cancelados = _s.Fiscal.Listar(null, null, "cancelado", 500).Count;
                 if (timbrados > timbradosAntes || cancelados > canceladosAntes)
@@ -331,7 +331,7 @@ namespace RenveRen.UI.Forms
                 // The provider is built for this comprobante rather than for the active
                 // environment. The connection state below is saved for c.Ambiente, which can
                 // differ from the active one.
-                using (var proveedor = FiscalProviderFactory.CrearParaComprobante(_s, c)) await _s.Fiscal.ConsultarYConciliarAsync(c.Id, proveedor);
+                using (var proveedor = FiscalProviderFactory.CrearParaComprobante(_s, c)) await _s.Fiscal.ConsultarYConciliarAsync(c.Id, proveedor, System.Threading.CancellationToken.None);
                 // Reached only if the query did not throw, so a failed call never marks the
                 // connection as valid.
                 FiscalProviderFactory.GuardarEstadoConexion(_s, c.Ambiente, "valida");
@@ -353,7 +353,7 @@ namespace RenveRen.UI.Forms
                 if (archivo == null)
                 {
                     using (var proveedor = FiscalProviderFactory.CrearParaComprobante(_s, c))
-                        archivo = await _s.Fiscal.DescargarYGuardarAsync(c.Id, formato, proveedor);
+                        archivo = await _s.Fiscal.DescargarYGuardarAsync(c.Id, formato, proveedor, System.Threading.CancellationToken.None);
                     FiscalProviderFactory.GuardarEstadoConexion(_s, c.Ambiente, "valida");
                 }
                 byte[] contenido = FiscalService.LeerContenido(archivo);
@@ -393,7 +393,7 @@ namespace RenveRen.UI.Forms
             await EjecutarAsync(async () =>
             {
                 using (var proveedor = FiscalProviderFactory.CrearParaComprobante(_s, c))
-                    await _s.Fiscal.EnviarCorreoAsync(c.Id, correo, proveedor, _s.Session.UsuarioActual == null ? 0 : _s.Session.UsuarioActual.Id);
+                    await _s.Fiscal.EnviarCorreoAsync(c.Id, correo, proveedor, _s.Session.UsuarioActual == null ? 0 : _s.Session.UsuarioActual.Id, System.Threading.CancellationToken.None);
                 FiscalProviderFactory.GuardarEstadoConexion(_s, c.Ambiente, "valida");
                 MessageBox.Show("Facturama confirmó el envío del correo.", "RenveRen", MessageBoxButtons.OK, MessageBoxIcon.Information);
             });

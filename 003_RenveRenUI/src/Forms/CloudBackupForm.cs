@@ -432,7 +432,7 @@ namespace RenveRen.UI.Forms
             // A "create new branch" entry exists only while no owner is bound. For a bound owner
             // with no matching branch the list stays empty, and authorizing is then rejected.
             if (string.IsNullOrEmpty(boundOwner)) branches.Items.Add(new BranchChoice());
-            foreach (var branch in sameBase) branches.Items.Add(new BranchChoice { Value = branch });
+            foreach (var item in sameBase) branches.Items.Add(new BranchChoice { Value = item });
             // A single entry is preselected. With several entries the user must choose.
             if (branches.Items.Count == 1) branches.SelectedIndex = 0;
             AccessStyle.Add(stack, AccessStyle.Copy("Sucursal de estos datos", 10F, true));

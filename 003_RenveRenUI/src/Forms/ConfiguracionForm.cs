@@ -125,8 +125,8 @@ namespace RenveRen.UI.Forms
                     new RenveRen.UI.Transfers.TransferWorkspaceAdapter(_s),
                     owner => { using (var w = new
                         AccountCloudForm(_s)) w.ShowDialog(owner); },
-                    openServers: true,
-                    embedded: true)) form.ShowDialog(this);
+                    showGuide: true,
+                    autoLoad: true)) form.ShowDialog(this);
             };
             Button emailBtn = new Button { Name = "ConfigurarCorreoAcceso", Text = "Mi correo de recuperación", Left = 16, Top = y, Width = 330, Height = 40 };
             UiTheme.EstiloBoton(emailBtn, UiTheme.Primario);

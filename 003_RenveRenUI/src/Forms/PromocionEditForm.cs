@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using RenveRen.App;
 using RenveRen.Core.Models;
-using RenveRen.Core.Utilities;
 
 namespace RenveRen.UI.Forms
 {

@@ -296,7 +296,7 @@ namespace RenveRen.UI.Forms
             actions.Controls.Add(Button("Consultar copias de nube", "ConsultarCopiasNube", LoadCloud));
             actions.Controls.Add(Button("Verificar mi cuenta", "VerificarCuentaHistorialNube", async () =>
             {
-                using (CloudBackupForm form = new CloudBackupForm(_s, null, null, openOnly: true))
+                using (CloudBackupForm form = new CloudBackupForm(_s, null, null, accountOnly: true))
                     if (form.ShowDialog(this) == DialogResult.OK) ownerSession = form.VerifiedAccount;
                 await LoadCloud();
             }));
@@ -387,7 +387,7 @@ namespace RenveRen.UI.Forms
             if(ownerSession == null || ownerSession.Expires <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
             {
                 ownerSession = null;
-                using (CloudBackupForm form = new CloudBackupForm(_s, null, null, openOnly: true))
+                using (CloudBackupForm form = new CloudBackupForm(_s, null, null, accountOnly: true))
                 {
                     if (form.ShowDialog(this) != DialogResult.OK) { message.Text = "Eliminación cancelada. No cambió ninguna copia de nube."; return; }
                     ownerSession = form.VerifiedAccount;

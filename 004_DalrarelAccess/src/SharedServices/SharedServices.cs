@@ -211,4 +211,11 @@ namespace Dalrarel.Access.SharedServices
         [DataMember] public string RecoveryBinding { get; set; }
         [DataMember] public SignedRequest ReportProof { get; set; }
     }
+    /// <summary>
+    /// Service bits of ServicesPlan.Services.
+    /// </summary>
+    public static class SharedServicesClaims
+    {
+        public const int Cloud = 1, Report = 2, Recovery = 4;
+    }
 }

@@ -440,7 +440,7 @@ namespace RenveRen.Fiscal.Facturama
                             // The body is read, under the size limit, before the status is checked
                             // so that CrearErrorHttp can parse error bodies. Error bodies are
                             // therefore capped too.
-                            byte[] payload = await LeerLimitadoAsync(response.Content, tokenOperacion)
+                            byte[] payload = await LeerLimitadoAsync(response.Content, tokenOperacion, operacionMutable)
                                 .ConfigureAwait(false);
 
                             if (!response.IsSuccessStatusCode)
@@ -507,7 +507,7 @@ namespace RenveRen.Fiscal.Facturama
             }
         }
 
-        private async Task<byte[]> LeerLimitadoAsync(HttpContent contenido, CancellationToken cancellationToken)
+        private async Task<byte[]> LeerLimitadoAsync(HttpContent contenido, CancellationToken cancellationToken, bool operacionMutable)
         {
             if (contenido == null) return new byte[0];
             // A declared Content-Length over the limit is rejected before any byte is read.
@@ -519,7 +519,7 @@ namespace RenveRen.Fiscal.Facturama
                     null,
                     null,
                     false,
-                    false,
+                    operacionMutable,
                     null);
             }
 
@@ -543,7 +543,7 @@ namespace RenveRen.Fiscal.Facturama
                             null,
                             null,
                             false,
-                            false,
+                            operacionMutable,
                             null);
                     }
                     await output.WriteAsync(buffer, 0, leidos, cancellationToken).ConfigureAwait(false);

@@ -121,6 +121,7 @@ namespace RenveRen.Data.Repositories
                 {
                     // If another terminal removed the ticket in the meantime, zero rows are
                     // deleted and the whole sale rolls back.
+                    c.Execute("DELETE FROM pendientes_detalle WHERE pendiente_id = @id", new { id = venta.PendienteId.Value }, transaction: tx);
                     var actualizadas = c.Execute("DELETE FROM pendientes WHERE id = @id", new { id = venta.PendienteId.Value }, transaction: tx);
                     if (actualizadas != 1)
                         throw new InvalidOperationException("No se pudo consumir el ticket pendiente.");

@@ -2,7 +2,6 @@ using System.Net.Http;
 using Dapper;
 using RenveRen.Core.Dtos;
 using RenveRen.Core.Models;
-using RenveRen.Core.Utils;
 using RenveRen.Data.Repositories;
 
 namespace RenveRen.App.Multicaja

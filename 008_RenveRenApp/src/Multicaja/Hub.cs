@@ -7,7 +7,6 @@ using System.Text;
 using Dapper;
 using RenveRen.Core.Dtos;
 using RenveRen.Core.Models;
-using RenveRen.Core.Utils;
 using RenveRen.Data.Repositories;
 using RenveRen.Licensing;
 using RenveRen.Services;
