@@ -1,5 +1,7 @@
 #!/usr/bin/env bash
-# Builds the solution and runs the xunit tests under Mono; ends with "N passed, N failed".
+# Builds the solution, starts the stand-in servers (stubs/start.sh), runs the xunit tests under Mono in a
+# sandbox home (so the trial marks and settings of this machine stay untouched), stops the stand-in and
+# ends with "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
@@ -7,12 +9,18 @@ dotnet build RenveRen.sln -nologo -v q -clp:ErrorsOnly || exit 1
 out=tests/bin/Debug/net48
 rm -rf "$out/datos"
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-log=$(mktemp)
+sandbox=$(mktemp -d)
+export STANDIN_STATE=$sandbox/standin
+pid=$(bash stubs/start.sh) || { echo "0 passed, 1 failed"; exit 1; }
+trap 'kill $pid 2>/dev/null' EXIT
+mkdir -p "$sandbox/home/.config"
+[ -d ~/.config/.mono ] && cp -r ~/.config/.mono "$sandbox/home/.config/"
+log=$sandbox/xunit.log
 run() { if [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null; then xvfb-run -a "$@"; else "$@"; fi; }
-run mono "$runner" "$out/RenveRen.Tests.dll" -noshadow -nologo 2>&1 | tee "$log"
+HOME=$sandbox/home run mono "$runner" "$out/RenveRen.Tests.dll" -noshadow -nologo 2>&1 | tee "$log"
 sum=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$log" | tail -1)
+[ -n "$sum" ] || { echo "0 passed, 1 failed"; exit 1; }
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$sum"); errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$sum")
 failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$sum"); skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$sum")
-[ -n "$sum" ] || { echo "0 passed, 1 failed"; exit 1; }
 echo "$((total - failed - skipped)) passed, $((failed + errors)) failed"
 [ "$((failed + errors))" -eq 0 ]

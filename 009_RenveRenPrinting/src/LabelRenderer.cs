@@ -76,7 +76,8 @@ namespace RenveRen.Printing
             using (var doc = new PrintDocument { DocumentName = "Etiquetas RenveRen" })
             {
                 if (!string.IsNullOrEmpty(impresora)) doc.PrinterSettings.PrinterName = impresora;
-                doc.DefaultPageSettings.PaperSize = new PaperSize(Modo.ToString(), _ancho, _alto);
+                // The printer's own size of the same dimensions (Letter, A4) is preferred to a custom one.
+                doc.DefaultPageSettings.PaperSize = doc.PrinterSettings.PaperSizes.Cast<PaperSize>().FirstOrDefault(t => t.Width == _ancho && t.Height == _alto) ?? new PaperSize(Modo.ToString(), _ancho, _alto);
                 doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
                 int pagina = 0;
                 doc.PrintPage += (s, e) =>
@@ -122,7 +123,7 @@ namespace RenveRen.Printing
                     var writer = new BarcodeWriter
                     {
                         Format = EsEan13(codigo) ? BarcodeFormat.EAN_13 : BarcodeFormat.CODE_128,
-                        Options = new EncodingOptions { Width = (int)(zona.Width * pixelesPorUnidad), Height = (int)(zona.Height * pixelesPorUnidad), Margin = 0 }
+                        Options = new EncodingOptions { Width = (int)(zona.Width * pixelesPorUnidad), Height = (int)(zona.Height * pixelesPorUnidad) }
                     };
                     using (var barras = writer.Write(codigo))
                     {
