@@ -44,11 +44,11 @@ public static class AccessService
         _ = signer.Value;
         state = LoadState<State>(StateFile);
         const string root = "/{service:regex(-acceso$)}/api/v1/";
-        app.MapPost(root + "email/start", (HttpContext c) => Handle(c, r => Begin(WireJson.Decode<BeginRequest>(r), false)));
-        app.MapPost(root + "email/confirm", (HttpContext c) => Handle(c, r => Confirm(WireJson.Decode<ConfirmRequest>(r), "email")));
-        app.MapPost(root + "reset/start", (HttpContext c) => Handle(c, r => Begin(WireJson.Decode<BeginRequest>(r), true)));
-        app.MapPost(root + "reset/confirm", (HttpContext c) => Handle(c, r => Confirm(WireJson.Decode<ConfirmRequest>(r), "reset")));
-        app.MapPost(root + "reset/receipt", (HttpContext c) => Handle(c, r => Receipt(WireJson.Decode<ReceiptRequest>(r))));
+        app.MapPost(root + "email/start", Handler(c => Handle(c, r => Begin(WireJson.Decode<BeginRequest>(r), false))));
+        app.MapPost(root + "email/confirm", Handler(c => Handle(c, r => Confirm(WireJson.Decode<ConfirmRequest>(r), "email"))));
+        app.MapPost(root + "reset/start", Handler(c => Handle(c, r => Begin(WireJson.Decode<BeginRequest>(r), true))));
+        app.MapPost(root + "reset/confirm", Handler(c => Handle(c, r => Confirm(WireJson.Decode<ConfirmRequest>(r), "reset"))));
+        app.MapPost(root + "reset/receipt", Handler(c => Handle(c, r => Receipt(WireJson.Decode<ReceiptRequest>(r)))));
     }
 
     /// <summary>Signs a PXA1 permit with the stand-in's access key (also for the shared-services activation).</summary>
@@ -215,6 +215,9 @@ public static class AccessService
         }
         return buffer.ToArray();
     }
+
+    /// <summary>Typed as Delegate so minimal APIs write the returned IResult (a bare HttpContext lambda would discard it).</summary>
+    internal static Delegate Handler(Func<HttpContext, Task<IResult>> handler) => handler;
 
     /// <summary>A reply in the program's WireJson format (DataContractJsonSerializer).</summary>
     internal static IResult Wire<T>(T value, int status = 200)

@@ -129,7 +129,7 @@ public static class CloudHttp
         try { using var input = new MemoryStream(bytes); return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(input) ?? throw new StandInFault(400, "Solicitud vacía."); }
         catch (System.Runtime.Serialization.SerializationException) { throw new StandInFault(400, "La solicitud no tiene un formato válido."); }
     }
-    /// <summary>Runs a handler under the store lock's rules and turns faults into JSON error replies.</summary>
+    /// <summary>Runs a handler and turns faults into JSON error replies (Message, and Code for transfers).</summary>
     public static RequestDelegate Handle(Func<HttpContext, Task<IResult>> handler, Func<StandInFault, IResult> error) => async context =>
     {
         IResult result;

@@ -58,10 +58,10 @@ public static class ReportsService
     {
         state = AccessService.LoadState<State>(StateFile);
         const string root = "/{service:regex(-informes$)}/api/v1/";
-        app.MapPost(root + "enroll/start", (HttpContext c) => Handle(c, Start));
-        app.MapPost(root + "enroll/confirm", (HttpContext c) => Handle(c, ConfirmEnroll));
-        app.MapPost(root + "reports", (HttpContext c) => Handle(c, Report));
-        app.MapPost(root + "status", (HttpContext c) => Handle(c, Status));
+        app.MapPost(root + "enroll/start", AccessService.Handler(c => Handle(c, Start)));
+        app.MapPost(root + "enroll/confirm", AccessService.Handler(c => Handle(c, ConfirmEnroll)));
+        app.MapPost(root + "reports", AccessService.Handler(c => Handle(c, Report)));
+        app.MapPost(root + "status", AccessService.Handler(c => Handle(c, Status)));
     }
 
     /// <summary>Registers (or refreshes) a report client by its public key; the BranchId stays the same per report DatabaseId.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Globalization;
+using System.Linq;
 using System.Windows.Forms;
 using RenveRen.Services;
 
@@ -30,9 +31,8 @@ namespace RenveRen.UI.Controls
             // A busy run without a known percentage shows a moving bar instead of 0 %.
             bar.Style = s.Busy && s.Percent <= 0 ? ProgressBarStyle.Marquee : ProgressBarStyle.Blocks;
             bar.Value = Math.Max(0, Math.Min(100, s.Percent));
-            detail.Text = (s.Busy && s.Percent > 0 ? s.Percent + " %  ·  " : "") + (s.Detail ?? "")
-                + "\nÚltima copia local: " + Date(s.LastLocalUtc) + "  ·  Confirmada en nube: " + Date(s.LastCloudUtc)
-                + (string.IsNullOrEmpty(s.Error) ? "" : "\n" + s.Error);
+            detail.Text = string.Join("\n", new[] { (s.Busy && s.Percent > 0 ? s.Percent + " %  ·  " : "") + s.Detail,
+                "Última copia local: " + Date(s.LastLocalUtc) + "  ·  Confirmada en nube: " + Date(s.LastCloudUtc), s.Error }.Where(x => !string.IsNullOrEmpty(x)));
         }
 
         private static string Date(string utc)

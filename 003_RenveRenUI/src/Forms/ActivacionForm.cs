@@ -38,9 +38,9 @@ namespace RenveRen.UI.Forms
             _txtLlave = new TextBox { Left = 20, Top = 208, Width = 480, Height = 84, Multiline = true, ScrollBars = ScrollBars.Vertical, Font = new Font("Consolas", 9f) };
             _lblError = new Label { Left = 20, Top = 298, Width = 480, Height = 44, ForeColor = UiTheme.Peligro };
 
-            var btnActivar = new Button { Text = "Activar", Left = 20, Top = 356, Width = 130 };
-            _btnPrueba = new Button { Left = 160, Top = 356, Width = 220, DialogResult = DialogResult.OK };
-            var btnSalir = new Button { Text = "Salir", Left = 390, Top = 356, Width = 110, DialogResult = DialogResult.Cancel };
+            var btnActivar = new Button { Text = "Activar", Left = 20, Top = 356, Width = 120 };
+            _btnPrueba = new Button { Left = 150, Top = 356, Width = 260, DialogResult = DialogResult.OK };
+            var btnSalir = new Button { Text = "Salir", Left = 420, Top = 356, Width = 80, DialogResult = DialogResult.Cancel };
             UiTheme.EstiloBoton(btnActivar, UiTheme.Exito); UiTheme.EstiloBoton(_btnPrueba); UiTheme.EstiloBoton(btnSalir, UiTheme.TextoSuave);
             _btnPrueba.Font = new Font("Segoe UI", 9.5f, FontStyle.Bold);
             btnActivar.Click += (s, e) => Activar();
@@ -55,8 +55,8 @@ namespace RenveRen.UI.Forms
         private void Refrescar()
         {
             var e = _lic.Estado();
+            // The trial message already carries the days left.
             _lblEstado.Text = e.Mensaje
-                + (e.EnPrueba ? "\nDías de prueba restantes: " + e.DiasPruebaRestantes : "")
                 + (e.Expira.HasValue ? "\nVence: " + e.Expira.Value.ToShortDateString() : "");
             _lblEstado.ForeColor = e.PuedeUsar ? UiTheme.Texto : UiTheme.Peligro;
             _btnPrueba.Text = "Continuar con la prueba (" + e.DiasPruebaRestantes + " días)";

@@ -87,6 +87,7 @@ namespace RenveRen.UI.Forms
 
         private void CargarDetalle()
         {
+            if (Disposing || IsDisposed) return;
             _gDetalle.Rows.Clear(); _lblTotal.Text = ""; _venta = null;
             if (_gLista.CurrentRow == null || !(_gLista.CurrentRow.Tag is int id)) return;
             _venta = _s.Ventas.ObtenerPorId(id);

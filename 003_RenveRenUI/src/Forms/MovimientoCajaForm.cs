@@ -52,7 +52,7 @@ namespace RenveRen.UI.Forms
         {
             _grid.Rows.Clear();
             foreach (var m in _s.Caja.ListarMovimientos(_cajaId))
-                _grid.Rows.Add(m.Fecha.ToString("dd/MM/yyyy HH:mm"), m.Tipo == "salida" ? "Salida" : "Entrada", UiTheme.Money(m.Monto), m.Motivo);
+                _grid.Rows.Add(m.Fecha.ToString("dd/MM/yyyy HH:mm"), CultureInfo.CurrentCulture.TextInfo.ToTitleCase(m.Tipo ?? ""), UiTheme.Money(m.Monto), m.Motivo);
         }
 
         private void Registrar()

@@ -14,7 +14,7 @@ namespace RenveRen.UI.Forms
         {
             Text = "Vista previa del ticket"; StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false;
-            ClientSize = new Size(480, 680); BackColor = UiTheme.Panel; Font = UiTheme.FuenteBase;
+            ClientSize = new Size(480, 620); BackColor = UiTheme.Panel; Font = UiTheme.FuenteBase;
 
             var lbl = new Label { Text = mensaje ?? "", Dock = DockStyle.Top, Height = 64, Padding = new Padding(12, 8, 12, 0), Font = new Font("Segoe UI", 11f, FontStyle.Bold), ForeColor = UiTheme.Primario };
             var logo = new PictureBox { Dock = DockStyle.Top, Height = 0, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };
@@ -40,7 +40,7 @@ namespace RenveRen.UI.Forms
             UiTheme.EstiloBoton(cerrar);
             pie.Controls.Add(cerrar);
             Controls.Add(txt); Controls.Add(logo); Controls.Add(lbl); Controls.Add(pie);
-            AcceptButton = cerrar; CancelButton = cerrar;
+            AcceptButton = cerrar; CancelButton = cerrar; ActiveControl = cerrar;
             FormClosed += (a, b) => logo.Image?.Dispose();
         }
     }
