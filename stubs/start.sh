@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the stand-in for the program's outside servers (stubs/StandIn): makes a CA and a TLS certificate
 # for the host names, has Mono trust the CA (cert-sync --user), points the names at 127.0.0.1 in /etc/hosts,
-# builds and starts the process on 127.0.0.1:443. State folder: $STANDIN_STATE (default stubs/state).
+# builds and starts the process on 127.0.0.1:443. State folder: $STANDIN_STATE (default stubs/state); build
+# folder: $STANDIN_BUILD (default stubs/StandIn/artifacts).
 # Prints the process id; stop it with: kill $(cat "$STANDIN_STATE/standin.pid")
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -20,8 +21,9 @@ fi
 cert-sync --quiet --user "$state/ca.crt" >/dev/null
 grep -q "apisandbox.facturama.mx" /etc/hosts || echo "127.0.0.1 $hosts" >> /etc/hosts
 export no_proxy="${no_proxy:+$no_proxy,}$(echo $hosts | tr ' ' ',')"
-dotnet build "$here/StandIn/StandIn.csproj" -nologo -v q -clp:ErrorsOnly -o "$here/StandIn/bin/out" >/dev/null
-nohup dotnet "$here/StandIn/bin/out/StandIn.dll" "$state" > "$state/standin.log" 2>&1 &
+build=${STANDIN_BUILD:-$here/StandIn/artifacts}
+dotnet build "$here/StandIn/StandIn.csproj" -nologo -v q -clp:ErrorsOnly --artifacts-path "$build" >/dev/null
+nohup dotnet "$build/bin/StandIn/debug/StandIn.dll" "$state" > "$state/standin.log" 2>&1 &
 echo $! > "$state/standin.pid"
 for _ in $(seq 1 60); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && break; sleep 0.5; done
 cat "$state/standin.pid"

@@ -13,6 +13,7 @@ sandbox=$(mktemp -d)
 export STANDIN_STATE=$sandbox/standin
 pid=$(bash stubs/start.sh) || { echo "0 passed, 1 failed"; exit 1; }
 trap 'kill $pid 2>/dev/null' EXIT
+set -a; . "$STANDIN_STATE/access-public.txt"; set +a
 mkdir -p "$sandbox/home/.config"
 [ -d ~/.config/.mono ] && cp -r ~/.config/.mono "$sandbox/home/.config/"
 log=$sandbox/xunit.log
