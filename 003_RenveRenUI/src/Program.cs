@@ -34,6 +34,9 @@ namespace RenveRen.UI
                     MessageBox.Show("El enlace no es válido. Abre el correo completo o escribe el código en RenveRen.");
                     return;
                 }
+                // Under Mono a named mutex is seen only by its own process, so a running copy is
+                // first looked for through its link listener.
+                if (AccessLinkChannel.Forward(initialLink)) return;
             }
             try
             {

@@ -147,7 +147,7 @@ namespace RenveRen.App
                 !EmailReportLocation.IsLocalData(AppPaths.DataDirectory));
             Nube = new CloudBackupService(Factory, AppPaths.DataDirectory,
                 typeof(AppServices).Assembly.GetName().Version.ToString(3),
-                !EmailReportLocation.IsLocalData(AppPaths.DataDirectory));
+                EmailReportLocation.IsLocalData(AppPaths.DataDirectory));
             // The bound account is read through a delegate on every use, so later changes in Nube
             // are seen without rebuilding this session.
             CuentaNube = new OwnerAccountSession(Session, delegate { return Nube.BoundAccount; });

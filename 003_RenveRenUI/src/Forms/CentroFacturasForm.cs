@@ -419,7 +419,7 @@ namespace RenveRen.UI.Forms
                     if (f.ShowDialog(this) != DialogResult.OK) return;
                     _s.Fiscal.SolicitarCancelacion(c.Id, f.Motivo, f.UuidSustituto, _s.Session.UsuarioActual == null ? 0 : _s.Session.UsuarioActual.Id);
                 }
-                MessageBox.Show("La cancelación quedó en la cola fiscal. Usa ‘Procesar pendientes’ para enviarla al PAC.", "RenveRen", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show("La cancelación quedó en la cola fiscal. Usa ‘Enviar cancelaciones’ para enviarla al PAC.", "RenveRen", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Cargar();
             }
             catch (Exception ex) { MessageBox.Show(ex.Message, "RenveRen", MessageBoxButtons.OK, MessageBoxIcon.Warning); }

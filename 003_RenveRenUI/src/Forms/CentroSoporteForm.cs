@@ -36,6 +36,7 @@ namespace RenveRen.UI.Forms
             // The label is picked once, when the form is built. Remote looks for the program again
             // at click time, so the action stays correct even if the label is stale.
             AccessStyle.Add(stack, Card("Asistencia remota", "Comparte tu ID de RustDesk con soporte. Tú aceptas la conexión y puedes desconectarla al terminar.", RustDeskPath() == null ? "Preparar asistencia" : "Abrir RustDesk", Remote));
+            AccessStyle.Add(stack, Card("Recuperar contraseña con soporte", "Sin correo ni códigos de emergencia: genera una solicitud para soporte y pega la autorización que recibas.", "Generar solicitud", () => { using (var f = new PasswordRecoveryForm(_app)) f.ShowDialog(this); }));
             var info = "RenveRen " + _version + " · " + Mode();
             AccessStyle.Add(stack, AccessStyle.Copy(info, 9));
             var copy = new LinkLabel { Text = "Copiar información del equipo", AutoSize = true, LinkColor = AccessStyle.Accent, Margin = new System.Windows.Forms.Padding(0, 0, 0, 12) };

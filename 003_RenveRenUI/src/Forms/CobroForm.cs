@@ -195,8 +195,9 @@ namespace RenveRen.UI.Forms
 
             Pagos = new List<PagoInput>();
             // Only methods with an amount are recorded. The cash entry holds all the cash handed
-            // over, change included, the same as EfectivoRecibido.
-            if (efectivo > 0) Pagos.Add(new PagoInput(MetodoPago.Efectivo, efectivo));
+            // over, change included, the same as EfectivoRecibido. A zero total (fully discounted)
+            // still sends one zero cash entry, since RegistrarVenta needs a payment method.
+            if (efectivo > 0 || _total == 0m) Pagos.Add(new PagoInput(MetodoPago.Efectivo, efectivo));
             if (tarjeta > 0) Pagos.Add(new PagoInput(MetodoPago.Tarjeta, tarjeta));
             if (transfer > 0) Pagos.Add(new PagoInput(MetodoPago.Transferencia, transfer));
             EfectivoRecibido = efectivo;

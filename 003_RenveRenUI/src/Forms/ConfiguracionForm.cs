@@ -152,7 +152,7 @@ namespace RenveRen.UI.Forms
             reportBtn.Click += (a, b) =>
             {
                 if (!PermisoHelper.Asegurar(_s, this, "reportes.ver", "Configurar informes por correo")) return;
-                using (AccountCloudForm form = new AccountCloudForm(_s, section: "informes"))
+                using (Form form = string.IsNullOrEmpty(_s.Informes.Settings().ClientId) ? new EmailReportsForm(_s) : new AccountCloudForm(_s, section: "informes"))
                     form.ShowDialog(this);
                 // The summary can change length after the dialog, so the label is refreshed and
                 // the card laid out again.

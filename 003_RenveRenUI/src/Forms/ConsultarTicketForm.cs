@@ -160,7 +160,7 @@ namespace RenveRen.UI.Forms
             if (_ventaActual == null) return;
             foreach (var d in _ventaActual.Detalles)
             {
-                var esPromo = false;
+                var esPromo = d.PromocionId.HasValue;
                 _gridDetalle.Rows.Add(d.Cantidad.ToString("0.###"), d.Descripcion, UiTheme.Money(d.PrecioUnitario),
                     esPromo ? "Sí" : "-", d.Descuento > 0 ? UiTheme.Money(d.Descuento) : "-", UiTheme.Money(d.Subtotal));
             }

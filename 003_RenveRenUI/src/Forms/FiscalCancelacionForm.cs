@@ -44,7 +44,7 @@ namespace RenveRen.UI.Forms
             _motivo.Left = 28; _motivo.Top = 132;
             _uuidEtiqueta.Left = 28; _uuidEtiqueta.Top = 184;
             _uuid.Left = 28; _uuid.Top = 208;
-            Label nota = new Label { Text = "La solicitud se guardará en la cola fiscal. El PAC la recibirá cuando proceses los pendientes.", Left = 28, Top = 258, Width = 500, Height = 46, ForeColor = UiTheme.TextoSuave };
+            Label nota = new Label { Text = "La solicitud se guardará en la cola fiscal. El PAC la recibirá cuando uses ‘Enviar cancelaciones’ en el Centro de facturas.", Left = 28, Top = 258, Width = 500, Height = 46, ForeColor = UiTheme.TextoSuave };
             Button aceptar = new Button { Text = "Guardar solicitud", Width = 180, Height = 42, Left = 174, Top = 326 };
             Button cerrar = new Button { Text = "Cerrar", Width = 130, Height = 42, Left = 366, Top = 326, DialogResult = DialogResult.Cancel };
             UiTheme.EstiloBoton(aceptar, UiTheme.Peligro); UiTheme.EstiloBoton(cerrar, UiTheme.TextoSuave);
@@ -71,9 +71,9 @@ namespace RenveRen.UI.Forms
             MotivoItem item = _motivo.SelectedItem as MotivoItem;
             if (item == null) return;
             string uuid = _uuid.Text.Trim();
-            // Guid.TryParse also accepts the 32-digit form without hyphens. The text is stored as
+            // Only the hyphenated form, which the fiscal validation requires. The text is stored as
             // typed, not reformatted.
-            if (item.Clave == "01" && !Guid.TryParse(uuid, out Guid _))
+            if (item.Clave == "01" && !Guid.TryParseExact(uuid, "D", out Guid _))
             {
                 MessageBox.Show("Captura un UUID sustituto válido para el motivo 01.", "RenveRen", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 _uuid.Focus(); return;

@@ -61,8 +61,8 @@ namespace RenveRen.UI.Forms
             _grid.Columns.Add(colPerm); _grid.Columns.Add(colEstado); _grid.Columns.Add(colEfectivo);
             _grid.CellValueChanged += delegate(object sender, DataGridViewCellEventArgs e)
             {
-                // RowIndex is -1 for the header row.
-                if (e.RowIndex >= 0 && e.ColumnIndex == colEstado.Index) ActualizarEfectivo(e.RowIndex);
+                // RowIndex is -1 for the header row; Mono also raises this from Rows.Add, before Cargar sets the Tag.
+                if (e.RowIndex >= 0 && e.ColumnIndex == colEstado.Index && _grid.Rows[e.RowIndex].Tag != null) ActualizarEfectivo(e.RowIndex);
             };
             _grid.CurrentCellDirtyStateChanged += delegate
             {

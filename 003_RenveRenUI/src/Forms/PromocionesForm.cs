@@ -25,7 +25,7 @@ namespace RenveRen.UI.Forms
             Text = "Promociones"; StartPosition = FormStartPosition.CenterParent; ClientSize = new Size(900, 560);
             BackColor = UiTheme.Panel; Font = UiTheme.FuenteBase;
 
-            var header = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = UiTheme.Header };
+            var header = new Panel { Dock = DockStyle.Top, Width = ClientSize.Width, Height = 50, BackColor = UiTheme.Header };
             header.Controls.Add(new Label { Text = "  Promociones", ForeColor = Color.White, Font = UiTheme.FuenteTitulo, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft });
             header.Controls.Add(new Label { Text = "Buscar", ForeColor = Color.White, Left = 584, Top = 15, Width = 58, Anchor = AnchorStyles.Top | AnchorStyles.Right });
             _buscar = new TextBox { Width = 235, Height = 28, Left = 649, Top = 11, Anchor = AnchorStyles.Top | AnchorStyles.Right };

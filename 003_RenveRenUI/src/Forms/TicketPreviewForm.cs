@@ -16,7 +16,7 @@ namespace RenveRen.UI.Forms
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false;
             ClientSize = new Size(480, 620); BackColor = UiTheme.Panel; Font = UiTheme.FuenteBase;
 
-            var lbl = new Label { Text = mensaje ?? "", Dock = DockStyle.Top, Height = 64, Padding = new Padding(12, 8, 12, 0), Font = new Font("Segoe UI", 11f, FontStyle.Bold), ForeColor = UiTheme.Primario };
+            var lbl = new Label { Text = mensaje ?? "", Dock = DockStyle.Top, Height = 96, Padding = new Padding(12, 8, 12, 0), Font = new Font("Segoe UI", 11f, FontStyle.Bold), ForeColor = UiTheme.Primario };
             var logo = new PictureBox { Dock = DockStyle.Top, Height = 0, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };
             if (!string.IsNullOrWhiteSpace(ticket.LogoPng))
             {

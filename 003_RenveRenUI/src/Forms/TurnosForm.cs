@@ -28,7 +28,10 @@ namespace RenveRen.UI.Forms
             var btnBuscar = new Button { Text = "Buscar", Left = 340, Top = 10 };
             UiTheme.EstiloBoton(btnBuscar, UiTheme.Acento); btnBuscar.Height = 30; btnBuscar.Width = 100;
             btnBuscar.Click += (a, b) => Cargar();
-            bar.Controls.Add(_dtDesde); bar.Controls.Add(_dtHasta); bar.Controls.Add(btnBuscar);
+            var btnCerrar = new Button { Text = "Cerrar", Left = 450, Top = 10, Width = 100, DialogResult = DialogResult.Cancel };
+            UiTheme.EstiloBoton(btnCerrar, UiTheme.TextoSuave); btnCerrar.Height = 30;
+            bar.Controls.Add(_dtDesde); bar.Controls.Add(_dtHasta); bar.Controls.Add(btnBuscar); bar.Controls.Add(btnCerrar);
+            CancelButton = btnCerrar;
 
             var lblA = new Label { Dock = DockStyle.Top, Height = 26, Text = "  Cajas abiertas", Font = new Font("Segoe UI", 11f, FontStyle.Bold), ForeColor = UiTheme.Primario };
             _gAbiertas = Grid(DockStyle.Top, "Cajero", "Apertura", "Monto inicial");

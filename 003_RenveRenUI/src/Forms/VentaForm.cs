@@ -280,6 +280,7 @@ namespace RenveRen.UI.Forms
             Nav("⏸", "Tickets pendientes", delegate() { AbrirPendientes(); });
             Nav("🏷", "Producto común", delegate() { ProductoComun(); });
             Nav("🔎", "Consultar Ticket", delegate() { AbrirOverlay(new ConsultarTicketForm(_s)); });
+            Nav("📄", "Centro de facturas", delegate() { Gated("facturacion.emitir", "Centro de facturas", delegate() { return new CentroFacturasForm(_s); }); });
             Nav("↩", "Devoluciones", delegate() { AbrirOverlay(new DevolucionesForm(_s)); });
 
             CategoriaMenu("caja", "CAJA Y TURNOS");
@@ -1072,8 +1073,9 @@ namespace RenveRen.UI.Forms
                     decimal importe = l.PrecioUnitario * l.Cantidad;
                     decimal d = f.EsPorcentaje ? importe * f.Valor / 100m : f.Valor;
                     // Line discounts clamp the same way. 15% of 45.50 = 6.825, which becomes 6.82.
-                    // A discount above the amount is set to the amount unrounded.
-                    l.Descuento = d < 0 ? 0 : (d > importe ? importe : Math.Round(d, 2));
+                    // A discount above the amount is set to the amount, rounded too, so it never
+                    // exceeds the rounded amount RegistrarVenta allows.
+                    l.Descuento = d < 0 ? 0 : Math.Round(d > importe ? importe : d, 2);
                 }
             }
             Refrescar(_grid.CurrentRow != null ? _grid.CurrentRow.Index : -1);

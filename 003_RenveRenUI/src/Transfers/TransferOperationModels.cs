@@ -69,7 +69,7 @@ namespace RenveRen.UI.Transfers
         {
             if (!Can("configuracion.editar"))
                 throw new InvalidOperationException("Tu usuario no puede cambiar los avisos.");
-            if (hours < 1 || hours > 168) throw new ArgumentException("Elige de1 a168 horas.");
+            if (hours < 1 || hours > 168) throw new ArgumentException("Elige de 1 a 168 horas.");
             // Written with the invariant culture so the stored text is plain digits that
             // int.TryParse reads back.
             services.Config.Guardar("traspasos.alerta-horas", hours.ToString(System.Globalization.CultureInfo.InvariantCulture));
