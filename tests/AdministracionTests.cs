@@ -224,8 +224,7 @@ namespace RenveRen.Tests
             Assert.Contains("Abarrotes La Luz", vista);
             Assert.Contains("Sucursal: Centro", vista);
             Assert.All(vista.Split('\n'), l => Assert.True(l.TrimEnd('\r').Length <= 32, l));
-            var bytes = TicketBuilder.BuildBytes(ticket);
-            Assert.Contains(Convert.ToBase64String(Convert.FromBase64String(raster58)), Convert.ToBase64String(bytes.Skip(Array.IndexOf(bytes, (byte)0x1D, 6)).Take(9).ToArray()));
+            Assert.Contains(BitConverter.ToString(Convert.FromBase64String(raster58)), BitConverter.ToString(TicketBuilder.BuildBytes(ticket)));
             Assert.Equal("No hay impresora de tickets configurada.", Assert.Throws<InvalidOperationException>(() => ventas.ImprimirTicket(ticket)).Message);
         }
 

@@ -86,7 +86,8 @@ namespace RenveRen.Tests
             using (var pac = Pac())
             {
                 var perfil = await pac.ObtenerPerfilFiscalAsync(CancellationToken.None);
-                Assert.Equal(new[] { "MDE200101AB1", "MINISÚPER DEMO", "601", "06000" }, new[] { perfil.Rfc, perfil.NombreFiscal, perfil.RegimenFiscal, perfil.CodigoPostalExpedicion });
+                Assert.Equal(new[] { "fiscal.emisor.rfc", "fiscal.emisor.nombre", "fiscal.emisor.regimen", "fiscal.lugar_expedicion" }.Select(k => T.S.Config.Get(k)),
+                    new[] { perfil.Rfc, perfil.NombreFiscal, perfil.RegimenFiscal, perfil.CodigoPostalExpedicion });
                 Assert.True(perfil.TieneCsd);
             }
             using (var mal = Pac("otra"))

@@ -154,10 +154,10 @@ namespace RenveRen.Services
         {
             // The order is permission, then enabled and not blocked, then a linked account, which
             // also rebinds the repository.
-            int user=User("traspasos.enviar");Ready();Node();
+            int user=User("traspasos.enviar");Ready();TransferConnection node=Node();
             // operationId works as the draft's idempotency key. When none is given, a new
             // 32-hex-digit GUID is used.
-            return repository.SaveDraft(operationId ?? Guid.NewGuid().ToString("N"),destination,lines,note,user,null);
+            return repository.SaveDraft(operationId ?? Guid.NewGuid().ToString("N"),destination,lines,note,user,null,node.Context.BranchName,peers.FirstOrDefault(x=>x.BranchId==destination)?.Name);
         }
         public void CancelarBorrador(string id){int user=User("traspasos.enviar");Ready();repository.CancelDraft(id,user);}
         public async Task<TransferDocument> DespacharAsync(string destination,IList<TransferSendItem> lines,string note,string operationId=null)

@@ -441,7 +441,8 @@ namespace RenveRen.UI.Forms
             // application must still exit.
             try { _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id,"respaldo.restaurar",null,null,f.FullName+" | Respaldo previo: "+safety); } catch { }
             MessageBox.Show(this,"Base restaurada. La copia anterior quedó guardada en "+safety+". RenveRen se cerrará para aplicar los cambios.","RenveRen",MessageBoxButtons.OK,MessageBoxIcon.Information);
-            Application.Exit();
+            // Under Mono, Application.Exit from this dialog leaves the sales window's message loop running.
+            Application.Exit(); Environment.Exit(0);
         }
         private void ResetSystem()
         {
@@ -454,7 +455,7 @@ namespace RenveRen.UI.Forms
             // deleted.
             string safety=_s.Backup.CrearRespaldo(Folder());
             _s.Mantenimiento.RestablecerAlPuntoInicial(); _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id,"sistema.restablecer",null,null,"Respaldo previo: "+safety);
-            MessageBox.Show(this,"Sistema restablecido. RenveRen se cerrará; tu copia anterior está en "+safety,"RenveRen",MessageBoxButtons.OK,MessageBoxIcon.Information); Application.Exit();
+            MessageBox.Show(this,"Sistema restablecido. RenveRen se cerrará; tu copia anterior está en "+safety,"RenveRen",MessageBoxButtons.OK,MessageBoxIcon.Information); Application.Exit(); Environment.Exit(0);
         }
         /// <summary>
         /// The event is also detached in FormClosed. Removing the handler a second time does no

@@ -155,7 +155,7 @@ namespace RenveRen.Data.Repositories
         /// keeps trailing zeros, so 2 and 2.0 give different digests.
         /// </summary>
         static string RequestHash(string destination,IList<TransferSendItem> items,string note,int actor){return Digest(destination+"|"+actor+"|"+note+"|"+string.Join(";",items.OrderBy(x=>x.ProductId).Select(x=>x.ProductId+":"+x.Quantity.ToString(CultureInfo.InvariantCulture))));}        
-        public TransferDocument SaveDraft(string operationId,string destination,IList<TransferSendItem> items,string note,int userId,TransferReturnRequest returnRequest=null)
+        public TransferDocument SaveDraft(string operationId,string destination,IList<TransferSendItem> items,string note,int userId,TransferReturnRequest returnRequest=null,string fromName=null,string toName=null)
         {
             // Distinct ProductIds are what make the Single lookup further down safe.
             GuidId(operationId);GuidId(destination);if(items==null||items.Count<1||items.Count>100||items.Any(x=>x==null)||items.Select(x=>x.ProductId).Distinct().Count()!=items.Count)throw new ArgumentException("Selecciona de 1 a 100 productos sin repetir.");
@@ -185,7 +185,7 @@ namespace RenveRen.Data.Repositories
                     returnRequest.ReturnId=operationId;returnRequest.Epoch=state.Epoch;returnRequest.CurrentLocalSequence=state.LocalStockSequence;returnRequest.Actor=actorName;returnRequest.Reason=note;
                     ValidateLocalReturn(c,tx,state,returnRequest,destination,null);
                 }
-                var doc=new TransferDocument{ReturnOfTransferId=returnRequest==null?null:returnRequest.OriginalTransferId,Id=operationId,BusinessId=state.BusinessId,FromBranchId=state.BranchId,ToBranchId=destination,Status="draft",Actor=actorName,Note=note,CreatedUtc=Now(),UpdatedUtc=Now()};
+                var doc=new TransferDocument{ReturnOfTransferId=returnRequest==null?null:returnRequest.OriginalTransferId,Id=operationId,BusinessId=state.BusinessId,FromBranchId=state.BranchId,ToBranchId=destination,FromBranchName=fromName,ToBranchName=toName,Status="draft",Actor=actorName,Note=note,CreatedUtc=Now(),UpdatedUtc=Now()};
                 // Line numbers run from 1 in ProductId order.
                 int line=0;
                 foreach(var i in items.OrderBy(x=>x.ProductId)){var p=Product(c,tx,i.ProductId);ValidateQuantity(i.Quantity,p.Unidad);
@@ -496,7 +496,7 @@ namespace RenveRen.Data.Repositories
             // format.
             var original=Detail(originalId)??throw new InvalidOperationException("No se encontró el envío recibido.");if(lines==null||lines.Any(x=>x==null))throw new ArgumentException("Revisa las líneas de la devolución.");
             var request=new TransferReturnRequest{OriginalTransferId=originalId,Lines=lines.Select(x=>new TransferReturnLine{OriginalLineNumber=x.OriginalLineNumber,ProductId=x.ProductId,Unit=x.Unit,Quantity=x.Quantity}).ToList()};
-            return SaveDraft(operationId,original.FromBranchId,lines.Select(x=>new TransferSendItem{ProductId=x.ProductId,Quantity=x.Quantity}).ToList(),reason,userId,request);
+            return SaveDraft(operationId,original.FromBranchId,lines.Select(x=>new TransferSendItem{ProductId=x.ProductId,Quantity=x.Quantity}).ToList(),reason,userId,request,original.ToBranchName,original.FromBranchName);
         }
         public void MarkReturnReservation(string id,bool cancelled)
         {
