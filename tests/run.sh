@@ -14,8 +14,8 @@ export STANDIN_STATE=$sandbox/standin
 pid=$(bash stubs/start.sh) || { echo "0 passed, 1 failed"; exit 1; }
 trap 'kill $pid 2>/dev/null' EXIT
 set -a; . "$STANDIN_STATE/access-public.txt"; set +a
-mkdir -p "$sandbox/home/.config"
-[ -d ~/.config/.mono ] && cp -r ~/.config/.mono "$sandbox/home/.config/"
+mkdir -p "$sandbox/home"
+HOME=$sandbox/home cert-sync --quiet --user "$STANDIN_STATE/ca.crt" >/dev/null
 log=$sandbox/xunit.log
 run() { if [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null; then xvfb-run -a "$@"; else "$@"; fi; }
 HOME=$sandbox/home run mono "$runner" "$out/RenveRen.Tests.dll" -noshadow -nologo 2>&1 | tee "$log"
