@@ -151,6 +151,8 @@ namespace RenveRen.UI.Forms
 
         private void CargarDetalle()
         {
+            // Mono raises SelectionChanged while the form is being disposed.
+            if (Disposing || IsDisposed) return;
             // Clears everything before the lookup so that no lines, total or sale from a previous
             // selection remain.
             _gridDetalle.Rows.Clear(); _lblImporte.Text = ""; _ventaActual = null;
