@@ -118,7 +118,7 @@ namespace RenveRen.Tests
             await Vinculada.Value;
             await Respaldar(T.S.Nube);
             var estado = T.S.Nube.Snapshot();
-            Assert.True(estado.UpToDate, $"{estado.Stage}/{estado.Detail}/{estado.Error}/{estado.Pending}/{estado.Busy}/{estado.Linked}/{estado.DeviceAuthorized}/{estado.LastCloudUtc}/{estado.LocalPath}/{T.S.Nube.CloudUploadsEnabled}");
+            Assert.True(estado.UpToDate, estado.Stage + estado.Error);
             Assert.Equal("Respaldo confirmado en la nube", estado.Stage);
             var copias = await T.S.Nube.RemoteHistory();
             Assert.Contains(copias, c => c.Id == T.S.Nube.State().LastBackupId);
@@ -137,7 +137,7 @@ namespace RenveRen.Tests
             await Respaldar(nube);
             var dueno = await Cuenta("login", correo, Clave);
             var copias = await nube.RemoteHistory(dueno);
-            Assert.True(copias.Count >= 2, "copias " + copias.Count);
+            Assert.True(copias.Count >= 2);
             Assert.Equal(copias.Select(c => c.Id), (await nube.RemoteHistory()).Select(c => c.Id));
             await nube.DeleteRemoteCopy(dueno, copias.Last());
             Assert.DoesNotContain(copias.Last().Id, (await nube.RemoteHistory()).Select(c => c.Id));

@@ -164,7 +164,7 @@ namespace RenveRen.UI.Forms
             // A cached owner reply is reused only when cloud state exists and this is not a
             // password reset. Otherwise the sign-in dialog opens.
             if (!reset && s.Nube.State() != null && s.CuentaNube.Current(1) is Dalrarel.Access.Backups.CloudReply current) return current;
-            using (var f = new CloudBackupForm(s, null, null, true, !string.IsNullOrEmpty(s.Nube.BoundAccount), reset ? "reset" : null))
+            using (var f = new CloudBackupForm(s, null, null, true, false, reset ? "reset" : null))
                 if (f.ShowDialog(this) != DialogResult.OK) return null;
             await Task.CompletedTask; return s.CuentaNube.Current(1);
         }
