@@ -7,6 +7,9 @@ using RenveRen.Core.Models;
 using RenveRen.Printing;
 using Xunit;
 
+// The classes share one store, one sandbox home and its per-user keys: they run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RenveRen.Tests
 {
     /// <summary>One store for the whole run, joined by AppServices.Crear as the program does, on the
