@@ -176,6 +176,33 @@ namespace RenveRen.Tests
             Assert.Equal(2m, T.S.Productos.ObtenerPorId(p.Id).Existencia);
         }
 
+        /// <summary>The printer stand-in (stubs/impresora.sh, started by tests/run.sh) appends each job to its file.</summary>
+        [Fact]
+        public void TicketDeVentaSeImprimeEnLaColaElegida()
+        {
+            string cola = Environment.GetEnvironmentVariable("IMPRESORA_NOMBRE");
+            string archivo = System.IO.Path.Combine(Environment.GetEnvironmentVariable("IMPRESORA_STATE"), cola + ".bin");
+            var venta = T.Vender(new[] { Tienda.Linea(T.NuevoProducto(precio: 12.5m, existencia: 3m), 2m) }, new PagoInput(MetodoPago.Efectivo, 25m));
+            var ticket = T.S.Ventas.ConstruirTicket(venta, "Administrador", 25m, 0m);
+            long antes = System.IO.File.Exists(archivo) ? new System.IO.FileInfo(archivo).Length : 0;
+            T.S.Config.GuardarVarios(new System.Collections.Generic.Dictionary<string, string> { { ConfigKeys.TicketImpresora, cola } });
+            try
+            {
+                T.S.Ventas.ImprimirTicket(ticket);
+                T.S.Config.GuardarVarios(new System.Collections.Generic.Dictionary<string, string> { { ConfigKeys.TicketImpresora, "NoExiste" } });
+                Assert.StartsWith("No se pudo enviar los datos en la impresora «NoExiste»", Assert.Throws<InvalidOperationException>(() => T.S.Ventas.ImprimirTicket(ticket)).Message);
+            }
+            finally { T.S.Config.GuardarVarios(new System.Collections.Generic.Dictionary<string, string> { { ConfigKeys.TicketImpresora, "" } }); }
+
+            byte[] esperado = RenveRen.Printing.TicketBuilder.BuildBytes(ticket), impreso = new byte[0];
+            for (int i = 0; i < 150 && impreso.Length < esperado.Length; i++, System.Threading.Thread.Sleep(100))
+                if (System.IO.File.Exists(archivo)) impreso = System.IO.File.ReadAllBytes(archivo).Skip((int)antes).ToArray();
+            Assert.Equal(esperado, impreso);
+            string texto = System.Text.Encoding.ASCII.GetString(impreso);
+            Assert.Contains(venta.Folio, texto);
+            Assert.Contains(venta.Total.ToString("N2"), texto);
+        }
+
         [Fact]
         public void VerificadorDaPrecioVigenteMayoreoYEtiquetaPorImporte()
         {

@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
-# Builds the solution, starts the stand-in servers (stubs/start.sh), runs the xunit tests under Mono in a
-# sandbox home (so the trial marks and settings of this machine stay untouched), stops the stand-in and
-# ends with "N passed, N failed".
+# Builds the solution, starts the stand-in servers (stubs/start.sh) and the printer (stubs/impresora.sh),
+# runs the xunit tests under Mono in a sandbox home (so the trial marks and settings of this machine stay
+# untouched), stops what it started and ends with "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
@@ -12,7 +12,9 @@ runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.conso
 sandbox=$(mktemp -d)
 export STANDIN_STATE=$sandbox/standin
 pid=$(bash stubs/start.sh) || { echo "0 passed, 1 failed"; exit 1; }
-trap 'kill $pid 2>/dev/null' EXIT
+export IMPRESORA_STATE=$sandbox/impresora IMPRESORA_NOMBRE=RenveRen-Pruebas
+cupsd_pid=$(bash stubs/impresora.sh) || { kill $pid; echo "0 passed, 1 failed"; exit 1; }
+trap 'kill $pid $cupsd_pid 2>/dev/null; lpadmin -x $IMPRESORA_NOMBRE 2>/dev/null' EXIT
 set -a; . "$STANDIN_STATE/access-public.txt"; set +a
 mkdir -p "$sandbox/home"
 HOME=$sandbox/home cert-sync --quiet --user "$STANDIN_STATE/ca.crt" >/dev/null

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace RenveRen.Printing
@@ -34,13 +35,12 @@ namespace RenveRen.Printing
 
         /// <summary>
         /// One RAW job with a single page. Any spooler failure throws Win32Exception naming the
-        /// printer; other platforms throw before any native call.
+        /// printer; other platforms hand the bytes to the CUPS queue of that name (lp -o raw).
         /// </summary>
         public static void EnviarBytes(string impresora, byte[] datos)
         {
             if (string.IsNullOrWhiteSpace(impresora)) throw new ArgumentException("No se indicó la impresora.");
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
-                throw new InvalidOperationException("La impresión directa de tickets requiere Windows.");
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) { EnviarCups(impresora, datos); return; }
             if (!OpenPrinter(impresora, out IntPtr h, IntPtr.Zero)) throw Error("abrir", impresora);
             try
             {
@@ -58,6 +58,26 @@ namespace RenveRen.Printing
                 finally { EndDocPrinter(h); }
             }
             finally { ClosePrinter(h); }
+        }
+
+        private static void EnviarCups(string impresora, byte[] datos)
+        {
+            var info = new ProcessStartInfo("lp", "-s -d \"" + impresora + "\" -o raw")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true, CreateNoWindow = true
+            };
+            try
+            {
+                using (var lp = Process.Start(info))
+                {
+                    var error = lp.StandardError.ReadToEndAsync();
+                    lp.StandardInput.BaseStream.Write(datos, 0, datos.Length);
+                    lp.StandardInput.Close();
+                    lp.WaitForExit();
+                    if (lp.ExitCode != 0) throw new InvalidOperationException($"No se pudo enviar los datos en la impresora «{impresora}»: {error.Result.Trim()}");
+                }
+            }
+            catch (Win32Exception ex) { throw new InvalidOperationException($"No se pudo abrir en la impresora «{impresora}»: {ex.Message}", ex); }
         }
 
         private static Win32Exception Error(string paso, string impresora)

@@ -162,8 +162,7 @@ namespace RenveRen.UI.Forms
         private void Recalcular()
         {
             decimal k = LeerKilos();
-            // Rounds half to even: 0.5 kg at 2.53 per kg is 1.265, shown as 1.26.
-            _lblTotal.Text = UiTheme.Money(k > 0 ? Math.Round(k * _precioKg, 2) : 0m);
+            _lblTotal.Text = UiTheme.Money(k > 0 ? Math.Round(k * _precioKg, 2, MidpointRounding.AwayFromZero) : 0m);
         }
 
         /// <summary>Si el peso vino de la báscula, confirma que la báscula sigue marcando lo mismo.</summary>

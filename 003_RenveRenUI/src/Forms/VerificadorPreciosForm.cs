@@ -61,7 +61,7 @@ namespace RenveRen.UI.Forms
                 + (p.PrecioMayoreo.HasValue ? "Precio de mayoreo: " + UiTheme.Money(p.PrecioMayoreo.Value) + "\n" : "")
                 + "Existencia: " + p.Existencia.ToString("0.###");
             if (r.EsBalanza && r.Cantidad != null)
-                _lblPeso.Text = "Etiqueta: " + r.Cantidad.Value.ToString("0.000") + " kg = " + UiTheme.Money(Math.Round(r.Cantidad.Value * _precio, 2));
+                _lblPeso.Text = "Etiqueta: " + r.Cantidad.Value.ToString("0.000") + " kg = " + UiTheme.Money(Math.Round(r.Cantidad.Value * _precio, 2, MidpointRounding.AwayFromZero));
             else if (granel) { MostrarPeso(); _timer.Start(); }
             _txt.Focus();
         }
@@ -70,7 +70,7 @@ namespace RenveRen.UI.Forms
         {
             decimal kg;
             try { kg = _pesoVivo != null ? _pesoVivo() : 0m; } catch { kg = 0m; }
-            _lblPeso.Text = "⚖  " + kg.ToString("0.000") + " kg = " + UiTheme.Money(Math.Round(kg * _precio, 2));
+            _lblPeso.Text = "⚖  " + kg.ToString("0.000") + " kg = " + UiTheme.Money(Math.Round(kg * _precio, 2, MidpointRounding.AwayFromZero));
         }
     }
 }
