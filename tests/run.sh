@@ -14,7 +14,7 @@ export STANDIN_STATE=$sandbox/standin
 pid=$(bash stubs/start.sh) || { echo "0 passed, 1 failed"; exit 1; }
 export IMPRESORA_STATE=$sandbox/impresora IMPRESORA_NOMBRE=RenveRen-Pruebas
 cupsd_pid=$(bash stubs/impresora.sh) || { kill $pid; echo "0 passed, 1 failed"; exit 1; }
-trap 'kill $pid $cupsd_pid 2>/dev/null; lpadmin -x $IMPRESORA_NOMBRE 2>/dev/null' EXIT
+trap 'lpadmin -x $IMPRESORA_NOMBRE 2>/dev/null; kill $pid $cupsd_pid 2>/dev/null' EXIT
 set -a; . "$STANDIN_STATE/access-public.txt"; set +a
 mkdir -p "$sandbox/home"
 HOME=$sandbox/home cert-sync --quiet --user "$STANDIN_STATE/ca.crt" >/dev/null
