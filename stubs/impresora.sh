@@ -16,8 +16,8 @@ corre() { LC_ALL=C lpstat -r 2>/dev/null | grep -q "scheduler is running"; }
 if ! corre; then
   mkdir -p /run/cups
   cupsd
-  for _ in $(seq 1 50); do pid=$(cat /run/cups/cupsd.pid 2>/dev/null || true); corre && break; sleep 0.1; done
-  echo "${pid:-$(pgrep -xo cupsd)}"
+  for _ in $(seq 1 50); do corre && break; sleep 0.1; done
+  cat /run/cups/cupsd.pid
 fi
 # A raw queue has no paper sizes, which Mono's PrintDocument needs for labels; with this PPD, PostScript
 # passes through unchanged and `lp -o raw` jobs stay raw. CUPS 2.4 warns that PPDs are deprecated.

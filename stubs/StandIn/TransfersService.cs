@@ -59,6 +59,14 @@ public static class TransfersService
         HasPrimary = x.PrimaryDeviceId != null && s.Devices.Any(d => d.Id == x.PrimaryDeviceId && !d.Revoked),
         ReturnsSupported = x.ClientProtocol >= 2, LastCommunicationUtc = x.LastCommunicationUtc, LastBackupUtc = x.LastBackupUtc
     }).ToList();
+    /// <summary>The operation already recorded under this id, or null; the same id with other data is a conflict.</summary>
+    static TransfersOperation Known(CloudStore s, CloudSite branch, string id, string kind, string hash)
+    {
+        var known = s.TransferOperations.FirstOrDefault(o => o.Id == id);
+        if (known != null && (known.Kind != kind || known.BranchId != branch.Id || known.RequestHash != hash)) throw new StandInFault(409, "La operación ya existe con otros datos.", "operation_conflict");
+        return known;
+    }
+
     static TransferOperation Describe(TransfersOperation o) => new TransferOperation { Id = o.Id, TransferId = o.TransferId, Kind = o.Kind, State = o.State, AppliedSequence = o.AppliedSequence, Receipt = o.Receipt };
     static TransferDocument Document(CloudStore s, CloudSite branch, string id) =>
         s.Documents.FirstOrDefault(d => d.Id == id && d.BusinessId == branch.BusinessId && (d.FromBranchId == branch.Id || d.ToBranchId == branch.Id))
@@ -104,10 +112,9 @@ public static class TransfersService
         Epoch(c, branch, r.Epoch);
         Enabled(branch);
         var hash = Hash(r);
-        var known = s.TransferOperations.FirstOrDefault(o => o.Id == r.OperationId);
+        var known = Known(s, branch, r.OperationId, "dispatch", hash);
         if (known != null)
         {
-            if (known.Kind != "dispatch" || known.BranchId != branch.Id || known.RequestHash != hash) throw new StandInFault(409, "La operación ya existe con otros datos.", "operation_conflict");
             return Reply(new TransferReply { Code = "dispatched", Context = Context(s, branch, r.LocalSequence), Transfer = Document(s, branch, known.TransferId) });
         }
         if (r.Protocol != TransfersProtocol.Version || !CloudStore.Id(r.TransferId) || r.OperationId != r.TransferId || s.Documents.Any(d => d.Id == r.TransferId))
@@ -178,10 +185,9 @@ public static class TransfersService
         Epoch(c, branch, r.Epoch);
         Enabled(branch);
         var hash = Hash(r);
-        var known = s.TransferOperations.FirstOrDefault(o => o.Id == r.OperationId);
+        var known = Known(s, branch, r.OperationId, "receipt", hash);
         if (known != null)
         {
-            if (known.Kind != "receipt" || known.BranchId != branch.Id || known.RequestHash != hash) throw new StandInFault(409, "La operación ya existe con otros datos.", "operation_conflict");
             return Reply(new TransferReply { Code = "reserved", Context = Context(s, branch, r.CurrentLocalSequence), Operation = Describe(known) });
         }
         if (!CloudStore.Id(r.OperationId)) throw new StandInFault(422, "El identificador de la recepción no es válido.", "invalid");
