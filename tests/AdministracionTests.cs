@@ -269,6 +269,10 @@ namespace RenveRen.Tests
             using (var c = new SqliteConnectionFactory(ajeno).CreateOpenConnection()) c.Execute("CREATE TABLE notas (texto TEXT)");
             Assert.Equal("El archivo no es un respaldo válido de RenveRen.", Assert.Throws<InvalidDataException>(() => respaldo.Restaurar(ajeno)).Message);
             Assert.Equal("Guardado", productos.ObtenerPorId(guardado).Nombre);
+            // A copy that fails validation is not left behind to be listed or kept by pruning.
+            string rechazadas = Path.Combine(data, "rechazadas");
+            Assert.Throws<InvalidDataException>(() => new BackupService(ajeno).CrearRespaldo(rechazadas));
+            Assert.Empty(respaldo.ListarRespaldos(rechazadas));
         }
 
         [Fact]

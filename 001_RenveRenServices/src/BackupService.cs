@@ -31,10 +31,18 @@ namespace RenveRen.Services
             string nombre = "renveren_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + "_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".db";
             string destino = Path.Combine(carpetaDestino, nombre);
 
-            CopiarBaseDatos(_dbPath, destino, soloLecturaOrigen: true);
-            // Validating the finished copy means a source that copies but fails the integrity or
-            // ownership checks is reported as an error, not returned as a good backup.
-            ValidarBaseDatos(destino); // si llega corrupto lo descartamos
+            try
+            {
+                CopiarBaseDatos(_dbPath, destino, soloLecturaOrigen: true);
+                // Validating the finished copy means a source that copies but fails the integrity or
+                // ownership checks is reported as an error, not returned as a good backup.
+                ValidarBaseDatos(destino); // si llega corrupto lo descartamos
+            }
+            catch
+            {
+                try { if (File.Exists(destino)) File.Delete(destino); } catch { }
+                throw;
+            }
             return destino;
         }
 
