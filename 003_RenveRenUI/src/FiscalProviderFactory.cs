@@ -79,7 +79,11 @@ namespace RenveRen.UI
             var estado = servicios.Config.Get(ClaveEstadoConexion(ambiente), "");
             // The global key is consulted only for the active environment. The other environment
             // reports "sin_configurar" until it is checked.
-            if (estado.Length == 0 && string.Equals(Ambiente(servicios), ambiente, StringComparison.Ordinal))
+            // It is ignored once the other environment has its own key, because this version then
+            // wrote the global key on behalf of that other environment.
+            var otro = ambiente == "produccion" ? "pruebas" : "produccion";
+            if (estado.Length == 0 && string.Equals(Ambiente(servicios), ambiente, StringComparison.Ordinal) &&
+                servicios.Config.Get(ClaveEstadoConexion(otro), "").Length == 0)
                 estado = servicios.Config.Get("fiscal.estado_conexion", "sin_configurar");
             return estado.Length == 0 ? "sin_configurar" : estado;
         }
