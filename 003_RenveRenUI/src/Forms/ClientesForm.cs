@@ -8,7 +8,7 @@ using RenveRen.Core.Models;
 namespace RenveRen.UI.Forms
 {
     /// <summary>
-    /// Customer list. Grid row i always shows _datos[i]; Sel depends on that match.
+    /// Customer list. Each grid row keeps its customer in Tag, which Sel reads.
     /// </summary>
     public class ClientesForm : Form
     {
@@ -40,16 +40,15 @@ namespace RenveRen.UI.Forms
         DataGridViewTextBoxColumn Col(string name, string header, int w, bool fill = false) { var c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w }; if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill; return c; }
         void Cargar()
         {
-            // Rows are rebuilt from scratch in the same order as _datos, which keeps the index
-            // match Sel needs.
+            // Rows are rebuilt from scratch from _datos, each with its customer in Tag for Sel.
             _datos = _s.Clientes.Listar(true); _grid.Rows.Clear();
             // "Preparados" only when Faltantes reports nothing missing.
-            foreach (var c in _datos) { var missing = FiscalUiSupport.Faltantes(c); _grid.Rows.Add(c.Nombre, c.Rfc, missing.Length == 0 ? "Preparados" : "Pendientes", c.Telefono, c.Correo); }
+            foreach (var c in _datos) { var missing = FiscalUiSupport.Faltantes(c); _grid.Rows[_grid.Rows.Add(c.Nombre, c.Rfc, missing.Length == 0 ? "Preparados" : "Pendientes", c.Telefono, c.Correo)].Tag = c; }
         }
         /// <summary>
-        /// Null when there is no current row or the index falls outside _datos.
+        /// Null when there is no current row or the row carries no customer.
         /// </summary>
-        Cliente Sel() { if (_grid.CurrentRow == null) return null; int ix = _grid.CurrentRow.Index; return ix < 0 || ix >= _datos.Count ? null : _datos[ix]; }
+        Cliente Sel() { if (_grid.CurrentRow == null) return null; return _grid.CurrentRow.Tag as Cliente; }
         void Nuevo() { using (var f = new ClienteEditForm(_s, null)) if (f.ShowDialog(this) == DialogResult.OK) Cargar(); }
         /// <summary>
         /// The list reloads only when the editor closes with OK.
