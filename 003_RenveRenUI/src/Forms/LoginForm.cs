@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using RenveRen.App;
 using RenveRen.Core.Models;
@@ -27,9 +28,9 @@ namespace RenveRen.UI.Forms
             ConstruirUI();
             _accessTimer.Tick += (a, b) =>
             {
-                // While a modal dialog this form owns is open, the form is disabled. The tick then
-                // does nothing, which keeps recovery from opening a second time over the first.
-                if (!Visible || !Enabled) return;
+                // While a modal dialog is open over this form, the tick does nothing, which keeps
+                // recovery from opening a second time over the first.
+                if (!Visible || !Enabled || Application.OpenForms.Cast<Form>().Any(f => f != this && f.Modal)) return;
                 var link = AccessLinkChannel.Peek;
                 if (link == null) return;
                 var request = _s.CorreoAcceso.Pending(link.RequestId);
