@@ -333,9 +333,10 @@ namespace RenveRen.UI.Forms
             try
             {
                 // The store receives a difference, not an absolute value. It is measured from the
-                // stock loaded at the last reload. For example, showing 10 and entering 7 sends
-                // -3.
-                decimal delta = nueva.Value - p.Existencia;
+                // stock read again from the store just before the adjustment. For example, a
+                // stored 10 and entering 7 sends -3.
+                var actual = _s.Productos.ObtenerPorId(p.Id);
+                decimal delta = nueva.Value - (actual != null ? actual.Existencia : p.Existencia);
                 _s.Productos.AjustarInventario(p.Id, delta, "ajuste", motivo, _s.Session.UsuarioActual.Id);
                 // The audit record and reload happen only after the adjustment succeeds. If the
                 // adjustment throws, both are skipped and the message is shown.
