@@ -15,6 +15,7 @@ namespace RenveRen.UI.Forms
         /// </summary>
         private readonly Promocion _p;
         private readonly bool _esNuevo;
+        private int? _productoElegido;
         private TextBox _txtNombre, _txtPrecio;
         private ComboBox _tipo;
         private Label _lblProducto;
@@ -100,9 +101,9 @@ namespace RenveRen.UI.Forms
             using (var f = new BuscarProductoForm(_s, ""))
                 if (f.ShowDialog(this) == DialogResult.OK && f.Seleccionado != null)
                 {
-                    // Only the id is stored on the promotion. Cancelling the search keeps the
-                    // previous product.
-                    _p.ProductoId = f.Seleccionado.Id;
+                    // Only the id is stored on the promotion, and only when it is saved. Cancelling
+                    // the search keeps the previous product.
+                    _productoElegido = f.Seleccionado.Id;
                     _lblProducto.Text = f.Seleccionado.Nombre;
                 }
         }
@@ -125,6 +126,7 @@ namespace RenveRen.UI.Forms
                 _p.Tipo = _tipo.SelectedIndex == 1 ? "dos_por_uno" : "precio";
                 _p.PrecioPromo = precio;
                 _p.Activa = _chkActiva.Checked;
+                if (_productoElegido.HasValue) _p.ProductoId = _productoElegido.Value;
                 // Desde is the start of the chosen day. Choosing 10/03 for both dates saves 10/03
                 // 00:00:00 through 10/03 23:59:59.9999999.
                 _p.Desde = _dtDesde.Checked ? (DateTime?)_dtDesde.Value.Date : null;
