@@ -14,8 +14,8 @@ namespace RenveRen.UI.Forms
         private DataGridView _grid;
         private TextBox _buscar;
         /// <summary>
-        /// _datos holds exactly the promotions shown, in grid order. Sel maps a grid row index
-        /// straight into this list, so rows must only ever be added from it.
+        /// _datos holds exactly the promotions shown. Each grid row keeps its promotion in Tag,
+        /// which Sel reads, so rows must only ever be added from it.
         /// </summary>
         private List<Promocion> _datos = new List<Promocion>();
 
@@ -90,18 +90,18 @@ namespace RenveRen.UI.Forms
                 // The year is not shown. A start of 5 March with no end reads "05/03 a —".
                 string vig = (p.Desde.HasValue ? p.Desde.Value.ToString("dd/MM") : "—")
                            + " a " + (p.Hasta.HasValue ? p.Hasta.Value.ToString("dd/MM") : "—");
-                _grid.Rows.Add(p.Nombre, p.ProductoNombre, p.Tipo == "dos_por_uno" ? "2x1" : "Precio",
+                int r = _grid.Rows.Add(p.Nombre, p.ProductoNombre, p.Tipo == "dos_por_uno" ? "2x1" : "Precio",
                     p.Tipo == "dos_por_uno" ? "—" : UiTheme.Money(p.PrecioPromo), p.Activa ? "Sí" : "No", vig);
+                _grid.Rows[r].Tag = p;
             }
         }
 
         private Promocion Sel()
         {
             if (_grid.CurrentRow == null) return null;
-            int i = _grid.CurrentRow.Index;
-            // Returns null when the current row falls outside _datos, so callers simply do
+            // Returns null when the current row carries no promotion, so callers simply do
             // nothing.
-            return (i >= 0 && i < _datos.Count) ? _datos[i] : null;
+            return _grid.CurrentRow.Tag as Promocion;
         }
         private void Nuevo()
         {
