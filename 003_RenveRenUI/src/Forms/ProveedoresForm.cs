@@ -10,8 +10,8 @@ namespace RenveRen.UI.Forms
     public class ProveedoresForm : Form
     {
         /// <summary>
-        /// Rows are added in the same order as _datos, so a grid row index is also an index into
-        /// _datos; Sel depends on this.
+        /// Each row's Tag holds its Proveedor from _datos, so Sel returns the right supplier even
+        /// after the grid is sorted.
         /// </summary>
         private readonly AppServices _s;
         private DataGridView _grid;
@@ -66,16 +66,16 @@ namespace RenveRen.UI.Forms
         {
             _datos = _s.Proveedores.Listar(true);
             _grid.Rows.Clear();
-            foreach (var v in _datos) _grid.Rows.Add(v.Nombre, v.Contacto, v.Telefono);
+            foreach (var v in _datos) _grid.Rows[_grid.Rows.Add(v.Nombre, v.Contacto, v.Telefono)].Tag = v;
         }
 
         private Proveedor Sel()
         {
             if (_grid.CurrentRow == null) return null;
             int i = _grid.CurrentRow.Index;
-            // Any row index outside _datos returns null, so callers treat it like having nothing
-            // selected.
-            return i >= 0 && i < _datos.Count ? _datos[i] : null;
+            // A row without a supplier in its Tag returns null, so callers treat it like having
+            // nothing selected.
+            return i >= 0 ? _grid.CurrentRow.Tag as Proveedor : null;
         }
 
         private void Nuevo()
