@@ -131,7 +131,7 @@ namespace RenveRen.UI.Forms
             {
                 // When opened from AccountCloudForm, this form closes and returns to it instead of
                 // opening a second copy on top.
-                if (Owner is AccountCloudForm) { Close(); return Task.CompletedTask; }
+                if (Owner is AccountCloudForm) { BeginInvoke(new Action(Close)); return Task.CompletedTask; }
                 using (AccountCloudForm form = new AccountCloudForm(_s, null)) { form.ShowDialog(this); _s.Config.Recargar(); }
                 RefreshState();
                 return Task.CompletedTask;
