@@ -159,22 +159,20 @@ namespace RenveRen.UI.Forms
 
         private void Cargar()
         {
-            // _datos is replaced on every reload, so the indexes used by Sel stay in line with the
-            // rows.
+            // _datos is replaced on every reload, and each row keeps its user in Tag for Sel.
             _datos = _s.Usuarios.Listar(true);
             _grid.Rows.Clear();
             // The PIN value is never shown. Only whether one exists and when it last changed.
             foreach (var u in _datos)
-                _grid.Rows.Add(u.Nombre, u.NombreUsuario, u.RolNombre, u.Activo ? "Sí" : "No", u.TienePin ? "Configurado" : "Sin PIN", u.FechaUltimoPin.HasValue ? u.FechaUltimoPin.Value.ToString("dd/MM/yyyy HH:mm") : "Sin registro");
+                _grid.Rows[_grid.Rows.Add(u.Nombre, u.NombreUsuario, u.RolNombre, u.Activo ? "Sí" : "No", u.TienePin ? "Configurado" : "Sin PIN", u.FechaUltimoPin.HasValue ? u.FechaUltimoPin.Value.ToString("dd/MM/yyyy HH:mm") : "Sin registro")].Tag = u;
         }
 
         private Usuario Sel()
         {
             if (_grid.CurrentRow == null) return null;
-            // The row index is used as a position in _datos. This works because Cargar adds one
-            // row per item, in list order.
+            // The user is read from the row's Tag, so it stays correct after the grid is sorted.
             int idx = _grid.CurrentRow.Index; if (idx < 0 || idx >= _datos.Count) return null;
-            return _datos[idx];
+            return _grid.CurrentRow.Tag as Usuario;
         }
 
         private void Nuevo() { using (var f = new UsuarioEditForm(_s, null)) if (f.ShowDialog(this) == DialogResult.OK) Cargar(); }
