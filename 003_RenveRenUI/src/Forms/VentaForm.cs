@@ -1260,7 +1260,8 @@ namespace RenveRen.UI.Forms
             }
 
             // An exception anywhere in this block only shows its message. The ticket keeps its
-            // lines.
+            // lines unless the sale was already registered.
+            bool registrada = false;
             try
             {
                 decimal cambio;
@@ -1268,19 +1269,21 @@ namespace RenveRen.UI.Forms
                     Carrito, pagos, TicketActivo.DescuentoGeneral,
                     _s.Session.UsuarioActual.Id, _s.Session.CajaActual.Id, TicketActivo.PendienteId,
                     out cambio, null, null, null);
+                registrada = true;
                 _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "venta", "ventas",
                                        venta.Id.ToString(),
                                        "Folio " + venta.Folio + " total " + UiTheme.Money(venta.Total));
                 TicketData ticket = _s.Ventas.ConstruirTicket(venta, _s.Session.UsuarioActual.Nombre, efectivoRecibido, cambio);
                 // Imprimir ticket o, si no hay impresora configurada, mostrar vista previa.
                 ImprimirOPrevia(ticket, cambio);
-                // The ticket is emptied only after registration, the audit entry and the print or
-                // preview have finished. The tab stays open.
+                // On success, the ticket is emptied only after registration, the audit entry and
+                // the print or preview have finished. The tab stays open.
                 CerrarTicketSilencioso(_activo); // listo para el siguiente cliente
                 _txtBusqueda.Focus();
             }
             catch (Exception ex)
             {
+                if (registrada) CerrarTicketSilencioso(_activo);
                 MessageBox.Show(ex.Message, "RenveRen", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
