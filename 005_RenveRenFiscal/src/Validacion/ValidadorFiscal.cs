@@ -502,7 +502,7 @@ namespace RenveRen.Fiscal.Validacion
             decimal real, decimal esperado, int decimales)
         {
             decimal diferencia = Math.Abs(real - esperado);
-            decimal minimo = decimales <= 0 ? 1m : 1m / PotenciaDiez(decimales);
+            decimal minimo = decimales <= 0 ? 1m : 1m / PotenciaDiez(Math.Min(decimales, 28));
             if (diferencia >= minimo)
             {
                 Agregar(resultado, campo, "No concilia con el importe calculado (" + esperado + ").");
