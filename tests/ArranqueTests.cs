@@ -67,11 +67,16 @@ namespace RenveRen.Tests
             Directory.CreateDirectory(dir);
             T.S.Reportes.ExportarPdf(rep, Path.Combine(dir, "ventas.pdf"));
             T.S.Reportes.ExportarExcel(rep, Path.Combine(dir, "ventas.xlsx"));
-            T.S.Reportes.ExportarCsv(rep, Path.Combine(dir, "ventas.csv"));
+            // A regional setting with a decimal comma must not split amounts into two columns.
+            var cultura = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("es-ES");
+            try { T.S.Reportes.ExportarCsv(rep, Path.Combine(dir, "ventas.csv")); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = cultura; }
             Assert.StartsWith("%PDF-", File.ReadAllText(Path.Combine(dir, "ventas.pdf")).Substring(0, 5));
             using (var zip = System.IO.Compression.ZipFile.OpenRead(Path.Combine(dir, "ventas.xlsx")))
                 Assert.Contains(zip.Entries, e => e.FullName == "xl/workbook.xml");
             Assert.Contains(p.Nombre, File.ReadAllText(Path.Combine(dir, "ventas.csv")));
+            Assert.Contains("Total vendido," + rep.TotalVendido.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), File.ReadAllLines(Path.Combine(dir, "ventas.csv")));
         }
     }
 }

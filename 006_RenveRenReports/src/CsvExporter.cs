@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using RenveRen.Core.Dtos;
@@ -24,12 +25,12 @@ namespace RenveRen.Reports
             sb.AppendLine("Hasta," + Campo(rep.Hasta.ToString("dd/MM/yyyy HH:mm")));
             sb.AppendLine();
             sb.AppendLine("Número de ventas," + rep.NumeroVentas.ToString());
-            sb.AppendLine("Total vendido," + rep.TotalVendido.ToString("0.00"));
-            sb.AppendLine("Total descuentos," + rep.TotalDescuentos.ToString("0.00"));
-            sb.AppendLine("Efectivo," + rep.TotalEfectivo.ToString("0.00"));
-            sb.AppendLine("Tarjeta," + rep.TotalTarjeta.ToString("0.00"));
-            sb.AppendLine("Transferencia," + rep.TotalTransferencia.ToString("0.00"));
-            sb.AppendLine("Utilidad estimada," + rep.UtilidadEstimada.ToString("0.00"));
+            sb.AppendLine("Total vendido," + rep.TotalVendido.ToString("0.00", CultureInfo.InvariantCulture));
+            sb.AppendLine("Total descuentos," + rep.TotalDescuentos.ToString("0.00", CultureInfo.InvariantCulture));
+            sb.AppendLine("Efectivo," + rep.TotalEfectivo.ToString("0.00", CultureInfo.InvariantCulture));
+            sb.AppendLine("Tarjeta," + rep.TotalTarjeta.ToString("0.00", CultureInfo.InvariantCulture));
+            sb.AppendLine("Transferencia," + rep.TotalTransferencia.ToString("0.00", CultureInfo.InvariantCulture));
+            sb.AppendLine("Utilidad estimada," + rep.UtilidadEstimada.ToString("0.00", CultureInfo.InvariantCulture));
             sb.AppendLine();
             // Header lines are written raw, not through Campo, so their text must not contain
             // commas. This one uses a semicolon inside the parentheses for that reason.
@@ -42,8 +43,8 @@ namespace RenveRen.Reports
                     Campo(v.Fecha.ToString("dd/MM/yyyy HH:mm")),
                     Campo(v.UsuarioNombre),
                     Campo(v.Conceptos),
-                    v.Descuento.ToString("0.00"),
-                    v.Total.ToString("0.00"),
+                    v.Descuento.ToString("0.00", CultureInfo.InvariantCulture),
+                    v.Total.ToString("0.00", CultureInfo.InvariantCulture),
                     Campo(v.Estado)
                 }));
             }
@@ -54,9 +55,9 @@ namespace RenveRen.Reports
             {
                 sb.AppendLine(string.Join(",", new string[] {
                     Campo(p.Nombre),
-                    p.CantidadVendida.ToString("0.###"),
-                    p.ImporteTotal.ToString("0.00"),
-                    p.UtilidadEstimada.ToString("0.00")
+                    p.CantidadVendida.ToString("0.###", CultureInfo.InvariantCulture),
+                    p.ImporteTotal.ToString("0.00", CultureInfo.InvariantCulture),
+                    p.UtilidadEstimada.ToString("0.00", CultureInfo.InvariantCulture)
                 }));
             }
             sb.AppendLine();
@@ -71,9 +72,9 @@ namespace RenveRen.Reports
                     Campo(p.Tipo),
                     p.Tickets,
                     p.VecesAplicada,
-                    p.Unidades.ToString("0.###"),
-                    p.Ingresos.ToString("0.00"),
-                    p.Ahorro.ToString("0.00")
+                    p.Unidades.ToString("0.###", CultureInfo.InvariantCulture),
+                    p.Ingresos.ToString("0.00", CultureInfo.InvariantCulture),
+                    p.Ahorro.ToString("0.00", CultureInfo.InvariantCulture)
                 }));
             }
             Escribir(rutaArchivo, sb.ToString());
