@@ -167,6 +167,17 @@ namespace RenveRen.Data.Repositories
                 // refuses to reuse the rejected row itself or a retry that has already left
                 // pendiente_envio, and stops a second operation from being queued for it.
                 ExigirReintentoPersistido(c, tx, comprobanteId, comprobanteErrorId);
+                // Another live invoice, individual or global through an active link, must not
+                // already hold the sale. This invoice is excluded by id.
+                int ventaOcupada = c.ExecuteScalar<int>(
+                    "SELECT (SELECT COUNT(1) FROM fiscal_comprobantes WHERE venta_id=@ventaId AND id<>@comprobanteId AND estado NOT IN ('cancelado','error')) + (SELECT COUNT(1) FROM fiscal_relaciones fr JOIN fiscal_comprobantes fc ON fc.id=fr.comprobante_id WHERE fr.venta_id=@ventaId AND fr.activa=1 AND fc.estado NOT IN ('cancelado','error') AND fr.comprobante_id<>@comprobanteId)",
+                    new { ventaId = comprobante.VentaId.Value, comprobanteId },
+                    tx);
+                if (ventaOcupada > 0)
+                {
+                    throw new InvalidOperationException(
+                        "La venta ya pertenece a otro CFDI vigente.");
+                }
                 operacion.ComprobanteId = comprobanteId;
                 InsertarOperacion(c, tx, operacion);
                 // The link is stored with activa=0, so the rejected invoice never counts as
