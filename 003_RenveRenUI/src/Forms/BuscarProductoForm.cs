@@ -75,19 +75,18 @@ namespace RenveRen.UI.Forms
 
         private void Buscar()
         {
-            // Rows are added in list order, so a grid row index is also the index into
-            // _resultados.
+            // Each row keeps its product in Tag, so Elegir finds it even after the grid is sorted.
             _resultados = _s.Productos.Buscar(_txt.Text.Trim(), 100);
             _grid.Rows.Clear();
             foreach (var p in _resultados)
-                _grid.Rows.Add(p.CodigoBarras, p.Nombre, UiTheme.Money(p.PrecioVenta), p.Existencia.ToString("0.###"));
+                _grid.Rows[_grid.Rows.Add(p.CodigoBarras, p.Nombre, UiTheme.Money(p.PrecioVenta), p.Existencia.ToString("0.###"))].Tag = p;
         }
 
         private void Elegir(int index)
         {
             // Ignores indexes that no longer fit the current results.
             if (index < 0 || index >= _resultados.Count) return;
-            Seleccionado = _resultados[index];
+            Seleccionado = (Producto)_grid.Rows[index].Tag;
             DialogResult = DialogResult.OK;
             Close();
         }
