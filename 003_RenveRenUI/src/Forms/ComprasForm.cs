@@ -97,7 +97,7 @@ namespace RenveRen.UI.Forms
             _datos = _s.Compras.Listar(_dtDesde.Value, _dtHasta.Value, prov);
             _grid.Rows.Clear();
             foreach (Compra c in _datos)
-                _grid.Rows.Add(c.Id, c.Fecha.ToString("dd/MM/yyyy HH:mm"), string.IsNullOrEmpty(c.ProveedorNombre) ? "(sin proveedor)" : c.ProveedorNombre, c.UsuarioNombre, UiTheme.Money(c.Total));
+                _grid.Rows[_grid.Rows.Add(c.Id, c.Fecha.ToString("dd/MM/yyyy HH:mm"), string.IsNullOrEmpty(c.ProveedorNombre) ? "(sin proveedor)" : c.ProveedorNombre, c.UsuarioNombre, UiTheme.Money(c.Total))].Tag = c;
         }
 
         private void Nueva()
@@ -109,12 +109,12 @@ namespace RenveRen.UI.Forms
         private void VerDetalle()
         {
             int idx = _grid.CurrentRow.Index;
-            // Rows are added in _datos order, so the row index picks the matching purchase. The
+            // Each row keeps its purchase in Tag, so a sorted grid still picks the one shown. The
             // bounds check covers an index with no matching entry.
             if (idx < 0 || idx >= _datos.Count) return;
             // The purchase is reloaded by Id to list its line items. Nothing is shown if the
             // lookup returns null.
-            Compra c = _s.Compras.ObtenerPorId(_datos[idx].Id);
+            Compra c = _s.Compras.ObtenerPorId(((Compra)_grid.Rows[idx].Tag).Id);
             if (c == null) return;
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("Compra #" + c.Id + "   " + c.Fecha.ToString("dd/MM/yyyy HH:mm"));
