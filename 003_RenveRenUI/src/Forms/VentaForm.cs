@@ -576,7 +576,7 @@ namespace RenveRen.UI.Forms
 
         private DataGridViewTextBoxColumn Col(string name, string header, int width, bool fill, bool readOnly, bool right = false)
         {
-            DataGridViewTextBoxColumn c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = width, ReadOnly = readOnly };
+            DataGridViewTextBoxColumn c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = width, ReadOnly = readOnly, SortMode = DataGridViewColumnSortMode.NotSortable };
             if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             if (right) c.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             return c;
