@@ -93,7 +93,7 @@ namespace RenveRen.UI.Forms
         private DataGridViewTextBoxColumn Col(string name, string header, int w, bool right = false)
         {
             DataGridViewTextBoxColumn c = new DataGridViewTextBoxColumn();
-            c.Name = name; c.HeaderText = header; c.Width = w;
+            c.Name = name; c.HeaderText = header; c.Width = w; c.SortMode = DataGridViewColumnSortMode.NotSortable;
             // Only Producto stretches; the other columns keep fixed widths and are right-aligned.
             if (name == "Producto") c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             if (right && name != "Producto") c.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
