@@ -14,7 +14,7 @@ using Xunit;
 
 namespace RenveRen.Tests
 {
-    /// <summary>Recovery e-mail, e-mail reports and branch transfers against the stand-in (issue 8, jobs 6-8).</summary>
+    /// <summary>Recovery e-mail, e-mail reports and branch transfers against the stand-in.</summary>
     public class CorreoTraspasosTests
     {
         private const string Api = "https://pos-servicios.example/tiendita-local-";

@@ -11,14 +11,14 @@ using Xunit;
 
 namespace RenveRen.Tests
 {
-    /// <summary>Owner account, online services, cloud backups and restore, against the stand-in (issue 8, jobs 1-5).</summary>
+    /// <summary>Owner account, online services, cloud backups and restore, against the stand-in.</summary>
     public class NubeTests
     {
         private static Tienda T => Tienda.Instancia;
         private const string Clave = "clave-del-dueno-2026";
         // CloudBackupForm's own client and base.
         private static readonly CloudBackupClient Forma = new CloudBackupClient("https://respaldos-nube.example/api/v1/");
-        /// <summary>The store's services configured once through CuentaCompartida (job 2): owner A, business and branch.</summary>
+        /// <summary>The store's services configured once through CuentaCompartida: owner A, business and branch.</summary>
         private static readonly Lazy<Task<(string Correo, AccountServicesResult Lista, AccountServicesResult Final)>> Vinculada =
             new Lazy<Task<(string, AccountServicesResult, AccountServicesResult)>>(Configurar);
 

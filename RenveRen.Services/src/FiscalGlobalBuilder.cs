@@ -10,7 +10,7 @@ namespace RenveRen.Services
 {
     /// <summary>
     /// Agrupa varias ventas completadas en un único CFDI fiscal.
-    /// La primera fase soporta únicamente ventas en MXN con igualdad al centavo.
+    /// Solo admite ventas en MXN cuyo total coincida al centavo.
     /// </summary>
     public sealed class FiscalGlobalBuilder
     {

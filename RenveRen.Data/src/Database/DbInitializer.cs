@@ -12,7 +12,7 @@ namespace RenveRen.Data.Database
     /// </summary>
     public static class DbInitializer
     {
-        // Ajuste #7: user_version en vez de inferirlo.
+        // Versión del esquema, guardada en PRAGMA user_version.
         public const int VersionEsquemaActual = 13;
 
         private static bool _dapperConfigured;
@@ -131,9 +131,9 @@ namespace RenveRen.Data.Database
                 throw new InvalidOperationException(
                     "La base de datos pertenece a una versión más nueva de RenveRen.");
             }
-            // v0 base legada -> v1 control de versión (ajuste #7).
+            // v0 base legada -> v1 control de versión.
             if (version < 1) { Ejecutar(conn, "PRAGMA user_version = 1;"); version = 1; }
-            // v1 -> v2: bloqueo de login por intentos fallidos (ajuste #11).
+            // v1 -> v2: bloqueo de login por intentos fallidos.
             if (version < 2)
             {
                 AgregarColumnaSiFalta(conn, "usuarios", "intentos_fallidos", "INTEGER NOT NULL DEFAULT 0");
