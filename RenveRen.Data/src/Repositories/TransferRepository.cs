@@ -27,7 +27,7 @@ namespace RenveRen.Data.Repositories
         /// The length check runs before hashing. Any null payload, oversize payload or digest
         /// mismatch raises the restore message.
         /// </summary>
-        public static T Decode<T>(string payload,string hash){if(payload==null||payload.Length>1048576||Digest(payload)!=hash)throw new InvalidOperationException(RestoreMessage);return TransfersJson.Decode<T>(Encoding.UTF8.GetBytes(payload),8388608);}
+        public static T Decode<T>(string payload,string hash){if(payload==null||payload.Length>1048576||Digest(payload)!=hash)throw new InvalidOperationException(RestoreMessage);return TransfersJson.Decode<T>(Encoding.UTF8.GetBytes(payload),TransfersProtocol.MaximumReplyBytes);}
         const string RestoreMessage="Los traspasos requieren revisar el respaldo y su sincronización. No se repetirán movimientos de inventario. Las ventas locales pueden continuar.";
         static string Now(){return DateTime.UtcNow.ToString("o",CultureInfo.InvariantCulture);}        
         /// <summary>
@@ -44,7 +44,7 @@ namespace RenveRen.Data.Repositories
         /// <summary>
         /// The limit counts UTF-8 bytes, not characters; an accented letter counts as two.
         /// </summary>
-        static void PayloadLimit(string payload){if(Encoding.UTF8.GetByteCount(payload)>262144)throw new ArgumentException("El documento supera el tamaño permitido; reduce el número de líneas antes de despachar.");}
+        static void PayloadLimit(string payload){if(Encoding.UTF8.GetByteCount(payload)>TransfersProtocol.MaximumRequestBytes)throw new ArgumentException("El documento supera el tamaño permitido; reduce el número de líneas antes de despachar.");}
         /// <summary>
         /// The first bind creates the single state row with a new epoch. Later binds must match
         /// account, business, branch and database. Device and generation are not compared here.
@@ -93,28 +93,28 @@ namespace RenveRen.Data.Repositories
         }
         public void AcceptContext(TransferReply reply)
         {
-            var local=State();var c=reply?.Context;if(local==null||c==null)throw new InvalidOperationException("La respuesta no contiene el contexto de esta sucursal.");
+            var local=State();var context=reply?.Context;if(local==null||context==null)throw new InvalidOperationException("La respuesta no contiene el contexto de esta sucursal.");
             // The server's checkpoint must lie between what this branch already saw acknowledged
             // and its own stock sequence. A checkpoint above the local sequence means this
             // database is behind the cloud, as it would be after restoring an older copy.
-            var mismatch=c.AccountId!=local.AccountId
-                ||c.BusinessId!=local.BusinessId
-                ||c.BranchId!=local.BranchId
-                ||c.DatabaseId!=local.DatabaseId
-                ||c.Epoch!=local.Epoch
-                ||c.ReconciliationRequired
-                ||c.ServerCheckpoint>local.LocalStockSequence
-                ||c.ServerCheckpoint<local.ServerAckSequence;
+            var mismatch=context.AccountId!=local.AccountId
+                ||context.BusinessId!=local.BusinessId
+                ||context.BranchId!=local.BranchId
+                ||context.DatabaseId!=local.DatabaseId
+                ||context.Epoch!=local.Epoch
+                ||context.ReconciliationRequired
+                ||context.ServerCheckpoint>local.LocalStockSequence
+                ||context.ServerCheckpoint<local.ServerAckSequence;
             if(!mismatch)
             {
-                using(var cc=factory.CreateOpenConnection())
+                using(var c=factory.CreateOpenConnection())
                 foreach(var op in reply.Operations??new List<TransferOperation>())
                 {
                     // If the cloud holds a reserved receipt or a pending dispatch that has no
                     // local row, local history has been lost, and replaying it could count stock
                     // twice.
-                    if(op.Kind=="receipt"&&op.State=="reserved"&&cc.ExecuteScalar<int>("SELECT count(*) FROM transfer_receipts WHERE id=@Id",op)!=1)mismatch=true;
-                    if(op.Kind=="dispatch"&&op.State=="pending_ack"&&cc.ExecuteScalar<int>("SELECT count(*) FROM transfer_outbox WHERE operation_id=@Id AND operation_type='dispatch'",op)!=1)mismatch=true;
+                    if(op.Kind=="receipt"&&op.State=="reserved"&&c.ExecuteScalar<int>("SELECT count(*) FROM transfer_receipts WHERE id=@Id",op)!=1)mismatch=true;
+                    if(op.Kind=="dispatch"&&op.State=="pending_ack"&&c.ExecuteScalar<int>("SELECT count(*) FROM transfer_outbox WHERE operation_id=@Id AND operation_type='dispatch'",op)!=1)mismatch=true;
                 }
             }
             // The block is written on its own connection before throwing, so every later Writable
@@ -122,7 +122,7 @@ namespace RenveRen.Data.Repositories
             if(mismatch){Block("La nube y el historial local no coinciden; puede haberse restaurado una copia anterior.");throw new InvalidOperationException(RestoreMessage);}            
             // enabled, device and generation come from the server. server_ack_sequence is set
             // directly; the mismatch check above already keeps it from moving backwards.
-            using(var cc=factory.CreateOpenConnection())cc.Execute("UPDATE transfer_state SET enabled=@Enabled,server_ack_sequence=@ServerCheckpoint,device_id=@DeviceId,generation=@Generation WHERE id=1",c);
+            using(var c=factory.CreateOpenConnection())c.Execute("UPDATE transfer_state SET enabled=@Enabled,server_ack_sequence=@ServerCheckpoint,device_id=@DeviceId,generation=@Generation WHERE id=1",context);
         }
         /// <summary>
         /// One row that fails its hash makes the whole list throw.
@@ -139,7 +139,7 @@ namespace RenveRen.Data.Repositories
         /// Accepts (0, 1,000,000] with at most three decimals; "pieza" must also be whole. Example:
         /// 2.5 pieza and 1.2345 granel fail, 1.235 granel passes.
         /// </summary>
-        public static void ValidateQuantity(decimal quantity,string unit){if(quantity<=0m||quantity>1000000m||unit!="pieza"&&unit!="granel"||(unit=="pieza"&&quantity!=decimal.Truncate(quantity))||decimal.Round(quantity,3)!=quantity)throw new ArgumentException("La cantidad debe ser positiva: piezas enteras o kilos con hasta tres decimales, máximo un millón.");}
+        public static void ValidateQuantity(decimal quantity,string unit){if(quantity<=0m||quantity>TransfersProtocol.MaximumQuantity||unit!="pieza"&&unit!="granel"||(unit=="pieza"&&quantity!=decimal.Truncate(quantity))||decimal.Round(quantity,3)!=quantity)throw new ArgumentException("La cantidad debe ser positiva: piezas enteras o kilos con hasta tres decimales, máximo un millón.");}
  
         sealed class ProductRow{public int Id{get;set;}public string Nombre{get;set;}public string CodigoBarras{get;set;}public string Unidad{get;set;}public decimal Costo{get;set;}public decimal Existencia{get;set;}public bool Activo{get;set;}}
         static ProductRow Product(IDbConnection c,IDbTransaction tx,int id)
@@ -147,7 +147,7 @@ namespace RenveRen.Data.Repositories
             var p=c.QuerySingleOrDefault<ProductRow>("SELECT id,nombre,codigo_barras,unidad,costo,existencia,activo FROM productos WHERE id=@id",new{id},tx);
             // Missing and inactive products are rejected alike; there is no fallback by name.
             if(p==null||!p.Activo)throw new InvalidOperationException("Selecciona un producto local activo; no se crean equivalencias por nombre.");
-            if(p.Costo<0m||p.Costo>1000000000m)throw new InvalidOperationException("Revisa el costo del producto antes de despachar.");return p;
+            if(p.Costo<0m||p.Costo>TransfersProtocol.MaximumUnitCost)throw new InvalidOperationException("Revisa el costo del producto antes de despachar.");return p;
         }
         /// <summary>
         /// Items are sorted by ProductId, so input order does not change the digest. The actor is
@@ -158,12 +158,12 @@ namespace RenveRen.Data.Repositories
         public TransferDocument SaveDraft(string operationId,string destination,IList<TransferSendItem> items,string note,int userId,TransferReturnRequest returnRequest=null,string fromName=null,string toName=null)
         {
             // Distinct ProductIds are what make the Single lookup further down safe.
-            GuidId(operationId);GuidId(destination);if(items==null||items.Count<1||items.Count>100||items.Any(x=>x==null)||items.Select(x=>x.ProductId).Distinct().Count()!=items.Count)throw new ArgumentException("Selecciona de 1 a 100 productos sin repetir.");
+            GuidId(operationId);GuidId(destination);if(items==null||items.Count<1||items.Count>TransfersProtocol.MaximumLines||items.Any(x=>x==null)||items.Select(x=>x.ProductId).Distinct().Count()!=items.Count)throw new ArgumentException("Selecciona de 1 a 100 productos sin repetir.");
             note=Label(note,1000,false,true);
-            var request=RequestHash(destination,items,note,userId);
+            var requestHash=RequestHash(destination,items,note,userId);
             // Folding the original transfer and the line mapping into the digest keeps a return
             // from matching a plain send with the same items.
-            if(returnRequest!=null)request=Digest(request+"|return:"+returnRequest.OriginalTransferId+"|"+string.Join(";",returnRequest.Lines.OrderBy(x=>x.ProductId).Select(x=>x.ProductId+":"+x.OriginalLineNumber)));
+            if(returnRequest!=null)requestHash=Digest(requestHash+"|return:"+returnRequest.OriginalTransferId+"|"+string.Join(";",returnRequest.Lines.OrderBy(x=>x.ProductId).Select(x=>x.ProductId+":"+x.OriginalLineNumber)));
             using(var c=factory.CreateOpenConnection())using(var tx=c.BeginTransaction()){
                 var state=Writable(c,tx);
                 // Verify the account is enabled and the operator currently holds the required grants before any record is written.
@@ -173,7 +173,7 @@ namespace RenveRen.Data.Repositories
                 var existing=c.QuerySingleOrDefault("SELECT direction,local_request_hash FROM transfer_documents WHERE id=@operationId",new{operationId},tx);
                 // A repeated operation id returns the stored draft without re-checking stock or
                 // return limits. It is rejected if the direction or the digest differs.
-                if(existing!=null){if((string)existing.direction!="outgoing"||(string)existing.local_request_hash!=request)throw new InvalidOperationException("No se puede reutilizar la operación con productos o cantidades diferentes.");return Detail(c,tx,operationId);}                
+                if(existing!=null){if((string)existing.direction!="outgoing"||(string)existing.local_request_hash!=requestHash)throw new InvalidOperationException("No se puede reutilizar la operación con productos o cantidades diferentes.");return Detail(c,tx,operationId);}                
                 if(returnRequest!=null){
                     // With equal counts and distinct products, every return line pairs with
                     // exactly one item of the same product and quantity.
@@ -197,7 +197,7 @@ namespace RenveRen.Data.Repositories
                 if(returnRequest!=null)
                     foreach(var local in doc.Lines)
                         returnRequest.Lines.Single(x=>x.ProductId==local.SourceProductId).ReturnLineNumber=local.LineNumber;
-                SaveDocument(c,tx,doc,"outgoing",userId,request);
+                SaveDocument(c,tx,doc,"outgoing",userId,requestHash);
                 if(returnRequest!=null)
                 {
                     var body=Encode(returnRequest);
@@ -261,8 +261,8 @@ namespace RenveRen.Data.Repositories
                 if(returnRequest!=null)c.Execute("UPDATE transfer_return_links SET phase='dispatched' WHERE document_id=@id",new{id},tx);
                 doc.Status="pending_send";doc.UpdatedUtc=transferRequest.OccurredUtc;SaveDocument(c,tx,doc,"outgoing",userId,null);
                 // Reuse the draft's request digest for the outbox row.
-                var draftRequest=c.QuerySingle<string>("SELECT local_request_hash FROM transfer_documents WHERE id=@id",new{id},tx);
-                c.Execute("INSERT INTO transfer_outbox(operation_id,operation_type,document_id,payload,payload_hash,request_hash,local_sequence,created_utc) VALUES(@id,'dispatch',@id,@payload,@hash,@requestHash,@seq,@now)",new{id,payload=body,hash=payloadHash,requestHash=draftRequest,seq,now=Now()},tx);
+                var draftRequestHash=c.QuerySingle<string>("SELECT local_request_hash FROM transfer_documents WHERE id=@id",new{id},tx);
+                c.Execute("INSERT INTO transfer_outbox(operation_id,operation_type,document_id,payload,payload_hash,request_hash,local_sequence,created_utc) VALUES(@id,'dispatch',@id,@payload,@hash,@requestHash,@seq,@now)",new{id,payload=body,hash=payloadHash,requestHash=draftRequestHash,seq,now=Now()},tx);
                 tx.Commit();return transferRequest;
             }
         }
@@ -325,8 +325,8 @@ namespace RenveRen.Data.Repositories
         static void ValidateDocument(TransferDocument document,TransferLocalState state)
         {
             GuidId(document.Id);if(document.BusinessId!=state.BusinessId||(document.FromBranchId!=state.BranchId&&document.ToBranchId!=state.BranchId))throw new InvalidOperationException("El documento no pertenece a esta sucursal.");
-            if(document.Lines==null||document.Lines.Count<1||document.Lines.Count>100||document.Lines.Select(x=>x.LineNumber).Distinct().Count()!=document.Lines.Count)throw new InvalidOperationException("El servidor respondió con un documento inválido.");
-            foreach(var l in document.Lines){GuidId(l.ProductKey);ValidateQuantity(l.Quantity,l.Unit);if(l.ReceivedQuantity<0m||l.ReservedQuantity<0m||l.ReceivedQuantity+l.ReservedQuantity>l.Quantity||l.UnitCost<0m||l.UnitCost>1000000000m)throw new InvalidOperationException("El documento contiene cantidades o costos inválidos.");}            
+            if(document.Lines==null||document.Lines.Count<1||document.Lines.Count>TransfersProtocol.MaximumLines||document.Lines.Select(x=>x.LineNumber).Distinct().Count()!=document.Lines.Count)throw new InvalidOperationException("El servidor respondió con un documento inválido.");
+            foreach(var l in document.Lines){GuidId(l.ProductKey);ValidateQuantity(l.Quantity,l.Unit);if(l.ReceivedQuantity<0m||l.ReservedQuantity<0m||l.ReceivedQuantity+l.ReservedQuantity>l.Quantity||l.UnitCost<0m||l.UnitCost>TransfersProtocol.MaximumUnitCost)throw new InvalidOperationException("El documento contiene cantidades o costos inválidos.");}            
         }
         public void CachePage(TransferReply page)
         {
@@ -349,7 +349,7 @@ namespace RenveRen.Data.Repositories
         public TransferLocalReceipt PrepareReceipt(string operationId,string documentId,IList<TransferReceiveItem> lines,string note,int userId)
         {
             GuidId(operationId);GuidId(documentId);
-            if(lines==null||lines.Count<1||lines.Count>100||lines.Any(x=>x==null)||lines.Select(x=>x.LineNumber).Distinct().Count()!=lines.Count||lines.Select(x=>x.ProductId).Distinct().Count()!=lines.Count)throw new ArgumentException("Confirma cada línea una sola vez y elige productos locales distintos.");
+            if(lines==null||lines.Count<1||lines.Count>TransfersProtocol.MaximumLines||lines.Any(x=>x==null)||lines.Select(x=>x.LineNumber).Distinct().Count()!=lines.Count||lines.Select(x=>x.ProductId).Distinct().Count()!=lines.Count)throw new ArgumentException("Confirma cada línea una sola vez y elige productos locales distintos.");
             note=Label(note,1000,false,true);
             using(var c=factory.CreateOpenConnection())using(var tx=c.BeginTransaction())
             {
