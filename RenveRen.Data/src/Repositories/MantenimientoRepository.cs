@@ -15,7 +15,7 @@ namespace RenveRen.Data.Repositories
         {
             // Tables are deleted in this order. Keep each detail table ahead of the table it
             // points to.
-            string[] nogocio=new[]{"fiscal_archivos","fiscal_eventos","fiscal_operaciones","fiscal_relaciones","fiscal_comprobantes","red_ventas","red_cajas",
+            string[] tablasNegocio=new[]{"fiscal_archivos","fiscal_eventos","fiscal_operaciones","fiscal_relaciones","fiscal_comprobantes","red_ventas","red_cajas",
 "red_pendientes","detalle_ventas","pagos_venta","ventas","inventario_movimientos","movimientos_caja",
 "cortes_caja","caja_sesiones","detalle_compras","compras","pendientes_detalle","pendientes",
 "promociones","productos","categorias","clientes","proveedores","auditoria"};
@@ -25,7 +25,7 @@ namespace RenveRen.Data.Repositories
                 // The check runs inside the transaction, so throwing here means nothing has been
                 // deleted.
                 if(cn.ExecuteScalar<int>("SELECT COUNT(*) FROM red_equipos WHERE revocado=0",transaction:tx)>0) throw new InvalidOperationException("Desautoriza las cajas conectadas antes de restablecer el negocio.");
-                foreach(var t in nogocio) cn.Execute("DELETE FROM "+t,transaction:tx);
+                foreach(var t in tablasNegocio) cn.Execute("DELETE FROM "+t,transaction:tx);
                 cn.Execute("UPDATE configuracion SET valor = '1' WHERE clave = 'folio.consecutivo'", transaction: tx);
                 tx.Commit();
             }

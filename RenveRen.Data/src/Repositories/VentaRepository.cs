@@ -122,8 +122,8 @@ namespace RenveRen.Data.Repositories
                     // If another terminal removed the ticket in the meantime, zero rows are
                     // deleted and the whole sale rolls back.
                     c.Execute("DELETE FROM pendientes_detalle WHERE pendiente_id = @id", new { id = venta.PendienteId.Value }, transaction: tx);
-                    var actualizadas = c.Execute("DELETE FROM pendientes WHERE id = @id", new { id = venta.PendienteId.Value }, transaction: tx);
-                    if (actualizadas != 1)
+                    var eliminadas = c.Execute("DELETE FROM pendientes WHERE id = @id", new { id = venta.PendienteId.Value }, transaction: tx);
+                    if (eliminadas != 1)
                         throw new InvalidOperationException("No se pudo consumir el ticket pendiente.");
                 }
 
@@ -205,10 +205,10 @@ namespace RenveRen.Data.Repositories
                     // changes nothing.
                     if (!cajaSesionDevolucionId.HasValue)
                         throw new InvalidOperationException("Abra su caja antes de devolver el efectivo de esta venta.");
-                    var cajaDestino = c.ExecuteScalar<int>(
+                    var cajasValidas = c.ExecuteScalar<int>(
                         "SELECT COUNT(1) FROM caja_sesiones WHERE id = @cajaId AND usuario_id = @usuarioId AND estado = 'abierta'",
                         new { cajaId = cajaSesionDevolucionId.Value, usuarioId }, transaction: tx);
-                    if (cajaDestino != 1)
+                    if (cajasValidas != 1)
                         throw new InvalidOperationException("La caja para la devolución ya no está abierta o no pertenece al usuario actual.");
                 }
 

@@ -96,11 +96,11 @@ namespace RenveRen.Fiscal.Facturama
                 cancellationToken,
                 true).ConfigureAwait(false);
 
-            var complemento = response == null ? null : response.Complement == null ? null : response.Complement.TaxStamp;
+            var timbre = response == null ? null : response.Complement == null ? null : response.Complement.TaxStamp;
             if (response == null ||
                 string.IsNullOrWhiteSpace(response.Id) ||
-                complemento == null ||
-                string.IsNullOrWhiteSpace(complemento.Uuid))
+                timbre == null ||
+                string.IsNullOrWhiteSpace(timbre.Uuid))
             {
                 // The POST returned a success status, so the invoice may exist even though this
                 // response cannot prove it. The fifth argument is the same flag CrearErrorHttp
@@ -117,16 +117,16 @@ namespace RenveRen.Fiscal.Facturama
             return new ResultadoEmisionFiscal
             {
                 IdentificadorProveedor = response.Id,
-                Uuid = complemento.Uuid,
+                Uuid = timbre.Uuid,
                 Serie = response.Serie,
                 Folio = response.Folio,
                 FechaEmision = LeerFecha(response.Date),
-                FechaTimbrado = LeerFecha(complemento.Date),
+                FechaTimbrado = LeerFecha(timbre.Date),
                 Subtotal = response.Subtotal,
                 Descuento = response.Discount,
                 Total = response.Total,
-                NumeroCertificadoSat = complemento.SatCertNumber,
-                RfcProveedorCertificacion = complemento.RfcProvCertif
+                NumeroCertificadoSat = timbre.SatCertNumber,
+                RfcProveedorCertificacion = timbre.RfcProvCertif
             };
         }
 
@@ -837,18 +837,18 @@ namespace RenveRen.Fiscal.Facturama
             // Each run of whitespace or control characters becomes one space, and the ends are
             // trimmed. "a\r\n\tb" becomes "a b".
             var sb = new StringBuilder(valor.Length);
-            bool esperaEspacio = false;
+            bool ultimoFueEspacio = false;
             foreach (char c in valor)
             {
                 if (char.IsControl(c) || char.IsWhiteSpace(c))
                 {
-                    if (!esperaEspacio) sb.Append(' ');
-                    esperaEspacio = true;
+                    if (!ultimoFueEspacio) sb.Append(' ');
+                    ultimoFueEspacio = true;
                 }
                 else
                 {
                     sb.Append(c);
-                    esperaEspacio = false;
+                    ultimoFueEspacio = false;
                 }
             }
             return sb.ToString().Trim();
