@@ -106,7 +106,7 @@ namespace RenveRen.Services
             // The transfers flag is checked before the delegate, so validate never runs when
             // transfers were not authorized.
             if (!transfers) throw new InvalidOperationException("No se autorizó configurar traspasos en esta selección.");
-            Require(1);
+            Require(Dalrarel.Access.SharedServices.SharedServicesClaims.Cloud);
         }
         /// <summary>
         /// The mask goes straight to the delegate, and any exception it throws reaches the caller.

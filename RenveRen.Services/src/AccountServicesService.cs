@@ -111,9 +111,9 @@ namespace RenveRen.Services
         {
             if(choices==null)throw new ArgumentException("Selecciona los servicios que deseas configurar.");
             // Recomputed so a bound branch rejects any other email, compared case-insensitively.
-            var cached=Defaults();
-            if(!string.IsNullOrEmpty(cached.BoundAccountId)&&!string.IsNullOrEmpty(cached.BoundEmail)&&
-               !string.Equals(choices.Email,cached.BoundEmail,StringComparison.OrdinalIgnoreCase))
+            var defaults=Defaults();
+            if(!string.IsNullOrEmpty(defaults.BoundAccountId)&&!string.IsNullOrEmpty(defaults.BoundEmail)&&
+               !string.Equals(choices.Email,defaults.BoundEmail,StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Esta sucursal ya tiene dueño. Usa la cuenta vinculada; esta pantalla no cambia de propietario ni combina bases.");
             int mask=(choices.Cloud?BackupService:0)|(choices.Reports?ReportService:0)|
                 (choices.Recovery?RecoveryService:0);

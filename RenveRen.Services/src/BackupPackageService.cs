@@ -227,7 +227,7 @@ namespace RenveRen.Services
                 db.Execute("INSERT OR REPLACE INTO configuracion(clave,valor) VALUES('respaldo.automatico','1')");
                 db.Execute("DELETE FROM configuracion WHERE clave IN ('respaldo.carpeta','respaldo.ultimo')");
             }
-            bool move = false;
+            bool movedPrevious = false;
             try
             {
                 Directory.CreateDirectory(parent);
@@ -236,7 +236,7 @@ namespace RenveRen.Services
                 if (Directory.Exists(destination))
                 {
                     Directory.Move(destination, previous);
-                    move = true;
+                    movedPrevious = true;
                 }
                 Directory.Move(stage, destination);
             }
@@ -244,7 +244,7 @@ namespace RenveRen.Services
             {
                 // The earlier directory is put back only if it was moved and the stage did not
                 // take its place.
-                if (move && !Directory.Exists(destination)) Directory.Move(previous, destination);
+                if (movedPrevious && !Directory.Exists(destination)) Directory.Move(previous, destination);
                 throw;
             }
         }

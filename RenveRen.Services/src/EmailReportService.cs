@@ -192,10 +192,10 @@ namespace RenveRen.Services
     // This catches up at most 7 days per call, and later ticks continue from there. LastDay
     // advances even when Daily is off, so turning Daily on later does not send past days.
     for(int i=0;i<7&&day.AddDays(1)<=lastReady;i++){var from=day.AddDays(1);if(s.Daily)Queue(c,tx,s,Period(c,tx,s,"diario",from,from.AddDays(1),now));day=from;s.LastDay=from.ToString("yyyy-MM-dd");}
-    var prevWeek=DateTime.ParseExact(s.LastWeek,"yyyy-MM-dd",CultureInfo.InvariantCulture).AddDays(7);
+    var nextWeek=DateTime.ParseExact(s.LastWeek,"yyyy-MM-dd",CultureInfo.InvariantCulture).AddDays(7);
     // LastWeek holds the Monday of the last reported week. If it is Monday the 1st, the week of
     // the 8th–15th is queued once the 15th reaches Hour. Only one week is queued per call.
-    if(prevWeek.AddDays(7).AddHours(s.Hour)<=now){if(s.Weekly)Queue(c,tx,s,Period(c,tx,s,"semanal",prevWeek,prevWeek.AddDays(7),now));s.LastWeek=prevWeek.ToString("yyyy-MM-dd");}
+    if(nextWeek.AddDays(7).AddHours(s.Hour)<=now){if(s.Weekly)Queue(c,tx,s,Period(c,tx,s,"semanal",nextWeek,nextWeek.AddDays(7),now));s.LastWeek=nextWeek.ToString("yyyy-MM-dd");}
     Save(c,tx,s);tx.Commit();
    }
   }

@@ -881,12 +881,12 @@ namespace RenveRen.Services
             var idempotencia = origenError == null ? "cfdi:I:" + ambiente + ":" + rfc + ":venta:" + venta.Id + ":" + folioEntrega : ClaveReintento(origenError.Id);
             // Transferred and withheld taxes are added up across all concepts, then rounded when
             // stored.
-            var subtotalImpuestos = 0m; var retenciones = 0m;
+            var trasladados = 0m; var retenciones = 0m;
             foreach (var concepto in solicitud.Conceptos)
                 foreach (var impuesto in concepto.Impuestos)
                 {
                     if (impuesto.EsRetencion) retenciones += impuesto.Importe;
-                    else subtotalImpuestos += impuesto.Importe;
+                    else trasladados += impuesto.Importe;
                 }
             var comprobante = new FiscalComprobante
             {
@@ -913,7 +913,7 @@ namespace RenveRen.Services
                 Exportacion = solicitud.Exportacion,
                 Subtotal = solicitud.Subtotal,
                 Descuento = solicitud.Descuento,
-                TotalImpuestosTrasladados = Moneda(subtotalImpuestos),
+                TotalImpuestosTrasladados = Moneda(trasladados),
                 TotalImpuestosRetenidos = Moneda(retenciones),
                 Total = solicitud.Total,
                 Ambiente = ambiente,

@@ -493,11 +493,11 @@ namespace RenveRen.Services
         /// </summary>
         private static string[] PartirCsv(string linea, char sep)
         {
-            var partes = new List<string>(); var cur = new StringBuilder(); bool enc = false;
+            var partes = new List<string>(); var cur = new StringBuilder(); bool entreComillas = false;
             foreach (char ch in linea)
             {
-                if (ch == '"') { enc = !enc; continue; }
-                if (ch == sep && !enc) { partes.Add(cur.ToString()); cur.Clear(); }
+                if (ch == '"') { entreComillas = !entreComillas; continue; }
+                if (ch == sep && !entreComillas) { partes.Add(cur.ToString()); cur.Clear(); }
                 else cur.Append(ch);
             }
             partes.Add(cur.ToString());

@@ -47,11 +47,10 @@ namespace RenveRen.Services
         public async Task<TransferReply> RequestAsync(string route, string token, object data, string epoch = null, CancellationToken cancellation = default(CancellationToken))
         {
             if (String.IsNullOrWhiteSpace(token)) throw new InvalidOperationException("Vincula la cuenta de nube de la computadora principal antes de usar traspasos.");
-            Guid receiptPackage;
             // GET is used only for "directory" and for "returns/options/" followed by a
             // 32-hex-digit GUID in "N" format. Any other suffix is not a GET route and is then
             // rejected by the POST list.
-            var getRoute = route == "directory" || (route.StartsWith("returns/options/", StringComparison.Ordinal) && Guid.TryParseExact(route.Substring("returns/options/".Length), "N", out receiptPackage));
+            var getRoute = route == "directory" || (route.StartsWith("returns/options/", StringComparison.Ordinal) && Guid.TryParseExact(route.Substring("returns/options/".Length), "N", out _));
             if (!getRoute && route != "returns/reserve" && route != "returns/cancel" && route != "enable" && route != "context" && route != "sync" && route != "dispatch" && route != "receipts/reserve" && route != "operations/ack") throw new ArgumentException("Ruta de traspasos no permitida.");
             byte[] body;
             if (getRoute) body = new byte[0];

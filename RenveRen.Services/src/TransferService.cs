@@ -183,9 +183,9 @@ namespace RenveRen.Services
                 if(returnRequest != null && draft.Status=="draft")
                 {
                     User("traspasos.devolver");
-                    TransferReply pre=await client.RequestAsync("returns/reserve",Node().DeviceToken,returnRequest,returnRequest.Epoch).ConfigureAwait(false);
-                    if(pre.Code!="return_reserved" || pre.ReturnId!=id) throw new InvalidOperationException("La nube no confirmó este folio de devolución. No se descontó mercancía.");
-                    repository.AcceptContext(pre);
+                    TransferReply reserva=await client.RequestAsync("returns/reserve",Node().DeviceToken,returnRequest,returnRequest.Epoch).ConfigureAwait(false);
+                    if(reserva.Code!="return_reserved" || reserva.ReturnId!=id) throw new InvalidOperationException("La nube no confirmó este folio de devolución. No se descontó mercancía.");
+                    repository.AcceptContext(reserva);
                     repository.MarkReturnReservation(id,false);
                 }
                 // The outgoing stock is recorded locally once. A failure of the following sync

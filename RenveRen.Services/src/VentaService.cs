@@ -541,8 +541,7 @@ namespace RenveRen.Services
                 venta.Pagos.Add(new PagoVenta { Metodo = "efectivo", Monto = efectivoComoPago });
 
             // -------- transacción: stock + caja + venta --------
-            var resultado = _ventas.Registrar(venta);
-            return resultado;
+            return _ventas.Registrar(venta);
         }
 
 
@@ -678,8 +677,7 @@ namespace RenveRen.Services
 
         public void ImprimirTicket(TicketData ticket)
         {
-            string impresora = _config.TicketImpresora;
-            _printer.Imprimir(ticket, impresora);
+            _printer.Imprimir(ticket, _config.TicketImpresora);
         }
 
         public string VistaPreviaTicket(TicketData ticket)
