@@ -26,7 +26,7 @@ namespace RenveRen.UI
                 (server ? "$adapter=@(Get-NetAdapter | Where-Object ifIndex -eq " + index + "); if($adapter.Count -ne 1){throw 'No se encuentra el adaptador seleccionado'}; $alias=$adapter[0].Name; " +
                     "foreach($protocol in @('TCP','UDP')){ $id='Dalrarel.RenveRen.LAN.'+$protocol+'." + index + "'; $old=Get-NetFirewallRule -Name $id -ErrorAction SilentlyContinue; " +
                     "if($old){$old | Remove-NetFirewallRule}; New-NetFirewallRule -Name $id -DisplayName ('RenveRen · Red local '+$protocol) -Direction Inbound -Action Allow " +
-                    "-Enabled True -Protocol $protocol -LocalPort 47831 -Profile Private,Domain -RemoteAddress LocalSubnet -InterfaceAlias $alias -Program '" + escaped + "' | Out-Null; " +
+                    "-Enabled True -Protocol $protocol -LocalPort " + RenveRen.App.Multicaja.Wire.Port + " -Profile Private,Domain -RemoteAddress LocalSubnet -InterfaceAlias $alias -Program '" + escaped + "' | Out-Null; " +
                     "$rule=Get-NetFirewallRule -Name $id -PolicyStore ActiveStore; if($rule.Enabled -ne 'True' -or $rule.Action -ne 'Allow'){throw 'No se pudo verificar el permiso de red'} }; " : "") +
                 "exit 0 } catch { Write-Error $_; exit 1 }";
         }

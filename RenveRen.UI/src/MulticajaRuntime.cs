@@ -113,10 +113,10 @@ namespace RenveRen.UI
             // The license is checked once above, and the hub receives a delegate to check it again
             // later.
             Hub = new Hub(app, () => new LicenseService().Estado().Activado, Hub.VerifyLicense);
-            // Port 47831 must match the firewall rule created in MulticajaNetworkSetup. If
+            // Wire.Port must match the firewall rule created in MulticajaNetworkSetup. If
             // construction fails, the certificate and hub are released and reset so Start can be
             // retried.
-            try { Server = new Server(Hub, certificate, app.Config.NegocioNombre, null, 47831); }
+            try { Server = new Server(Hub, certificate, app.Config.NegocioNombre, null, Wire.Port); }
             catch { certificate.Dispose(); certificate = null; Hub?.Dispose(); Hub = null; throw; }
         }
         public static void Stop()

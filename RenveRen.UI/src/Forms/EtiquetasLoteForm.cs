@@ -67,7 +67,7 @@ public sealed class EtiquetasLoteForm : Form
             // Skipped while LoadProducts rebuilds rows. Column 1 is Cantidad, the only editable
             // column besides Incluir.
             if (_loading || e.ColumnIndex != 1) return;
-            if (!int.TryParse(Convert.ToString(e.FormattedValue), out var value) || value < 1 || value > 1000)
+            if (!int.TryParse(Convert.ToString(e.FormattedValue), out var value) || value < 1 || value > LabelBatch.Maximo)
             {
                 e.Cancel = true;
                 _status.Text = "La cantidad debe ser un número entero entre 1 y 1000. Marca Incluir para añadir el producto al lote.";
@@ -172,7 +172,7 @@ public sealed class EtiquetasLoteForm : Form
         if (!_grid.EndEdit()) return false;
         foreach (DataGridViewRow row in _grid.Rows)
         {
-            if (!int.TryParse(Convert.ToString(row.Cells["Cantidad"].Value), out var q) || q < 1 || q > 1000)
+            if (!int.TryParse(Convert.ToString(row.Cells["Cantidad"].Value), out var q) || q < 1 || q > LabelBatch.Maximo)
             {
                 _status.Text = $"Revisa la cantidad de «{((Producto)row.Tag).Nombre}»: usa un entero entre 1 y 1000.";
                 return false;
@@ -236,8 +236,8 @@ public sealed class EtiquetasLoteForm : Form
         long total = _selected.Sum(id => (long)Quantity(id));
         _summary.Text = $"{_selected.Count} producto(s) · {total} etiqueta(s) · {_grid.Rows.Count} visibles";
         // Printing is allowed only for 1 to 1000 labels in total.
-        _review.Enabled = total > 0 && total <= 1000;
-        _status.Text = total > 1000 ? "El lote supera 1000 etiquetas. Reduce cantidades o divide la impresión en varios lotes." : "";
+        _review.Enabled = total > 0 && total <= LabelBatch.Maximo;
+        _status.Text = total > LabelBatch.Maximo ? "El lote supera 1000 etiquetas. Reduce cantidades o divide la impresión en varios lotes." : "";
     }
 
     private LabelBatch CreateBatch()

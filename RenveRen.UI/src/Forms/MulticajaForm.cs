@@ -134,7 +134,7 @@ public sealed class MulticajaForm : Form
         var layout = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(20) };
         dialog.Controls.Add(layout);
         layout.Controls.Add(new System.Windows.Forms.Label
-        { Text = "Servidor: " + Environment.MachineName + " · Puerto 47831\n" + string.Join(" · ", Dns.GetHostAddresses(Environment.MachineName).Where(x => x.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Select(x => x.ToString())), Width = 680, Height = 50 });
+        { Text = "Servidor: " + Environment.MachineName + " · Puerto " + Wire.Port + "\n" + string.Join(" · ", Dns.GetHostAddresses(Environment.MachineName).Where(x => x.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Select(x => x.ToString())), Width = 680, Height = 50 });
         layout.Controls.Add(new TextBox { Text = MulticajaRuntime.Server.Fingerprint, ReadOnly = true, Width = 680 });
         var codeText = new TextBox { ReadOnly = true, Width = 680 };
         layout.Controls.Add(codeText);
@@ -267,11 +267,11 @@ public sealed class MulticajaNetworkForm : Form
                 await MulticajaNetworkSetup.Apply(choice.Index, server, Application.ExecutablePath);
                 DialogResult = DialogResult.OK; Close();
             }
-            catch (System.ComponentModel.Win32Exception cancel)
+            catch (System.ComponentModel.Win32Exception ex)
             {
                 // Error code 1223 is reported as a cancelled permission prompt that can be
                 // retried. Any other Win32 failure shows its own message.
-                status.Text = cancel.NativeErrorCode == 1223 ? "Permiso cancelado. Puedes volver a intentarlo cuando estés listo." : "No se pudo solicitar el permiso de Windows. " + cancel.Message;
+                status.Text = ex.NativeErrorCode == 1223 ? "Permiso cancelado. Puedes volver a intentarlo cuando estés listo." : "No se pudo solicitar el permiso de Windows. " + ex.Message;
             }
             catch (Exception ex) { status.Text = ex.Message; }
             finally
