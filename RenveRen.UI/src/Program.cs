@@ -44,14 +44,14 @@ namespace RenveRen.UI
                 // under another account also counts.
                 using (var update = new Mutex(false, "Global\\Dalrarel.RenveRen.Update"))
                 {
-                    var updating = false;
+                    var ownsUpdateLock = false;
                     try
                     {
                         // WaitOne(0) never blocks, and success means no update holds the lock. An
                         // abandoned mutex is still acquired by this thread, so it counts as owned.
-                        try { updating = update.WaitOne(0); }
-                        catch (AbandonedMutexException) { updating = true; }
-                        if (!updating)
+                        try { ownsUpdateLock = update.WaitOne(0); }
+                        catch (AbandonedMutexException) { ownsUpdateLock = true; }
+                        if (!ownsUpdateLock)
                         {
                             MessageBox.Show("Hay una actualización en curso. Espera a que termine para abrir RenveRen.");
                             return;
@@ -79,7 +79,7 @@ namespace RenveRen.UI
                                 // Clearing the flag keeps the outer finally from releasing it a
                                 // second time, which would throw.
                                 update.ReleaseMutex();
-                                updating = false;
+                                ownsUpdateLock = false;
                                 // MulticajaRuntime.Stop runs before the instance lock is released,
                                 // even when Run throws.
                                 try { Run(args); }
@@ -88,7 +88,7 @@ namespace RenveRen.UI
                             finally { if (owned) instanceLock.ReleaseMutex(); }
                         }
                     }
-                    finally { if (updating) update.ReleaseMutex(); }
+                    finally { if (ownsUpdateLock) update.ReleaseMutex(); }
                 }
             }
             catch (Exception ex) { MostrarError(ex); }
@@ -117,7 +117,7 @@ namespace RenveRen.UI
                 return;
             }
             bool primerInicio = false;
-            bool FirstUse = false;
+            bool wizardSignedIn = false;
             bool FreshInstall = false, AddBranch = false;
             try
             {
@@ -208,7 +208,7 @@ namespace RenveRen.UI
                     if (wizard.ShowDialog() != DialogResult.OK) return;
                     // When the wizard already signed a user in, the first pass of the loop skips
                     // the login form.
-                    FirstUse = wizard.AutenticadoEnEstaInstalacion;
+                    wizardSignedIn = wizard.AutenticadoEnEstaInstalacion;
                 }
                 Services.EjecutarRespaldoAutomatico();
             }
@@ -221,9 +221,9 @@ namespace RenveRen.UI
             // login; any other close ends the app.
             while (true)
             {
-                bool usarPrimero = FirstUse && Services.Session.Autenticado;
-                FirstUse = false; // nunca reutilizar la apertura de configuración al salir
-                if (!usarPrimero)
+                bool skipLogin = wizardSignedIn && Services.Session.Autenticado;
+                wizardSignedIn = false; // nunca reutilizar la apertura de configuración al salir
+                if (!skipLogin)
                 {
                     using (var login = new LoginForm(Services))
                         if (login.ShowDialog() != DialogResult.OK) break;

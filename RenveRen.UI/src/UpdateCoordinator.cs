@@ -33,18 +33,18 @@ namespace RenveRen.UI
         public static void Show(Form owner, AppServices services)
         {
             var administrator = services.Session.TienePermiso("configuracion.editar");
-            var sale = Application.OpenForms.OfType<VentaForm>().FirstOrDefault();
+            var saleForm = Application.OpenForms.OfType<VentaForm>().FirstOrDefault();
             DialogResult result;
             // Installing is offered only to an administrator on an installed copy with a sales
             // window open. The same conditions are checked again before Install.
-            using (var form = new ActualizacionesForm(Client, administrator && !AppPaths.EsPortable && sale != null))
+            using (var form = new ActualizacionesForm(Client, administrator && !AppPaths.EsPortable && saleForm != null))
                 result = form.ShowDialog(owner);
-            sale?.UpdateReviewed(Client.Ready?.Version);
+            saleForm?.UpdateReviewed(Client.Ready?.Version);
             if (result != DialogResult.OK) return;
             if (MulticajaRuntime.Server != null)
             { MessageBox.Show(owner, "Este equipo está atendiendo otras cajas. Programa el cierre de las cajas antes de actualizar el servidor."); return; }
-            if (sale == null || !administrator || AppPaths.EsPortable) return;
-            if (sale.TieneTicketsSinCobrar)
+            if (saleForm == null || !administrator || AppPaths.EsPortable) return;
+            if (saleForm.TieneTicketsSinCobrar)
             { MessageBox.Show(owner, "Termina o guarda como pendientes todos los tickets antes de actualizar.", "Actualizaciones"); return; }
             Install(owner, path => services.Backup.CrearRespaldo(path));
         }

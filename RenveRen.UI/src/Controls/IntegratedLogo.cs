@@ -28,16 +28,16 @@ namespace RenveRen.UI.Controls
                     if (stream != null) using (Image image = Image.FromStream(stream)) return shared = new Bitmap(image);
             }
             catch (System.Exception) { }
-            var text = new Bitmap(System.Math.Max(width, 1), System.Math.Max(height, 1));
-            using (Graphics g = Graphics.FromImage(text))
+            var fallback = new Bitmap(System.Math.Max(width, 1), System.Math.Max(height, 1));
+            using (Graphics g = Graphics.FromImage(fallback))
             using (Font font = AccessStyle.Font(System.Math.Max(height / 3f, 6f), FontStyle.Bold))
             using (Brush brush = new SolidBrush(AccessStyle.Accent))
             using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
             {
                 g.TextRenderingHint = TextRenderingHint.AntiAlias;
-                g.DrawString("RenveRen", font, brush, new RectangleF(0, 0, text.Width, text.Height), format);
+                g.DrawString("RenveRen", font, brush, new RectangleF(0, 0, fallback.Width, fallback.Height), format);
             }
-            return text;
+            return fallback;
         }
     }
 }

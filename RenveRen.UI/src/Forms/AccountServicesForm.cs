@@ -345,18 +345,18 @@ namespace RenveRen.UI.Forms
 
         // A touchable two-column service selector keeps the form compact.
         // Existing CheckBox names remain the automation/accessibility seam.
-        private CheckBox ServiceCard(TableLayoutPanel grid, int column, string text, string name, bool selected)
+        private CheckBox ServiceCard(TableLayoutPanel grid, int index, string text, string name, bool selected)
         {
             // Cards are placed by index: index % 2 is the column and index / 2 the row. Index 3
             // lands in column 1, row 1. The inner margins leave a 10-pixel gutter.
-            Panel card = new Panel { Dock = DockStyle.Fill, Height = 62, Margin = new Padding(column % 2 == 0 ? 0 : 5, 0, column % 2 == 1 ? 0 : 5, 0), BorderStyle = BorderStyle.FixedSingle };
+            Panel card = new Panel { Dock = DockStyle.Fill, Height = 62, Margin = new Padding(index % 2 == 0 ? 0 : 5, 0, index % 2 == 1 ? 0 : 5, 0), BorderStyle = BorderStyle.FixedSingle };
             CheckBox choice = new CheckBox { Name = name, Text = text, AccessibleName = text, Checked = selected, Dock = DockStyle.Fill, Padding = new Padding(9), AutoSize = false, Font = AccessStyle.Font(10, FontStyle.Bold), ForeColor = AccessStyle.Ink };
             Action paint = () => { card.BackColor = choice.Checked ? AccessStyle.Soft : Color.White; choice.BackColor = card.BackColor; };
             // UpdateOptions may set cloud.Checked, which raises this handler again for the cloud
             // card.
             choice.CheckedChanged += (s, e) => { paint(); UpdateOptions(); };
             card.Controls.Add(choice);
-            grid.Controls.Add(card, column % 2, column / 2);
+            grid.Controls.Add(card, index % 2, index / 2);
             paint();
             return choice;
         }
@@ -386,13 +386,13 @@ namespace RenveRen.UI.Forms
             // branch name below is locked whenever it is bound.
             email.ReadOnly = defaults.BoundAccountId != null && !string.IsNullOrEmpty(defaults.BoundEmail);
             if (email.ReadOnly) servicePage.Add(AccessStyle.Copy("Esta sucursal ya está vinculada al dueño indicado. Aquí autorizas sus servicios; el correo y el negocio se conservan.", 9, false));
-            TableLayoutPanel cardsRow = new TableLayoutPanel { ColumnCount = 2, RowCount = 2, Dock = DockStyle.Top, Height = 136, Margin = new Padding(0, 0, 0, 10) };
-            for (int column = 0; column < 2; column++) { cardsRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); cardsRow.RowStyles.Add(new RowStyle(SizeType.Percent, 50)); }
-            servicePage.Add(cardsRow);
-            recovery = ServiceCard(cardsRow, 0, "Recuperar mi acceso", "ServiciosRecuperacion", entryChoices?.Recovery ?? false);
-            cloud = ServiceCard(cardsRow, 1, "Respaldos en la nube", "ServiciosNube", entryChoices?.Cloud ?? defaults.BranchPurpose == "new-branch");
-            reports = ServiceCard(cardsRow, 2, "Informes por correo", "ServiciosInformes", entryChoices?.Reports ?? false);
-            transfers = ServiceCard(cardsRow, 3, "Traspasos entre sucursales", "ServiciosTraspasos", entryChoices?.Transfers ?? (defaults.TransfersConfigured || defaults.BranchPurpose == "new-branch"));
+            TableLayoutPanel cardsGrid = new TableLayoutPanel { ColumnCount = 2, RowCount = 2, Dock = DockStyle.Top, Height = 136, Margin = new Padding(0, 0, 0, 10) };
+            for (int column = 0; column < 2; column++) { cardsGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); cardsGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 50)); }
+            servicePage.Add(cardsGrid);
+            recovery = ServiceCard(cardsGrid, 0, "Recuperar mi acceso", "ServiciosRecuperacion", entryChoices?.Recovery ?? false);
+            cloud = ServiceCard(cardsGrid, 1, "Respaldos en la nube", "ServiciosNube", entryChoices?.Cloud ?? defaults.BranchPurpose == "new-branch");
+            reports = ServiceCard(cardsGrid, 2, "Informes por correo", "ServiciosInformes", entryChoices?.Reports ?? false);
+            transfers = ServiceCard(cardsGrid, 3, "Traspasos entre sucursales", "ServiciosTraspasos", entryChoices?.Transfers ?? (defaults.TransfersConfigured || defaults.BranchPurpose == "new-branch"));
             servicePage.Add(AccessStyle.Copy("Para conectar locales, elige el negocio existente después de verificar tu cuenta. Los traspasos requieren vincular esta principal a nube.", 9, false));
             Label branchModeLabel = AccessStyle.Copy("¿Qué deseas conectar?", 10, true);
             branchModeLabel.Name = "TipoSucursalServiciosEtiqueta";
@@ -667,11 +667,11 @@ namespace RenveRen.UI.Forms
         private async Task Start()
         {
             EmailServicesSetupDraft choices = ReadEntry() ?? throw new ArgumentException("Elige un servicio o selecciona Omitir.");
-            string value = password.Text;
+            string sharedPassword = password.Text;
             string confirmationText = mode == "login" ? null : confirmation.Text;
             // Validation messages are reworded from the backup account to the shared account; the
             // exception stays an ArgumentException so Run shows it.
-            try { CloudAccountValidation.Validate(mode, choices.Email, value, confirmationText); }
+            try { CloudAccountValidation.Validate(mode, choices.Email, sharedPassword, confirmationText); }
             catch (ArgumentException ex) { throw new ArgumentException(ex.Message.Replace("cuenta de respaldos", "cuenta compartida").Replace("contraseña de respaldos", "contraseña compartida")); }
             // Capture the mode and typed secrets before InitializeFlow. It calls UpdateCredentials
             // with the loaded defaults, which recomputes mode and may clear the local password
@@ -697,7 +697,7 @@ namespace RenveRen.UI.Forms
             // A 409 on register means the email already has an account. The pending request is
             // dropped and the login/recovery notice is shown. The rethrow still lets Run report
             // the failure in the status line.
-            try { result = await flow.Start(next, requestedMode, value, confirmationText); }
+            try { result = await flow.Start(next, requestedMode, sharedPassword, confirmationText); }
             catch (CloudRequestException ex) when (requestedMode == "register" && ex.StatusCode == 409)
             {
                 // Creating an account for an existing owner: offer login or
@@ -918,7 +918,7 @@ namespace RenveRen.UI.Forms
                 AccountServicesResult bound = await branchFlow.SelectBusiness(approved, selected.Id, selected.Id == null);
                 if (!IsDisposed && !Disposing) ShowResults(approved, bound);
             }, true, 170);
-            Action selected = () =>
+            Action refreshSummary = () =>
             {
                 BusinessItem item = list.SelectedItem as BusinessItem;
                 summary.Text = item == null ? "Selecciona el negocio para revisar el resumen."
@@ -927,8 +927,8 @@ namespace RenveRen.UI.Forms
             };
             // Picking another business unchecks the confirmation, so the new summary must be
             // confirmed before apply is enabled.
-            list.SelectedIndexChanged += (s, e) => { accept.Checked = false; selected(); };
-            accept.CheckedChanged += (s, e) => selected(); selected();
+            list.SelectedIndexChanged += (s, e) => { accept.Checked = false; refreshSummary(); };
+            accept.CheckedChanged += (s, e) => refreshSummary(); refreshSummary();
             FooterAction("Volver a consultar", "ConsultarNegociosServicios", async () =>
             {
                 AccountServicesResult refreshed = await flow.Retry(approved);

@@ -307,12 +307,12 @@ namespace RenveRen.UI.Forms
                 "SolicitarCodigoNube", async () =>
             {
                 if (!AuthorizeAccount("Solicitar código de cuenta de respaldos")) return;
-                var valid = CloudAccountValidation.Validate(mode, email.Text, password.Text, confirmation?.Text);
-                emailValue = valid;
+                var normalizedEmail = CloudAccountValidation.Validate(mode, email.Text, password.Text, confirmation?.Text);
+                emailValue = normalizedEmail;
                 // The same typed password is sent as both Password and NewPassword, so one request
                 // shape serves register, reset and login.
                 var reply = await remote.Request("shared/account/" + mode, null,
-                    new CloudAuthRequest { Email = valid, Password = password.Text, NewPassword = password.Text });
+                    new CloudAuthRequest { Email = normalizedEmail, Password = password.Text, NewPassword = password.Text });
                 // The reply is accepted only if it is in the challenge state and the operation id
                 // is a 32-digit hex GUID ("N" format). Any other reply never reaches the code
                 // screen.

@@ -52,8 +52,7 @@ namespace RenveRen.UI.Forms
             AgregarRapido(panel, "Exacto", () => SetEfectivo(_total), 58);
             foreach (decimal bill in new[] { 50m, 100m, 200m, 500m })
             {
-                decimal billac = bill;
-                AgregarRapido(panel, "+" + bill.ToString("0"), () => SumarEfectivo(billac), 48);
+                AgregarRapido(panel, "+" + bill.ToString("0"), () => SumarEfectivo(bill), 48);
             }
 
             _lblPagado = new Label { Left = 20, Top = 332, Width = 400, Height = 26, Font = UiTheme.FuenteGrande };
@@ -147,13 +146,13 @@ namespace RenveRen.UI.Forms
             }
 
             decimal tarjetaTransfer = tarjeta + transfer;
-            decimal total = efectivo + tarjetaTransfer;
+            decimal pagado = efectivo + tarjetaTransfer;
             // Cash only has to cover what card and transfer leave unpaid, so change comes from
             // cash alone. A total of 350 with card 100 and cash 300 gives 300 - 250 = 50 change. A
             // negative result is the amount still owed.
             decimal cambio = efectivo - Math.Max(0m, _total - tarjetaTransfer);
 
-            _lblPagado.Text = "Pagado: " + UiTheme.Money(total);
+            _lblPagado.Text = "Pagado: " + UiTheme.Money(pagado);
             // Card and transfer can never give change, so together they may not exceed the total.
             // The 0.0001 margin lets an amount equal to the total pass.
             if (tarjetaTransfer > _total + 0.0001m)
@@ -167,7 +166,7 @@ namespace RenveRen.UI.Forms
             _lblCambio.Text = cambio >= 0 ? "Cambio: " + UiTheme.Money(cambio) : "Falta: " + UiTheme.Money(-cambio);
             _lblCambio.ForeColor = cambio >= 0 ? UiTheme.Acento : UiTheme.Peligro;
             // Enabled only once the sum reaches the total and the total is not negative.
-            _btnAceptar.Enabled = total + 0.0001m >= _total && _total >= 0m;
+            _btnAceptar.Enabled = pagado + 0.0001m >= _total && _total >= 0m;
         }
 
         private void Aceptar()

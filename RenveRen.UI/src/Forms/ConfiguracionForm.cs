@@ -223,7 +223,7 @@ namespace RenveRen.UI.Forms
             _cboImpresora.Items.Add("(ninguna)");
             // Index 0 must stay "(ninguna)", because Cargar, Guardar and ProbarImpresora all treat
             // index 0 as no printer.
-            foreach (string ip in _s.Printer.ListarImpresoras()) _cboImpresora.Items.Add(ip);
+            foreach (string impresora in _s.Printer.ListarImpresoras()) _cboImpresora.Items.Add(impresora);
             var btnProbar = new Button { Text = "Probar", Left = 386, Top = y - 2, Width = 130, Height = 30 };
             UiTheme.EstiloBoton(btnProbar, UiTheme.Acento);
             btnProbar.Height = 30;
@@ -668,7 +668,7 @@ namespace RenveRen.UI.Forms
                     var control = field.Control;
                     Rectangle original = field.Bounds;
                     // Adding 20 moves content inside the card, whose left edge is at 16.
-                    int questionLeft = original.Left + 20;
+                    int fieldLeft = original.Left + 20;
                     int relativeTop = original.Top - section.OriginalTop;
                     // These controls would otherwise show the panel's Fondo color over the white
                     // card that Paint draws. Text boxes and combo boxes keep their own background.
@@ -678,7 +678,7 @@ namespace RenveRen.UI.Forms
                     // zero or negative once scrolled. The title row sits 18 below the card top,
                     // and other rows get 82 extra to clear the title and intro. Example: card top
                     // 18 and a field 32 below the header gives 18 + 32 + 82 = 132 at scroll 0.
-                    control.SetBounds(questionLeft,
+                    control.SetBounds(fieldLeft,
                         top + relativeTop + (relativeTop == 0 ? 18 : 82) + scrollTop,
                         original.Width, original.Height);
                     // Only the section header has relativeTop 0, because Seccion advances y by 32
@@ -862,14 +862,14 @@ namespace RenveRen.UI.Forms
             _txtBalanzaPrefijos.Enabled = modoEtiqueta && _cboBalanzaPrefijoModo.SelectedIndex == 1;
             _btnBalanzaDefault.Enabled = modoEtiqueta;
             // Opción B (serie)
-            bool Modoperfil = activa && modoSerial;
-            _cboBalanzaPerfil.Enabled = Modoperfil;
-            _cboBalanzaPuerto.Enabled = Modoperfil; _cboBalanzaBaud.Enabled = Modoperfil; _cboBalanzaUnidadSerial.Enabled = Modoperfil;
-            _btnBalRefrescar.Enabled = Modoperfil; _btnBalProbar.Enabled = Modoperfil;
+            bool modoSerialActivo = activa && modoSerial;
+            _cboBalanzaPerfil.Enabled = modoSerialActivo;
+            _cboBalanzaPuerto.Enabled = modoSerialActivo; _cboBalanzaBaud.Enabled = modoSerialActivo; _cboBalanzaUnidadSerial.Enabled = modoSerialActivo;
+            _btnBalRefrescar.Enabled = modoSerialActivo; _btnBalProbar.Enabled = modoSerialActivo;
 
             _cboBalanzaModo.Enabled = activa;
             _lblSeccionEtiqueta.ForeColor = modoEtiqueta ? UiTheme.Primario : UiTheme.TextoSuave;
-            _lblSeccionSerial.ForeColor = Modoperfil ? UiTheme.Primario : UiTheme.TextoSuave;
+            _lblSeccionSerial.ForeColor = modoSerialActivo ? UiTheme.Primario : UiTheme.TextoSuave;
         }
 
         private void RefrescarPuertos()

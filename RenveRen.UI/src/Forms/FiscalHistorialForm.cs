@@ -44,8 +44,8 @@ namespace RenveRen.UI.Forms
         private static string Folio(FiscalComprobante comprobante)
         {
             if (!string.IsNullOrWhiteSpace(comprobante.FolioLocal)) return comprobante.FolioLocal;
-            string serie = ((comprobante.Serie ?? "") + (comprobante.Folio ?? "")).Trim();
-            return serie.Length == 0 ? comprobante.Id.ToString() : serie;
+            string serieFolio = ((comprobante.Serie ?? "") + (comprobante.Folio ?? "")).Trim();
+            return serieFolio.Length == 0 ? comprobante.Id.ToString() : serieFolio;
         }
         private static string Legible(string tipo)
         {

@@ -20,7 +20,7 @@ namespace RenveRen.UI.Forms
         /// before the form is on screen.
         /// </summary>
         private readonly Timer _accessTimer = new Timer { Interval = 400 };
-        private readonly Color _lavanda = Color.FromArgb(54, 113, 187);
+        private readonly Color _azulMarca = Color.FromArgb(54, 113, 187);
 
         public LoginForm(AppServices app)
         {
@@ -94,7 +94,7 @@ namespace RenveRen.UI.Forms
                 Dock=DockStyle.Fill, Font=RenveRen.UI.Controls.AccessStyle.Font(11f), ForeColor=Color.FromArgb(79, 82, 105), Margin=Padding.Empty }, 0, 2);
             brand.Controls.Add(new Label { Text="DALRAREL SISTEMAS", Dock=DockStyle.Fill,
                 Font=RenveRen.UI.Controls.AccessStyle.Font(9f, FontStyle.Bold),
-                ForeColor=_lavanda, TextAlign=ContentAlignment.BottomLeft, Margin=Padding.Empty }, 0, 3);
+                ForeColor=_azulMarca, TextAlign=ContentAlignment.BottomLeft, Margin=Padding.Empty }, 0, 3);
             root.Controls.Add(brand, 0, 0);
 
             var card = new TableLayoutPanel { Dock=DockStyle.Fill, ColumnCount=1, RowCount=14,
@@ -142,7 +142,7 @@ namespace RenveRen.UI.Forms
             card.Controls.Add(_lblError, 0, 8);
 
             var entrar = new Button { Name="Entrar", Text="Iniciar sesión", Dock=DockStyle.Fill, Margin=new Padding(0, 0, 0, 4), TabIndex=3 };
-            UiTheme.EstiloBoton(entrar, _lavanda);
+            UiTheme.EstiloBoton(entrar, _azulMarca);
             entrar.Click += (s, e) => Entrar();
             card.Controls.Add(entrar, 0, 9);
 
@@ -192,7 +192,7 @@ namespace RenveRen.UI.Forms
         private LinkLabel Enlace(string texto, int tab)
         {
             return new LinkLabel { Text=texto, AutoSize=true, Anchor=AnchorStyles.None,
-                LinkColor=_lavanda, ActiveLinkColor=Color.FromArgb(38, 86, 151),
+                LinkColor=_azulMarca, ActiveLinkColor=Color.FromArgb(38, 86, 151),
                 LinkBehavior=LinkBehavior.HoverUnderline, Font=RenveRen.UI.Controls.AccessStyle.Font(9f),
                 TabIndex=tab, Margin=new Padding(0, 6, 0, 0) };
         }

@@ -122,16 +122,16 @@ namespace RenveRen.UI.Forms
             await Search(); await UpdateTotal();
         }
         private void RequireSession() { if (userId == 0) throw new InvalidOperationException("Inicia sesión primero."); if (draft.User != 0 && draft.User != userId) throw new InvalidOperationException("El ticket guardado pertenece a otro cajero."); }
-        private void Editable() { RequireSession(); if (draft.Pending != null) throw new InvalidOperationException("Primero recupera el resultado del cobro pendiente."); }
+        private void RequireEditable() { RequireSession(); if (draft.Pending != null) throw new InvalidOperationException("Primero recupera el resultado del cobro pendiente."); }
         private async Task OpenBox()
         {
-            RequireSession(); var amount = Money("Fondo inicial de caja", 0); if (!amount.HasValue) return;
+            RequireSession(); var amount = PromptAmount("Fondo inicial de caja", 0); if (!amount.HasValue) return;
             var r = await Send(new Request { Action = "open", Amount = amount.Value }); box = r.Box.Id; status.Text = "Conectada · Caja abierta";
         }
         private async Task Search() { RequireSession(); var r = await Send(new Request { Action = "search", Search = search.Text }); products.DataSource = r.Products; foreach (DataGridViewColumn column in products.Columns) column.Visible = column.Name == "Nombre" || column.Name == "PrecioVenta" || column.Name == "Existencia"; }
         private async Task Add()
         {
-            Editable(); if (!(products.CurrentRow?.DataBoundItem is Producto p)) return;
+            RequireEditable(); if (!(products.CurrentRow?.DataBoundItem is Producto p)) return;
             decimal amount = quantity.Value;
             if (string.Equals(p.Unidad, "granel", StringComparison.OrdinalIgnoreCase))
             {
@@ -161,7 +161,7 @@ namespace RenveRen.UI.Forms
         /// When the cart becomes empty, the shared link and discount are dropped, so an emptied
         /// ticket can be shared again as new.
         /// </summary>
-        private async Task Remove() { Editable(); if (cart.CurrentRow?.DataBoundItem is VentaLinea line) draft.Lines.Remove(line); if (draft.Lines.Count == 0) { draft.SharedId=null; draft.Discount=0; } Save(); RefreshCart(); await UpdateTotal(); }
+        private async Task Remove() { RequireEditable(); if (cart.CurrentRow?.DataBoundItem is VentaLinea line) draft.Lines.Remove(line); if (draft.Lines.Count == 0) { draft.SharedId=null; draft.Discount=0; } Save(); RefreshCart(); await UpdateTotal(); }
         /// <summary>
         /// The grid is bound to a copy of the list holding the same VentaLinea objects. That lets
         /// Remove delete the selected row's object from draft.Lines. This label shows a local
@@ -274,7 +274,7 @@ namespace RenveRen.UI.Forms
         {
             // A shared ticket is loaded only into an empty cart, so no unsaved lines are
             // overwritten.
-            Editable(); if (draft.Lines.Count > 0) throw new InvalidOperationException("Termina o suspende el ticket actual antes de recuperar otro.");
+            RequireEditable(); if (draft.Lines.Count > 0) throw new InvalidOperationException("Termina o suspende el ticket actual antes de recuperar otro.");
             var list = await Send(new Request { Action = "pending-list" });
             var form = new Form { Text = "Tickets compartidos", Size = new Size(760, 450), StartPosition = FormStartPosition.CenterParent };
             using (form) {
@@ -296,7 +296,7 @@ namespace RenveRen.UI.Forms
             // only after the server accepts the close.
             RequireSession(); if (draft.Lines.Count > 0 || draft.Pending != null) throw new InvalidOperationException("Termina el ticket antes de hacer corte.");
             var summary = await Send(new Request { Action = "summary", Box = box });
-            var counted = Money("Corte · Efectivo esperado " + summary.Summary.EfectivoEsperado.ToString("C2"), 0); if (!counted.HasValue) return;
+            var counted = PromptAmount("Corte · Efectivo esperado " + summary.Summary.EfectivoEsperado.ToString("C2"), 0); if (!counted.HasValue) return;
             await Send(new Request { Action = "close", Box = box, Amount = counted.Value }); box = 0; status.Text = "Corte guardado · Caja cerrada";
         }
         private async Task Poll()
@@ -314,7 +314,7 @@ namespace RenveRen.UI.Forms
         /// <summary>
         /// Returns null when cancelled. Amounts range from 0 to 99999999 with two decimals.
         /// </summary>
-        private decimal? Money(string title, decimal value)
+        private decimal? PromptAmount(string title, decimal value)
         {
             var form = new Form { Text = title, ClientSize = new Size(490, 140), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false };
             using (form) {

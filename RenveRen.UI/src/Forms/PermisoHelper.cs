@@ -31,8 +31,8 @@ namespace RenveRen.UI.Forms
                 if (f.ShowDialog(owner) != DialogResult.OK) return false;
                 // The PIN is matched against this specific permission; null covers both a wrong
                 // PIN and a PIN whose owner lacks the permission.
-                var auto = s.Auth.AutorizarPorPin(f.Pin, permisoClave);
-                if (auto == null)
+                var autorizador = s.Auth.AutorizarPorPin(f.Pin, permisoClave);
+                if (autorizador == null)
                 {
                     MessageBox.Show("PIN incorrecto o sin permiso para esta acción.", "RenveRen",
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -40,8 +40,8 @@ namespace RenveRen.UI.Forms
                 }
                 // The entry is stored under the authorizing user's Id, so the description must
                 // carry the authorizer's name.
-                s.Auditoria.Registrar(auto.Id, "autorizacion", null, null,
-                    accionDescripcion + " (autorizó " + auto.NombreUsuario + ")");
+                s.Auditoria.Registrar(autorizador.Id, "autorizacion", null, null,
+                    accionDescripcion + " (autorizó " + autorizador.NombreUsuario + ")");
                 return true;
             }
         }

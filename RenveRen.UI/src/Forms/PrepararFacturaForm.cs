@@ -213,11 +213,11 @@ namespace RenveRen.UI.Forms
             }
             if (conceptosIncompletos.Count > 0)
             {
-                string primero = string.Join("; ", conceptosIncompletos.Take(3).Select(x =>
+                string primeros = string.Join("; ", conceptosIncompletos.Take(3).Select(x =>
                     (string.IsNullOrWhiteSpace(x.Detalle.Descripcion) ? "Concepto" : x.Detalle.Descripcion) + ": " + x.Faltantes));
                 // At most three concepts are named. For example, five incomplete concepts list
                 // three and end with "; y 2 más."
-                _estado.Text = "La fotografía fiscal de este ticket está incompleta. " + primero + (conceptosIncompletos.Count > 3 ? "; y " + (conceptosIncompletos.Count - 3) + " más." : ".");
+                _estado.Text = "La fotografía fiscal de este ticket está incompleta. " + primeros + (conceptosIncompletos.Count > 3 ? "; y " + (conceptosIncompletos.Count - 3) + " más." : ".");
                 _estado.ForeColor = UiTheme.Advertencia;
                 _preparar.Enabled = false;
                 return;

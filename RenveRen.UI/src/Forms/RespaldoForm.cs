@@ -341,13 +341,13 @@ namespace RenveRen.UI.Forms
             // Candidate folders: the chosen one, its automaticos subfolder, and
             // respaldos-completos under the data directory. Distinct is case-insensitive, matching
             // Windows paths.
-            foreach (string extra in new[] { Folder(), Path.Combine(Folder(), "automaticos"), Path.Combine(AppPaths.DataDirectory, "respaldos-completos") }.Distinct(StringComparer.OrdinalIgnoreCase))
-                if (Directory.Exists(extra))
+            foreach (string carpeta in new[] { Folder(), Path.Combine(Folder(), "automaticos"), Path.Combine(AppPaths.DataDirectory, "respaldos-completos") }.Distinct(StringComparer.OrdinalIgnoreCase))
+                if (Directory.Exists(carpeta))
                 {
-                    localFiles.AddRange(new DirectoryInfo(extra).GetFiles("renveren_completo_*.zip"));
+                    localFiles.AddRange(new DirectoryInfo(carpeta).GetFiles("renveren_completo_*.zip"));
                     // The chosen folder's .DB copies were already listed above, so ListarRespaldos
                     // is called only for the other folders.
-                    if(!string.Equals(extra,Folder(),StringComparison.OrdinalIgnoreCase)) localFiles.AddRange(_s.Backup.ListarRespaldos(extra));
+                    if(!string.Equals(carpeta,Folder(),StringComparison.OrdinalIgnoreCase)) localFiles.AddRange(_s.Backup.ListarRespaldos(carpeta));
                 }
             // The same file reached through two folders is kept once. The newest write time comes
             // first.

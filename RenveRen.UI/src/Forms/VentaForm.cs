@@ -375,7 +375,7 @@ namespace RenveRen.UI.Forms
         private void Nav(string icono, string texto, Action accion)
         {
             // Spaces are removed from the control name: "Nuevo Ticket" becomes "Menu_NuevoTicket".
-            Button b = new Button { Name = "Menu_" + texto.Replace(" ", ""), Width = SidebarExpandido - 20, Text = icono + "  " + texto, AccessibleName = texto };
+            Button b = new Button { Name = "Menu_" + texto.Replace(" ", ""), Width = BotonNavExpandido, Text = icono + "  " + texto, AccessibleName = texto };
             UiTheme.EstiloBotonSidebar(b);
             b.Click += (a, e) => accion();
             _navToolTip.SetToolTip(b, texto);
@@ -614,10 +614,10 @@ namespace RenveRen.UI.Forms
             {
                 // The serial port is released while the configuration form is open. The finally
                 // block reopens it, rereading the balanza.* settings, even if the dialog throws.
-                bool suspenderScale = f is ConfiguracionForm;
-                if (suspenderScale) DetenerBascula();
+                bool suspenderBascula = f is ConfiguracionForm;
+                if (suspenderBascula) DetenerBascula();
                 try { f.ShowDialog(this); }
-                finally { if (suspenderScale) IniciarBascula(); }
+                finally { if (suspenderBascula) IniciarBascula(); }
             }
             PostOverlay();
         }
@@ -800,11 +800,11 @@ namespace RenveRen.UI.Forms
 
         private void MostrarNotificaciones()
         {
-            List<Producto> fal = _s.Productos.ListarBajoStock();
+            List<Producto> bajoStock = _s.Productos.ListarBajoStock();
             string[] avisos = AvisosRespaldo();
-            if (fal.Count == 0 && avisos.Length == 0) { MessageBox.Show("No hay avisos pendientes.", "Notificaciones"); return; }
+            if (bajoStock.Count == 0 && avisos.Length == 0) { MessageBox.Show("No hay avisos pendientes.", "Notificaciones"); return; }
             System.Text.StringBuilder sb = new System.Text.StringBuilder("Productos con inventario bajo:\n\n");
-            foreach (Producto p in fal) sb.AppendLine("• " + p.Nombre + "  (existencia " + p.Existencia.ToString("0.###") + ")");
+            foreach (Producto p in bajoStock) sb.AppendLine("• " + p.Nombre + "  (existencia " + p.Existencia.ToString("0.###") + ")");
             foreach (string avisoItem in avisos) sb.AppendLine("\n• " + avisoItem);
             MessageBox.Show(sb.ToString(), "Notificaciones", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
@@ -907,7 +907,7 @@ namespace RenveRen.UI.Forms
                     if (f.ShowDialog(this) == DialogResult.OK && f.Seleccionado != null) p = f.Seleccionado;
             }
 
-            if (p != null) AgregarProducto(p, r.EsBalanza ? r.Cantidad : (decimal?)null);
+            if (p != null) AgregarProducto(p, r.EsBalanza ? r.Cantidad : null);
             _txtBusqueda.Focus();
         }
 
@@ -1144,7 +1144,6 @@ namespace RenveRen.UI.Forms
             // clear the rows being filled.
             _grid.CellValueChanged -= Grid_CellValueChanged;
             _grid.Rows.Clear();
-            decimal unidades = 0m;
             foreach (VentaLinea l in Carrito)
             {
                 string nombre = l.Nombre;
@@ -1161,7 +1160,6 @@ namespace RenveRen.UI.Forms
                 // Mayoreo highlighting takes precedence over promotion highlighting.
                 if (l.Mayoreo) _grid.Rows[idx].Cells["Precio"].Style.ForeColor = UiTheme.Exito;
                 else if (l.EsPromocion || l.PromocionId != null) _grid.Rows[idx].Cells["Producto"].Style.ForeColor = UiTheme.Advertencia;
-                unidades += l.Cantidad;
             }
             _grid.CellValueChanged += Grid_CellValueChanged;
 

@@ -85,17 +85,17 @@ namespace RenveRen.UI.Transfers
         /// Maps each selection to one send item in the same order, with no checks. A null list
         /// throws from Select.
         /// </summary>
-        private static List<TransferSendItem> Send(List<TransferSendSelection> lines)
+        private static List<TransferSendItem> ToSendItems(List<TransferSendSelection> lines)
         {
             return lines.Select(x => new TransferSendItem { ProductId = x.ProductId, Quantity = x.Quantity }).ToList();
         }
         public Task<TransferDocument> DispatchAsync(string branch, List<TransferSendSelection> lines, string note, string operationId)
         {
-            return services.Traspasos.DespacharAsync(branch, Send(lines), note, operationId);
+            return services.Traspasos.DespacharAsync(branch, ToSendItems(lines), note, operationId);
         }
         public TransferDocument SaveDraft(string branch, List<TransferSendSelection> lines, string note, string operationId)
         {
-            return services.Traspasos.GuardarBorrador(branch, Send(lines), note, operationId);
+            return services.Traspasos.GuardarBorrador(branch, ToSendItems(lines), note, operationId);
         }
         public async Task DispatchDraftAsync(string id) { await services.Traspasos.DespacharBorradorAsync(id); }
         public void CancelDraft(string id) { services.Traspasos.CancelarBorrador(id); }

@@ -152,8 +152,8 @@ namespace RenveRen.UI.Transfers
             {
                 // Does nothing unless the workspace also exposes branches; SetActions keeps the
                 // button disabled in that case too.
-                if (workspace is ITransferBranchWorkspace branches)
-                    using (var form = new MisSucursalesForm(branches, null, false, true))
+                if (workspace is ITransferBranchWorkspace branchWorkspace)
+                    using (var form = new MisSucursalesForm(branchWorkspace, null, false, true))
                         form.ShowDialog(this);
             }, 165);
             actions.Controls.AddRange(new Control[]
@@ -437,8 +437,8 @@ namespace RenveRen.UI.Transfers
         {
             var doc = Selected();
             if (!(doc != null && workspace is ITransferReturnWorkspace returns)) return;
-            var rows = await returns.ReturnOptionsAsync(doc.Id);
-            using (var form = new TransferReturnForm(returns, rows, null))
+            var options = await returns.ReturnOptionsAsync(doc.Id);
+            using (var form = new TransferReturnForm(returns, options, null))
                 if (form.ShowDialog(this) == DialogResult.OK) RefreshLocal();
         }
 
