@@ -14,8 +14,8 @@ namespace RenveRen.App
     public static class DemoSeeder
     {
         /// <summary>
-        /// Eight background colours. P and G pick one with color % Paleta.Length, so an index of 9
-        /// would give the second colour.
+        /// Eight background colours. CrearPieza and CrearGranel pick one with color % Paleta.Length, so an
+        /// index of 9 would give the second colour.
         /// </summary>
         private static readonly Color[] Paleta = { Color.FromArgb(45, 125, 210), Color.FromArgb(231, 76, 60),
             Color.FromArgb(39, 174, 96), Color.FromArgb(155, 89, 182), Color.FromArgb(243, 156, 18),
@@ -50,22 +50,22 @@ namespace RenveRen.App
             int lacteos = s.Productos.CrearCategoria("Cremería");
 
             // Productos empacados (piezas).
-            int coca = P(s, "7501055300006", "C1", "Coca-Cola 600ml", bebidas, 12m, 18m, 16m, 48m, 12m, 0);
-            P(s, "7501055363001", "A1", "Agua Ciel 1L", bebidas, 8m, 13m, 11m, 36m, 10m, 0);
-            P(s, "7501000910007", "B1", "Sabritas 45g", botanas, 14m, 20m, 18m, 30m, 10m, 1);
-            P(s, "7501011158092", "B2", "Doritos 62g", botanas, 16m, 23m, 21m, 24m, 8m, 1);
-            P(s, "7501008023014", "S1", "Sopa Maruchan", abarrotes, 9m, 14m, 12m, 40m, 10m, 2);
+            int coca = CrearPieza(s, "7501055300006", "C1", "Coca-Cola 600ml", bebidas, 12m, 18m, 16m, 48m, 12m, 0);
+            CrearPieza(s, "7501055363001", "A1", "Agua Ciel 1L", bebidas, 8m, 13m, 11m, 36m, 10m, 0);
+            CrearPieza(s, "7501000910007", "B1", "Sabritas 45g", botanas, 14m, 20m, 18m, 30m, 10m, 1);
+            CrearPieza(s, "7501011158092", "B2", "Doritos 62g", botanas, 16m, 23m, 21m, 24m, 8m, 1);
+            CrearPieza(s, "7501008023014", "S1", "Sopa Maruchan", abarrotes, 9m, 14m, 12m, 40m, 10m, 2);
             // A null wholesale price leaves PrecioMayoreo empty for that product.
-            P(s, "7501020514054", "D1", "Gansito Marinela", dulces, 11m, 16m, null, 25m, 8m, 4);
-            P(s, "7502211000016", "D2", "Paleta Payaso", dulces, 7m, 12m, null, 30m, 10m, 4);
-            P(s, "7501035911167", "L1", "Jabón Zote 200g", limpieza, 16m, 24m, null, 20m, 5m, 3);
-            P(s, "7501025401047", "L2", "Cloralex 950ml", limpieza, 18m, 27m, 25m, 16m, 5m, 3);
-            P(s, "7501030459408", "LE1", "Leche Lala 1L", lacteos, 18m, 26m, 24m, 18m, 6m, 5);
-            P(s, "7506306200012", "PAN", "Pan Bimbo Grande", abarrotes, 32m, 45m, null, 12m, 4m, 2);
+            CrearPieza(s, "7501020514054", "D1", "Gansito Marinela", dulces, 11m, 16m, null, 25m, 8m, 4);
+            CrearPieza(s, "7502211000016", "D2", "Paleta Payaso", dulces, 7m, 12m, null, 30m, 10m, 4);
+            CrearPieza(s, "7501035911167", "L1", "Jabón Zote 200g", limpieza, 16m, 24m, null, 20m, 5m, 3);
+            CrearPieza(s, "7501025401047", "L2", "Cloralex 950ml", limpieza, 18m, 27m, 25m, 16m, 5m, 3);
+            CrearPieza(s, "7501030459408", "LE1", "Leche Lala 1L", lacteos, 18m, 26m, 24m, 18m, 6m, 5);
+            CrearPieza(s, "7506306200012", "PAN", "Pan Bimbo Grande", abarrotes, 32m, 45m, null, 12m, 4m, 2);
 
             // Productos a granel. Sin código de barras.
-            G(s, "10001", "Huevo (kg)", lacteos, 30m, 42m, 30m, 5m, 5);
-            G(s, "10002", "Jamón de pavo (kg)", lacteos, 70m, 95m, 8m, 2m, 6);
+            CrearGranel(s, "10001", "Huevo (kg)", lacteos, 30m, 42m, 30m, 5m, 5);
+            CrearGranel(s, "10002", "Jamón de pavo (kg)", lacteos, 70m, 95m, 8m, 2m, 6);
 
             // Proveedor de muestra
             s.Proveedores.Crear(new Proveedor
@@ -91,7 +91,7 @@ namespace RenveRen.App
         }
 
         // codigo se usa como CÓDIGO DE BARRAS (código de proveedor del empaque); la clave del negocio es interna.
-        private static int P(AppServices s, string codigo, string clave, string nombre, int categoria,
+        private static int CrearPieza(AppServices s, string codigo, string clave, string nombre, int categoria,
             decimal costo, decimal precio, decimal? mayoreo, decimal existencia, decimal minimo, int color)
         {
             return s.Productos.Crear(new Producto
@@ -110,7 +110,7 @@ namespace RenveRen.App
             });
         }
 
-        private static void G(AppServices s, string clave, string nombre, int categoria,
+        private static void CrearGranel(AppServices s, string clave, string nombre, int categoria,
             decimal costo, decimal precio, decimal existencia, decimal minimo, int color)
         {
             s.Productos.Crear(new Producto

@@ -180,11 +180,11 @@ namespace RenveRen.Printing
                         // Bytes 4-5 and 6-7 are little-endian. The payload must be exactly
                         // width*height bytes, so width counts bytes per row. 48 and 72 bytes are
                         // 384 and 576 dots.
-                        int wPx = raw[4] + (raw[5] << 8);
+                        int anchoBytes = raw[4] + (raw[5] << 8);
                         int hPx = raw[6] + (raw[7] << 8);
-                        int maxPx = d.AnchoMm == 58 ? 48 : 72;
-                        if (wPx > 0 && wPx <= maxPx && hPx > 0 && hPx <= 240 &&
-                            raw.Length == 8 + wPx * hPx)
+                        int maxAnchoBytes = d.AnchoMm == 58 ? 48 : 72;
+                        if (anchoBytes > 0 && anchoBytes <= maxAnchoBytes && hPx > 0 && hPx <= 240 &&
+                            raw.Length == 8 + anchoBytes * hPx)
                         {
                             Cmd(raw);
                             Texto(""); // separación tras la imagen

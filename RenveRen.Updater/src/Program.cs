@@ -15,24 +15,23 @@ namespace RenveRen.Updater
             // Arguments are the till's process id, the path to RenveRen.exe, the update folder
             // and a GUID in "N" form (32 hex digits, no hyphens) that names the ready file.
             if (args.Length != 4) return;
-            var root = Path.GetFullPath(args[1]);
+            var exePath = Path.GetFullPath(args[1]);
             var updateDir = Path.GetFullPath(args[2]);
             var ready = Path.Combine(updateDir, "ready-" + args[3]);
-            Guid _;
-            if (!Guid.TryParseExact(args[3], "N", out _) || Path.GetFileName(root) != "RenveRen.exe" || !File.Exists(root))
+            if (!Guid.TryParseExact(args[3], "N", out _) || Path.GetFileName(exePath) != "RenveRen.exe" || !File.Exists(exePath))
                 return;
             var started = false;
-            using (var serialized = new Mutex(false, @"Global\Dalrarel.RenveRen.Update"))
+            using (var updateLock = new Mutex(false, @"Global\Dalrarel.RenveRen.Update"))
             {
-                var ownsRequest = false;
+                var ownsUpdateLock = false;
                 try
                 {
                     // An abandoned mutex means the last holder died, and ownership passes to this
                     // process.
-                    try { ownsRequest = serialized.WaitOne(0); }
-                    catch (AbandonedMutexException) { ownsRequest = true; }
-                    if (!ownsRequest) throw new IOException("Ya hay otra actualización en curso.");
-                    var current = Version.Parse(FileVersionInfo.GetVersionInfo(root).FileVersion);
+                    try { ownsUpdateLock = updateLock.WaitOne(0); }
+                    catch (AbandonedMutexException) { ownsUpdateLock = true; }
+                    if (!ownsUpdateLock) throw new IOException("Ya hay otra actualización en curso.");
+                    var current = Version.Parse(FileVersionInfo.GetVersionInfo(exePath).FileVersion);
                     var manifest = UpdateTrust.Verify(File.ReadAllBytes(Path.Combine(updateDir, "release.json")), null);
                     UpdateTrust.RequireUpgrade(manifest, current);
                     var installer = Path.Combine(updateDir, "RenveRen-Setup-" + manifest.Version + ".exe");
@@ -53,15 +52,15 @@ namespace RenveRen.Updater
                     try { if (operationalWindows.Length != 0) throw new IOException("Hay otra ventana de RenveRen abierta. No se instalará mientras esté en uso."); }
                     finally { foreach (var process in operationalWindows) process.Dispose(); }
 
-                    using (var database = new Mutex(false, @"Global\Dalrarel.RenveRen.POS"))
+                    using (var instanceLock = new Mutex(false, @"Global\Dalrarel.RenveRen.POS"))
                     {
-                        var databaseOpen = false;
+                        var noOtherInstance = false;
                         // The mutex is released at once. Taking it only proves no other session
                         // holds it.
-                        try { databaseOpen = database.WaitOne(0); }
-                        catch (AbandonedMutexException) { databaseOpen = true; }
-                        if (!databaseOpen) throw new IOException("Otra sesión tiene abierto RenveRen. Ciérrala antes de actualizar.");
-                        database.ReleaseMutex();
+                        try { noOtherInstance = instanceLock.WaitOne(0); }
+                        catch (AbandonedMutexException) { noOtherInstance = true; }
+                        if (!noOtherInstance) throw new IOException("Otra sesión tiene abierto RenveRen. Ciérrala antes de actualizar.");
+                        instanceLock.ReleaseMutex();
                     }
                     using (new FileStream(installer, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
@@ -73,7 +72,7 @@ namespace RenveRen.Updater
                         {
                             UseShellExecute = true,
                             Verb = "runas",
-                            Arguments = "/SP- /SILENT /NORESTART /SUPPRESSMSGBOXES /CLOSEAPPLICATIONS /LOGCLOSEAPPLICATIONS /NORESTARTAPPLICATIONS /DIR=\"" + Path.GetDirectoryName(root) + "\" /LOG=\"" + Path.Combine(updateDir, "instalacion.log") + "\""
+                            Arguments = "/SP- /SILENT /NORESTART /SUPPRESSMSGBOXES /CLOSEAPPLICATIONS /LOGCLOSEAPPLICATIONS /NORESTARTAPPLICATIONS /DIR=\"" + Path.GetDirectoryName(exePath) + "\" /LOG=\"" + Path.Combine(updateDir, "instalacion.log") + "\""
                         };
                         using (var setup = Process.Start(startInfo))
                         {
@@ -81,18 +80,18 @@ namespace RenveRen.Updater
                         }
                     }
                     // The file version must now be at least the manifest's version.
-                    if (Version.Parse(FileVersionInfo.GetVersionInfo(root).FileVersion) < new Version(manifest.Version))
+                    if (Version.Parse(FileVersionInfo.GetVersionInfo(exePath).FileVersion) < new Version(manifest.Version))
                         throw new IOException("No se pudo confirmar la nueva versión instalada.");
                 }
-                catch (Exception info)
+                catch (Exception ex)
                 {
-                    MessageBox.Show("No se completó la actualización.\n\n" + info.Message + "\n\nEl respaldo previo se conserva. Si el sistema no abre, contacta a soporte; no restaures datos antiguos mientras haya ventas nuevas.", "RenveRen — Actualizaciones", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show("No se completó la actualización.\n\n" + ex.Message + "\n\nEl respaldo previo se conserva. Si el sistema no abre, contacta a soporte; no restaures datos antiguos mientras haya ventas nuevas.", "RenveRen — Actualizaciones", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
-                finally { if (ownsRequest) serialized.ReleaseMutex(); }
+                finally { if (ownsUpdateLock) updateLock.ReleaseMutex(); }
             }
             if (!started) return;
-            try { Process.Start(new ProcessStartInfo(root) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(root) }); }
-            catch (Exception startup) { MessageBox.Show("Abre RenveRen desde su acceso directo.\n" + startup.Message); }
+            try { Process.Start(new ProcessStartInfo(exePath) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(exePath) }); }
+            catch (Exception ex) { MessageBox.Show("Abre RenveRen desde su acceso directo.\n" + ex.Message); }
         }
     }
 }

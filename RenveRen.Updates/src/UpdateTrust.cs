@@ -51,8 +51,7 @@ namespace RenveRen.Updates
             UpdateManifest m;
             try { m = Read<UpdateManifest>(manifest); }
             catch (Exception) { throw new InvalidDataException("El manifiesto de la actualización no es válido."); }
-            Version parsed;
-            if (m == null || !System.Version.TryParse(m.Version, out parsed) || m.InstallerSize <= 0 || m.InstallerSize > MaxInstaller
+            if (m == null || !System.Version.TryParse(m.Version, out _) || m.InstallerSize <= 0 || m.InstallerSize > MaxInstaller
                 || m.InstallerSha256 == null || m.InstallerSha256.Length != 64 || !m.InstallerSha256.All(Uri.IsHexDigit))
                 throw new InvalidDataException("El manifiesto de la actualización no es válido.");
             if (versionEsperada != null && m.Version != versionEsperada)

@@ -395,12 +395,12 @@ namespace RenveRen.App.Multicaja
                 using (var rsa = RSA.Create())
                 {
                     rsa.KeySize = 3072;
-                    var created = new CertificateRequest("CN=RenveRen", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                    created.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
-                    created.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
+                    var request = new CertificateRequest("CN=RenveRen", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
+                    request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
                     // Validity starts five minutes in the past so small clock differences do not
                     // make a fresh certificate look not-yet-valid. It expires after five years.
-                    using (var cert = created.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(5)))
+                    using (var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(5)))
                     {
                         // The PFX includes the private key and is stored only in DPAPI-protected
                         // form.
