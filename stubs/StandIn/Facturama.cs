@@ -135,7 +135,7 @@ public static class Facturama
 
     static IResult Error(int status, string message, Dictionary<string, string[]> modelState = null) => Ok(new { Message = message, ModelState = modelState }, status);
 
-    static string Stamp(DateTime time) => time.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
+    static string FormatDate(DateTime time) => time.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
 
     static IResult TaxEntity(string env, Profile p)
     {
@@ -175,7 +175,7 @@ public static class Facturama
             {
                 Id = AccessTokens.RandomCode(18), Uuid = Guid.NewGuid().ToString("D").ToUpperInvariant(), Serie = r.Serie,
                 Folio = r.Folio ?? (store.Values.Where(x => x.Serie == r.Serie).Select(x => long.TryParse(x.Folio, out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1).ToString(CultureInfo.InvariantCulture),
-                OrderNumber = r.OrderNumber, Date = Stamp(now), StampDate = Stamp(now), Status = "active",
+                OrderNumber = r.OrderNumber, Date = FormatDate(now), StampDate = FormatDate(now), Status = "active",
                 Subtotal = Sum(i => i.Subtotal), Discount = Sum(i => i.Discount), Total = Sum(i => i.Total),
                 IssuerRfc = p.Rfc, IssuerName = p.TaxName, IssuerRegime = p.FiscalRegime, Request = r
             };
@@ -233,17 +233,17 @@ public static class Facturama
         if (c.Cancellation == null)
         {
             var now = DateTime.Now;
-            var acuse = new XElement("Acuse", new XAttribute("Fecha", Stamp(now)), new XAttribute("RfcEmisor", c.IssuerRfc),
+            var acuse = new XElement("Acuse", new XAttribute("Fecha", FormatDate(now)), new XAttribute("RfcEmisor", c.IssuerRfc),
                 new XElement("Folios", new XElement("UUID", c.Uuid), new XElement("EstatusUUID", "201"), new XElement("Motivo", motive),
                     string.IsNullOrEmpty(replacement) ? null : new XElement("FolioSustitucion", replacement.ToUpperInvariant())),
                 new XElement("EstatusCancelacion", "Cancelado sin aceptación"));
-            c.Cancellation = new Cancellation { Motive = motive, UuidReplacement = replacement, RequestDate = Stamp(now), ResponseDate = Stamp(now),
-                ExpirationDate = Stamp(now.AddDays(3)), Acuse = Convert.ToBase64String(Encoding.UTF8.GetBytes(acuse.ToString(SaveOptions.DisableFormatting))) };
+            c.Cancellation = new Cancellation { Motive = motive, UuidReplacement = replacement, RequestDate = FormatDate(now), ResponseDate = FormatDate(now),
+                ExpirationDate = FormatDate(now.AddDays(3)), Acuse = Convert.ToBase64String(Encoding.UTF8.GetBytes(acuse.ToString(SaveOptions.DisableFormatting))) };
             c.Status = "canceled";
             Save(env, c);
         }
-        var k = c.Cancellation;
-        return Ok(new { Status = "canceled", c.Uuid, k.RequestDate, k.ResponseDate, k.ExpirationDate, AcuseXmlBase64 = k.Acuse });
+        var cancellation = c.Cancellation;
+        return Ok(new { Status = "canceled", c.Uuid, cancellation.RequestDate, cancellation.ResponseDate, cancellation.ExpirationDate, AcuseXmlBase64 = cancellation.Acuse });
     }
 
     static IResult Mail(HttpContext http, string env, Cfdi c)
