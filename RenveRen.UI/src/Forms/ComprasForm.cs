@@ -108,13 +108,13 @@ namespace RenveRen.UI.Forms
 
         private void VerDetalle()
         {
-            int idx = _grid.CurrentRow.Index;
-            // Each row keeps its purchase in Tag, so a sorted grid still picks the one shown. The
-            // bounds check covers an index with no matching entry.
-            if (idx < 0 || idx >= _datos.Count) return;
+            // Each row keeps its purchase in Tag, so a sorted grid still picks the one shown. A row
+            // without one shows nothing.
+            var fila = _grid.CurrentRow.Tag as Compra;
+            if (fila == null) return;
             // The purchase is reloaded by Id to list its line items. Nothing is shown if the
             // lookup returns null.
-            Compra c = _s.Compras.ObtenerPorId(((Compra)_grid.Rows[idx].Tag).Id);
+            Compra c = _s.Compras.ObtenerPorId(fila.Id);
             if (c == null) return;
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("Compra #" + c.Id + "   " + c.Fecha.ToString("dd/MM/yyyy HH:mm"));

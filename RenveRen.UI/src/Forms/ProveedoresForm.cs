@@ -72,10 +72,9 @@ namespace RenveRen.UI.Forms
         private Proveedor Sel()
         {
             if (_grid.CurrentRow == null) return null;
-            int i = _grid.CurrentRow.Index;
             // A row without a supplier in its Tag returns null, so callers treat it like having
             // nothing selected.
-            return i >= 0 ? _grid.CurrentRow.Tag as Proveedor : null;
+            return _grid.CurrentRow.Tag as Proveedor;
         }
 
         private void Nuevo()

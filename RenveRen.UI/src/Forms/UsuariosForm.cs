@@ -171,7 +171,6 @@ namespace RenveRen.UI.Forms
         {
             if (_grid.CurrentRow == null) return null;
             // The user is read from the row's Tag, so it stays correct after the grid is sorted.
-            int idx = _grid.CurrentRow.Index; if (idx < 0 || idx >= _datos.Count) return null;
             return _grid.CurrentRow.Tag as Usuario;
         }
 
