@@ -186,12 +186,17 @@ namespace RenveRen.Tests
             Assert.Equal(new[] { "preparado", "timbrado", "conciliado", "correo_enviado" }, T.S.Fiscal.Eventos(timbrado.Id).Select(e => e.Tipo));
         }
 
-        [Fact]
-        public async Task EmisionSinRespuestaQuedaPorConfirmarYSeConciliaPorNumeroDeOrden()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task EmisionSinRespuestaQuedaPorConfirmarYSeConciliaPorNumeroDeOrden(bool respuestaExtensa)
         {
             var venta = Vender(ProductoSat(10m)); var cliente = ClienteFiscal();
             var comprobante = T.S.Fiscal.PrepararFactura(venta.Id, cliente, T.Admin.Id);
-            using (var cortada = Pac(handler: new RespuestaPerdida())) await T.S.Fiscal.ProcesarPendientesAsync(cortada, "emitir", 20);
+            // A stamped answer over the size limit leaves the CFDI as uncertain as a lost one.
+            using (var cortada = respuestaExtensa
+                ? new ProveedorFacturama(new ConfiguracionFacturama { Ambiente = AmbienteFiscal.Pruebas, Usuario = "demo", Contrasena = "demo1234", MaximoBytesRespuesta = 1024 }, new RespuestaExtensa())
+                : Pac(handler: new RespuestaPerdida())) await T.S.Fiscal.ProcesarPendientesAsync(cortada, "emitir", 20);
             var incierto = T.S.Fiscal.Obtener(comprobante.Id);
             Assert.Equal("resultado_por_confirmar", incierto.Estado);
             Assert.Null(incierto.Uuid);
@@ -261,6 +266,19 @@ namespace RenveRen.Tests
             {
                 var respuesta = await base.SendAsync(request, cancellationToken);
                 if (request.Method == HttpMethod.Post) throw new HttpRequestException("Se perdió la conexión con el PAC.");
+                return respuesta;
+            }
+        }
+
+        private sealed class RespuestaExtensa : DelegatingHandler
+        {
+            public RespuestaExtensa() : base(new HttpClientHandler { AllowAutoRedirect = false }) { }
+
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                var respuesta = await base.SendAsync(request, cancellationToken);
+                if (request.Method == HttpMethod.Post)
+                    respuesta.Content = new StringContent(await respuesta.Content.ReadAsStringAsync() + new string(' ', 2048), Encoding.UTF8, "application/json");
                 return respuesta;
             }
         }
