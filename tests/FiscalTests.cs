@@ -48,8 +48,12 @@ namespace RenveRen.Tests
 
         public void Dispose() => T.S.Config.GuardarVarios(_antes);
 
-        private static ProveedorFacturama Pac(string contrasena = "demo1234", HttpMessageHandler handler = null) =>
-            new ProveedorFacturama(new ConfiguracionFacturama { Ambiente = AmbienteFiscal.Pruebas, Usuario = "demo", Contrasena = contrasena }, handler);
+        private static ProveedorFacturama Pac(string contrasena = "demo1234", HttpMessageHandler handler = null, int? maximoBytesRespuesta = null)
+        {
+            var configuracion = new ConfiguracionFacturama { Ambiente = AmbienteFiscal.Pruebas, Usuario = "demo", Contrasena = contrasena };
+            configuracion.MaximoBytesRespuesta = maximoBytesRespuesta ?? configuracion.MaximoBytesRespuesta;
+            return new ProveedorFacturama(configuracion, handler);
+        }
 
         private static Producto ProductoSat(decimal precio)
         {
@@ -194,9 +198,7 @@ namespace RenveRen.Tests
             var venta = Vender(ProductoSat(10m)); var cliente = ClienteFiscal();
             var comprobante = T.S.Fiscal.PrepararFactura(venta.Id, cliente, T.Admin.Id);
             // A stamped answer over the size limit leaves the CFDI as uncertain as a lost one.
-            using (var cortada = respuestaExtensa
-                ? new ProveedorFacturama(new ConfiguracionFacturama { Ambiente = AmbienteFiscal.Pruebas, Usuario = "demo", Contrasena = "demo1234", MaximoBytesRespuesta = 1024 }, new RespuestaExtensa())
-                : Pac(handler: new RespuestaPerdida())) await T.S.Fiscal.ProcesarPendientesAsync(cortada, "emitir", 20);
+            using (var cortada = respuestaExtensa ? Pac(handler: new RespuestaExtensa(), maximoBytesRespuesta: 1024) : Pac(handler: new RespuestaPerdida())) await T.S.Fiscal.ProcesarPendientesAsync(cortada, "emitir", 20);
             var incierto = T.S.Fiscal.Obtener(comprobante.Id);
             Assert.Equal("resultado_por_confirmar", incierto.Estado);
             Assert.Null(incierto.Uuid);
